@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using Rensadex.Contracts.Core;
+using Rensadex.Contracts.Events;
+using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
+
+namespace Rensadex.ConflictManager;
+
+public sealed class HumanFirstConflictManager : IConflictManager
+{
+	/// <summary>
+	/// Release events carry this producer id because the releasing operator is not passed in.
+	/// </summary>
+	private static readonly OperatorId _systemOperatorId = new("conflict-manager");
+
+	private readonly IEventBus _eventBus;
+	private readonly ConcurrentDictionary<(ConsumerId ConsumerId, string ResourceTarget), LockEntry> _locks = new();
+
+	public HumanFirstConflictManager(IEventBus eventBus)
+	{
+		_eventBus = eventBus;
+	}
+
+	public async System.Threading.Tasks.Task<bool> TryAcquireLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, OperatorKind operatorKind, TimeSpan timeToLive, System.Threading.CancellationToken cancellationToken)
+	{
+		var key = (consumerId, resourceTarget);
+		var now = DateTimeOffset.UtcNow;
+		var requested = new LockEntry(operatorId, operatorKind, now + timeToLive);
+		var acquired = false;
+
+		_locks.AddOrUpdate(
+			key,
+			_ =>
+			{
+				acquired = true;
+				return requested;
+			},
+			(_, existing) =>
+			{
+				// AddOrUpdate may run this delegate more than once under contention, so acquired
+				// is set on every path and the value from the last run matches what was stored.
+				if (CanAcquire(existing, requested, now))
+				{
+					acquired = true;
+					return requested;
+				}
+
+				acquired = false;
+				return existing;
+			});
+
+		await PublishAsync(acquired ? "LockAcquired" : "LockConflict", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
+		return acquired;
+	}
+
+	public async System.Threading.Tasks.Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, System.Threading.CancellationToken cancellationToken)
+	{
+		// Removes the lock whoever holds it. The release event is published even when no lock
+		// existed.
+		_locks.TryRemove((consumerId, resourceTarget), out _);
+		await PublishAsync("LockReleased", consumerId, resourceTarget, _systemOperatorId, cancellationToken).ConfigureAwait(false);
+	}
+
+	private static bool CanAcquire(LockEntry existing, LockEntry requested, DateTimeOffset now)
+	{
+		// A lock counts as expired at exactly its expiry instant. The same operator re-acquiring
+		// refreshes its expiry, for example a 30-second lock taken again after 10 seconds now ends
+		// 30 seconds from the second call.
+		if (existing.ExpiresAt <= now || existing.OperatorId == requested.OperatorId)
+		{
+			return true;
+		}
+
+		// Only a human may take over a live lock, and only from a non-human. Two humans never
+		// preempt each other.
+		return requested.OperatorKind == OperatorKind.Human && existing.OperatorKind != OperatorKind.Human;
+	}
+
+	private async System.Threading.Tasks.Task PublishAsync(string eventType, ConsumerId consumerId, string resourceTarget, OperatorId operatorId, System.Threading.CancellationToken cancellationToken)
+	{
+		var eventEnvelope = new EventEnvelope
+		{
+			EventId = EventId.NewId(),
+			CorrelationId = CorrelationId.NewId(),
+			Timestamp = DateTimeOffset.UtcNow,
+			ProducerId = operatorId,
+			EventType = eventType,
+			Payload = new Dictionary<string, object?>
+			{
+				["consumerId"] = consumerId,
+				["resourceTarget"] = resourceTarget
+			}
+		};
+
+		await _eventBus.PublishAsync(eventEnvelope, cancellationToken).ConfigureAwait(false);
+	}
+
+	private readonly record struct LockEntry(OperatorId OperatorId, OperatorKind OperatorKind, DateTimeOffset ExpiresAt);
+}

@@ -1,0 +1,14 @@
+namespace Rensadex.Contracts.Devices;
+
+/// <summary>
+/// Session lifecycle stages, from Starting through Terminated.
+/// </summary>
+public enum SessionState
+{
+    Starting,
+    Synchronizing,
+    Active,
+    Degraded,
+    Disconnected,
+    Terminated
+}

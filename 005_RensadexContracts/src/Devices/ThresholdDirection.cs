@@ -1,0 +1,10 @@
+namespace Rensadex.Contracts.Devices;
+
+/// <summary>
+/// Whether a threshold trips when a value goes above or below it.
+/// </summary>
+public enum ThresholdDirection
+{
+    Above,
+    Below
+}

@@ -1,0 +1,10 @@
+namespace Rensadex.Contracts.Messaging;
+
+/// <summary>
+/// Whether a read uses current shadow state or historical records.
+/// </summary>
+public enum ConsistencyLevel
+{
+    ShadowState,
+    Historical
+}

@@ -1,0 +1,11 @@
+namespace IRGraph.API.Filters;
+
+/// <summary>
+/// Only FriendlyName and Tags are non-nullable; the other fields may be null.
+/// </summary>
+internal sealed record DeviceProfileRequest(
+    string FriendlyName,
+    string? Location,
+    string? Role,
+    string[] Tags,
+    string? Description);

@@ -1,0 +1,95 @@
+using System.Collections.Concurrent;
+using Rensadex.IntentPort;
+using Rensadex.Contracts.Primitives;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Rensadex.ExternalApiGateway;
+
+internal sealed record AutomationRunResult(bool Success, string? Error, DateTimeOffset? RunAt);
+
+internal sealed class AutomationEngine
+{
+    private readonly ConcurrentDictionary<string, AutomationRecord> _automations = new();
+    private IServiceProvider? _services;
+
+    public void Start(IServiceProvider services, CancellationToken stopping)
+    {
+        _services = services;
+        _ = Task.Run(async () => await RunTimersAsync(stopping), stopping);
+    }
+
+    public IEnumerable<AutomationRecord> List() => _automations.Values.OrderBy(a => a.CreatedAt);
+
+    public AutomationRecord Create(string name, string triggerType, int intervalSeconds, string command, string operatorId)
+    {
+        var record = new AutomationRecord
+        {
+            Name = name,
+            TriggerType = triggerType,
+            IntervalSeconds = intervalSeconds,
+            Command = command,
+            OperatorId = operatorId
+        };
+        _automations[record.Id] = record;
+        return record;
+    }
+
+    public bool Delete(string id) => _automations.TryRemove(id, out _);
+
+    public AutomationRecord? Toggle(string id)
+    {
+        if (!_automations.TryGetValue(id, out var record)) return null;
+        record.Enabled = !record.Enabled;
+        return record;
+    }
+
+    public async Task<AutomationRunResult> RunAsync(string id, CancellationToken ct)
+    {
+        if (!_automations.TryGetValue(id, out var record))
+            return new AutomationRunResult(false, "Automation not found.", default);
+        return await ExecuteAsync(record, ct);
+    }
+
+    private async Task<AutomationRunResult> ExecuteAsync(AutomationRecord record, CancellationToken ct)
+    {
+        if (_services is null)
+            return new AutomationRunResult(false, "Engine not started.", default);
+
+        try
+        {
+            var port = _services.GetRequiredService<IntentPort>();
+            await port.SubmitAsync(record.Command, new OperatorId(record.OperatorId), ct);
+            record.LastRunAt = DateTimeOffset.UtcNow;
+            record.RunCount++;
+            record.LastError = null;
+            return new AutomationRunResult(true, null, record.LastRunAt);
+        }
+        catch (Exception ex)
+        {
+            record.LastError = ex.Message;
+            record.LastRunAt = DateTimeOffset.UtcNow;
+            return new AutomationRunResult(false, ex.Message, record.LastRunAt);
+        }
+    }
+
+    private async Task RunTimersAsync(CancellationToken stopping)
+    {
+        using var tick = new PeriodicTimer(TimeSpan.FromSeconds(1));
+        var elapsed = new Dictionary<string, int>();
+        while (await tick.WaitForNextTickAsync(stopping))
+        {
+            foreach (var record in _automations.Values)
+            {
+                if (record.TriggerType != "Timer" || !record.Enabled || record.IntervalSeconds <= 0)
+                    continue;
+                elapsed.TryGetValue(record.Id, out var secs);
+                elapsed[record.Id] = secs + 1;
+                if (elapsed[record.Id] >= record.IntervalSeconds)
+                {
+                    elapsed[record.Id] = 0;
+                    _ = ExecuteAsync(record, stopping);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System.Text.Json;
+
+namespace Rensadex.ExternalApiGateway;
+
+public sealed class DriverConfig
+{
+    private const string _fileName = "rensadex-drivers.json";
+
+    private static readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web)
+    { WriteIndented = true };
+
+    public static DriverConfig Load()
+    {
+        if (!File.Exists(_fileName))
+            return new DriverConfig();
+
+        try
+        {
+            var loadedFileJson = File.ReadAllText(_fileName);
+            return JsonSerializer.Deserialize<DriverConfig>(loadedFileJson, _json) ?? new DriverConfig();
+        }
+        catch
+        {
+            return new DriverConfig();
+        }
+    }
+
+    public void Save() => File.WriteAllText(_fileName, JsonSerializer.Serialize(this, _json));
+
+    public List<DriverEntry> Drivers { get; init; } = [];
+}
+
+public sealed class DriverEntry
+{
+    public string Id       { get; init; } = string.Empty;
+    public string Consumer { get; init; } = string.Empty;
+    public bool   Enabled  { get; init; } = true;
+    public string Endpoint { get; init; } = string.Empty;
+    public string Password { get; init; } = string.Empty;
+}

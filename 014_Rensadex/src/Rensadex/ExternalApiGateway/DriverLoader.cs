@@ -1,0 +1,149 @@
+using System.Net;
+using System.Net.Sockets;
+using Rensadex.Contracts.Drivers;
+using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
+using Rensadex.Driver.Fake;
+using Rensadex.Driver.OBS;
+using Rensadex.Driver.REAPER;
+using Rensadex.Driver.X32;
+using Rensadex.DeviceRegistry;
+using Rensadex.DriverRuntime;
+using Rensadex.Transport.OSC;
+using Rensadex.Node.Security.Credentials;
+using Rensadex.Transport.WebSocket;
+
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>
+/// Creates a real driver from a <see cref="DriverEntry"/> — no session chaining.
+/// The driver owns its transport from the moment the factory returns.
+/// </summary>
+public sealed class DriverLoader
+{
+    public DriverConfig Config { get; private set; }
+
+    private readonly ICredentialStore _credentialStore;
+
+    public DriverLoader(ICredentialStore credentialStore)
+    {
+        _credentialStore = credentialStore;
+        Config = DriverConfig.Load();
+    }
+
+    /// <summary>
+    /// Builds a <see cref="DelegateDriverFactory"/> directly — no session-based setup needed.
+    /// The driver creates its own transport and starts during <c>factory.CreateAsync()</c>.
+    /// </summary>
+    public DelegateDriverFactory BuildFactory()
+    {
+        var driverFactories = new Dictionary<DriverId, Func<CancellationToken, Task<(IDriver, IDriverContext)>>>();
+
+        foreach (var entry in Config.Drivers)
+        {
+            if (!entry.Enabled) continue;
+
+            var captured  = entry;
+            var driverId  = new DriverId(captured.Id);
+
+            Func<CancellationToken, Task<(IDriver, IDriverContext)>> factory = captured.Id switch
+            {
+                "obs-websocket" => ct => CreateObsDriverAsync(captured, _credentialStore, ct),
+                "reaper-osc"    => ct => CreateReaperDriverAsync(captured, ct),
+                "x32-osc"       => ct => CreateX32DriverAsync(captured, ct),
+                "fake"          => ct => CreateFakeDriverAsync(captured, ct),
+                _               => throw new InvalidOperationException(
+                                       $"Unknown driver id '{captured.Id}' in rensadex-drivers.json.")
+            };
+
+            driverFactories[driverId] = factory;
+        }
+
+        return new DelegateDriverFactory(driverFactories);
+    }
+
+    public void UpdateConfig(DriverConfig config)
+    {
+        Config = config;
+        Config.Save();
+    }
+
+    // ── Factory helpers ───────────────────────────────────────────────────────
+
+    private static async Task<(IDriver Driver, IDriverContext Context)> CreateObsDriverAsync(DriverEntry entry, ICredentialStore credentialStore, CancellationToken ct)
+    {
+        var endpoint = string.IsNullOrWhiteSpace(entry.Endpoint)
+            ? "ws://localhost:4455"
+            : entry.Endpoint;
+
+        var transport = new WebSocketTransport(new Uri(endpoint));
+        await transport.ConnectAsync(ct);
+
+        var password = await CredentialResolver.ResolveAsync(credentialStore, entry.Password, ct) ?? string.Empty;
+        await ObsHandshake.PerformAsync(transport, password, ct);
+
+        var driver  = new ObsWebSocketDriver();
+        var context = new SimpleDriverContext(transport);
+        return (driver, context);
+    }
+
+    private static Task<(IDriver Driver, IDriverContext Context)> CreateReaperDriverAsync(DriverEntry entry, CancellationToken ct)
+    {
+        var parts = (string.IsNullOrWhiteSpace(entry.Endpoint) ? "localhost:8000" : entry.Endpoint).Split(':');
+        var host  = parts.Length > 0 ? parts[0] : "localhost";
+        var port  = parts.Length > 1 && int.TryParse(parts[1], out var p) ? p : 8000;
+
+        var transport = new OscUdpTransport(new IPEndPoint(IPAddress.Parse(host == "localhost" ? "127.0.0.1" : host), port), 9000);
+        transport.ConnectAsync(ct).GetAwaiter().GetResult();
+
+        var driver  = new ReaperOscDriver();
+        var context = new SimpleDriverContext(transport);
+        return Task.FromResult((IDriver: (IDriver)driver, IDriverContext: (IDriverContext)context));
+    }
+
+    private static Task<(IDriver Driver, IDriverContext Context)> CreateX32DriverAsync(DriverEntry entry, CancellationToken ct)
+    {
+        var parts = (string.IsNullOrWhiteSpace(entry.Endpoint) ? "192.168.0.64:10023" : entry.Endpoint).Split(':');
+        var host  = parts.Length > 0 ? parts[0] : "192.168.0.64";
+        var port  = parts.Length > 1 && int.TryParse(parts[1], out var p) ? p : 10023;
+
+        var transport = new OscUdpTransport(new IPEndPoint(IPAddress.Parse(host == "localhost" ? "127.0.0.1" : host), port), 10024);
+        transport.ConnectAsync(ct).GetAwaiter().GetResult();
+
+        var driver  = new X32OscDriver();
+        var context = new SimpleDriverContext(transport);
+        return Task.FromResult((IDriver: (IDriver)driver, IDriverContext: (IDriverContext)context));
+    }
+
+    private static Task<(IDriver Driver, IDriverContext Context)> CreateFakeDriverAsync(DriverEntry entry, CancellationToken cancellationToken)
+    {
+        var driverId  = new DriverId(entry.Id);
+        var driver    = new FakeDriver(driverId);
+        // FakeDriver doesn't use the transport — a null context is fine since it
+        // never touches ctx.Transport.
+        var context   = new NullDriverContext();
+        return Task.FromResult((IDriver: (IDriver)driver, IDriverContext: (IDriverContext)context));
+    }
+}
+
+// ── Minimal driver context ──────────────────────────────────────────────────
+
+/// <summary>Minimal IDriverContext wrapping a transport — no session state or endpoint normalisation.</summary>
+internal sealed class SimpleDriverContext(Rensadex.Contracts.Transports.ITransport transport) : Rensadex.Contracts.Drivers.IDriverContext
+{
+    public Rensadex.Contracts.Transports.ITransport Transport { get; } = transport;
+}
+
+// ── Null driver context ─────────────────────────────────────────────────────
+
+/// <summary>
+/// Null-object <see cref="IDriverContext"/> for drivers that do not use a transport
+/// (FakeDriver). Throws on any transport access so nobody accidentally
+/// relies on it via the base interface.
+/// </summary>
+internal sealed class NullDriverContext : Rensadex.Contracts.Drivers.IDriverContext
+{
+    /// <summary>Always throws.</summary>
+    public Rensadex.Contracts.Transports.ITransport Transport => throw new InvalidOperationException(
+        "This driver does not use a transport (FakeDriver/NullDriverContext).");
+}

@@ -1,0 +1,22 @@
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>
+/// Mutable holder for the Runtime's persisted configuration. Updates are saved to disk
+/// and then replace the held configuration.
+/// </summary>
+public sealed class GatewayConfigHolder
+{
+    /// <summary>
+    /// Volatile, so the gateway's polling loop sees an Update made on another thread.
+    /// </summary>
+    private volatile RuntimeConfig? _config = RuntimeConfig.TryLoad();
+
+    public RuntimeConfig? Config => _config;
+
+    public void Update(RuntimeConfig config)
+    {
+        // The file is saved first, so a failed write throws and leaves the held config unchanged.
+        config.Save();
+        _config = config;
+    }
+}

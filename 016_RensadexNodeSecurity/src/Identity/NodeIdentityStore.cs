@@ -1,0 +1,56 @@
+using System.Text.Json;
+
+namespace Rensadex.Node.Security.Identity;
+
+/// <summary>
+/// Loads the node's identity from disk, creating and persisting it on first
+/// run. The file is the source of truth for identity across restarts and
+/// upgrades.
+/// </summary>
+public sealed class NodeIdentityStore
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private string _filePath;
+
+    public NodeIdentityStore(string filePath = "rensadex-node.json")
+    {
+        _filePath = filePath;
+    }
+
+    /// <summary>
+    /// The version passed in is only recorded on a newly created identity; an existing file keeps
+    /// its stored version unchanged.
+    /// </summary>
+    public NodeIdentity LoadOrCreate(string currentVersion)
+    {
+        try
+        {
+            if (File.Exists(_filePath))
+            {
+                var existing = JsonSerializer.Deserialize<NodeIdentity>(File.ReadAllText(_filePath), Json);
+                // An empty NodeId counts as no identity, so a file that deserializes to the
+                // default Guid triggers reissue instead of being returned.
+                if (existing is not null && existing.NodeId != Guid.Empty)
+                    return existing;
+            }
+        }
+        catch
+        {
+            // A corrupt identity file is treated as missing — identity is
+            // reissued rather than the node failing to start.
+        }
+
+        var identity = NodeIdentity.Create(currentVersion);
+        try
+        {
+            // If this write fails, the next start finds no file and issues a different NodeId.
+            File.WriteAllText(_filePath, JsonSerializer.Serialize(identity, Json));
+        }
+        catch
+        {
+            // Best-effort persistence: identity stays valid in memory for this
+            // session even if the file cannot be written.
+        }
+        return identity;
+    }
+}

@@ -1,0 +1,73 @@
+using Rensadex.Contracts.Core;
+using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
+using Rensadex.Contracts.Services;
+
+namespace Rensadex.QueryPipeline;
+
+/// <summary>
+/// Stateless apart from its two injected services; each call validates the envelope, optionally
+/// rebuilds, then reads.
+/// </summary>
+public sealed class DefaultQueryPipeline : IQueryPipeline
+{
+    /// <summary>
+    /// Public so callers and registrations can refer to the same projection this pipeline rebuilds.
+    /// </summary>
+    public const string DigitalTwinProjectionName = "digital-twin";
+
+    private const string _sessionIdParameterKey = "sessionId";
+
+    private readonly IDigitalTwin _digitalTwin;
+    private readonly IProjectionEngine _projectionEngine;
+
+    public DefaultQueryPipeline(IDigitalTwin digitalTwin, IProjectionEngine projectionEngine)
+    {
+        ArgumentNullException.ThrowIfNull(digitalTwin);
+        ArgumentNullException.ThrowIfNull(projectionEngine);
+
+        _digitalTwin = digitalTwin;
+        _projectionEngine = projectionEngine;
+    }
+
+    public async Task<Object> ProcessAsync(QueryEnvelope query, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(query);
+
+        // Every query addresses a firm external resource of a known consumer —
+        // there is no whole-firm query shape.
+        if (query.ConsumerId is null || query.ResourceTarget is null)
+        {
+            throw new ArgumentException(
+                $"Query '{query.QueryType}' must specify both a Consumer and a resource target.", nameof(query));
+        }
+
+        // A HISTORICAL query rebuilds the digital-twin projection from the
+        // stream's recorded history before reading, so past state is a
+        // projection-of-history rather than whatever mutable in-memory twin
+        // instance happens to be referenced at read time.
+        if (query.Consistency == ConsistencyLevel.HISTORICAL)
+        {
+            // The value must be present and already typed as SessionId; a session id passed as a
+            // string or Guid fails here just like a missing key.
+            if (!query.Parameters.TryGetValue(_sessionIdParameterKey, out Object? sessionValue)
+                || sessionValue is not SessionId sessionId)
+            {
+                throw new ArgumentException(
+                    $"Historical query '{query.QueryType}' must carry a '{_sessionIdParameterKey}' parameter to rebuild its projection from.",
+                    nameof(query));
+            }
+
+            // Rebuild must finish before the read below, otherwise the twin would still hold its
+            // pre-rebuild state.
+            await _projectionEngine.RebuildAsync(DigitalTwinProjectionName, sessionId, cancellationToken)
+                .ConfigureAwait(false);
+        }
+
+        Object state = await _digitalTwin
+            .GetResourceStateAsync(query.ConsumerId.Value, query.ResourceTarget, cancellationToken)
+            .ConfigureAwait(false);
+
+        return state;
+    }
+}

@@ -1,0 +1,29 @@
+namespace Rensadex.Tray;
+
+internal class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        // The Global\ prefix makes the name session-wide across all sessions, so a second user
+        // logged on at the same time cannot start another copy either.
+        const string mutexName = "Global\\Rensadex.Tray.SingleInstance";
+        using var mutex = new Mutex(initiallyOwned: true, mutexName, out bool isNew);
+
+        // The mutex stays owned until Main returns, because the using declaration keeps it alive
+        // for the whole message loop.
+        if (!isNew)
+        {
+            // Already running — exit silently.
+            return;
+        }
+
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+
+        var appContext = new TrayApplicationContext();
+
+        Application.Run(appContext);
+    }
+}
