@@ -64,10 +64,10 @@ public static class CapabilityCatalogLoader
             // Iteration is lazy, so parse errors in an entry surface only when the caller
             // enumerates this far.
             yield return new CapabilityDefinition(
-                id:          new CapabilityId(entry.Id),
-                version:     CapabilityVersion.Parse(entry.Version),
-                parameters:  parameters,
-                description: entry.Description);
+                Id:              new CapabilityId(entry.Id),
+                Version:         CapabilityVersion.Parse(entry.Version),
+                ParameterSchema: parameters,
+                Description:     entry.Description);
         }
     }
 

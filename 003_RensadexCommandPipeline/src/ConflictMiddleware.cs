@@ -66,8 +66,9 @@ public sealed class ConflictMiddleware : ICommandMiddleware
         {
             return new DriverResult(
                 DriverResultStatus.Failed,
-                Error: $"Could not acquire control of '{command.ResourceTarget}' on Consumer '{command.ConsumerId}'; another operator holds the lock.",
-                OccurredOn: DateTimeOffset.UtcNow);
+                ConfirmedValue: null,
+                ErrorMessage: $"Could not acquire control of '{command.ResourceTarget}' on Consumer '{command.ConsumerId}'; another operator holds the lock.",
+                ExecutedAt: DateTimeOffset.UtcNow);
         }
 
         // The lock is released only after the inner stages finish, whether they return or throw.

@@ -15,7 +15,7 @@ public interface IDriverFactory
     /// <summary>
     /// Creates the driver and its initial context. The runtime initialises the driver against that context.
     /// </summary>
-    public Task<(IDriver, IDriverContext)> CreateAsync(
+    public Task<(IDriver Driver, IDriverContext Context)> CreateAsync(
         DriverId driverId,
         CancellationToken cancellationToken);
 }

@@ -32,11 +32,11 @@ public sealed class ExecutionPlanner : IExecutionPlanner
         return new ExecutionPlan(
             CommandId: command.CommandId,
             ConsumerId: command.ConsumerId,
-            TargetDriverId: implementation.DriverId,
-            TargetProtocol: implementation.PreferredProtocol,
+            DriverId: implementation.DriverId,
+            Protocol: implementation.PreferredProtocol,
             CapabilityId: command.CapabilityId,
             ResourceTarget: command.ResourceTarget,
-            Parameters: command.Parameters,
+            Payload: command.Parameters,
             Strategy: CreateStrategy(command.Criticality, implementation));
     }
 
@@ -60,8 +60,9 @@ public sealed class ExecutionPlanner : IExecutionPlanner
         };
 
         return new ExecutionStrategy(
-            Priority: criticality,
+            Criticality: criticality,
             Timeout: timeout,
-            RetryCount: retryCount);
+            MaxRetries: retryCount,
+            FallbackDriverId: null);
     }
 }

@@ -9,5 +9,7 @@ public enum GatewayConnectionState
     Connecting,
     Online,
     Offline,
-    Revoked
+    Revoked,
+    Connected = Online,
+    Disconnected = Offline
 }

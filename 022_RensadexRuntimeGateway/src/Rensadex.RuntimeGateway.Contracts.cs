@@ -8,7 +8,10 @@ public enum GatewayMessageKind
     Handshake = 0,
     Heartbeat = 1,
     CommandRelay = 2,
-    EventRelay = 3
+    EventRelay = 3,
+    Authenticate = Handshake,
+    ExecuteCommand = CommandRelay,
+    DomainEvent = EventRelay
 }
 
 public sealed record GatewayMessage(GatewayMessageKind Kind, string Payload);

@@ -80,6 +80,29 @@ public static partial class OscCodec
         buffer.Write(new byte[padding]);
     }
 
+    /// <summary>
+    /// Writes one value in the form its type tag announced: big-endian int32 or float32, or a
+    /// padded string.
+    /// </summary>
+    private static void WriteArgument(Stream buffer, object argument)
+    {
+        Span<byte> word = stackalloc byte[4];
+        switch (argument)
+        {
+            case int value:
+                BinaryPrimitives.WriteInt32BigEndian(word, value);
+                buffer.Write(word);
+                break;
+            case float value:
+                BinaryPrimitives.WriteInt32BigEndian(word, BitConverter.SingleToInt32Bits(value));
+                buffer.Write(word);
+                break;
+            case string value:
+                WritePaddedString(buffer, value);
+                break;
+        }
+    }
+
     private static string ReadPaddedString(ReadOnlySpan<byte> packet, ref int offset)
     {
         var start = offset;

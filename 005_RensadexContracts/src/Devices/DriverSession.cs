@@ -1,5 +1,4 @@
 using Rensadex.Contracts.Primitives;
-using Rensadex.Contracts.Telemetry;
 
 namespace Rensadex.Contracts.Devices;
 

@@ -2,13 +2,17 @@ using Rensadex.Contracts.Primitives;
 
 namespace Rensadex.Contracts.Devices;
 
+/// <summary>
+/// Per-step state; Skipped marks a step not run rather than failed.
+/// </summary>
 public enum ProvisioningStepStatus
 {
     Pending = 1,
     Running = 2,
     Completed = 3,
     Failed = 4,
-    Skipped = 5
+    Skipped = 5,
+    Succeeded = Completed
 }
 
 public sealed record ProvisioningTimelineEntry(

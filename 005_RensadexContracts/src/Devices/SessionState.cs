@@ -10,5 +10,12 @@ public enum SessionState
     Active,
     Degraded,
     Disconnected,
-    Terminated
+    Terminated,
+    Reconnecting,
+    Draining,
+    Faulted,
+    Created = Starting,
+    Online = Active,
+    Operational = Active,
+    Closed = Terminated
 }

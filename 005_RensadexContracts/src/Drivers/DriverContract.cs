@@ -3,7 +3,8 @@ using Rensadex.Contracts.Primitives;
 namespace Rensadex.Contracts.Drivers;
 
 /// <summary>
-/// Indicates the outcome of a driver's attempt to satisfy a command.
+/// Indicates the outcome of a driver's attempt to satisfy a command; Partial and Timeout are
+/// distinct from plain Failure.
 /// </summary>
 public enum DriverResultStatus
 {
@@ -16,6 +17,13 @@ public enum DriverResultStatus
     /// The device did not respond.
     /// </summary>
     NoResponse,
+
+    Failure,
+    Partial,
+    Timeout,
+    Succeeded = Success,
+    Failed = Failure,
+    Fail = Failure
 }
 
 /// <summary>

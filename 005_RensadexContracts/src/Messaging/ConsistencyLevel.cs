@@ -6,5 +6,8 @@ namespace Rensadex.Contracts.Messaging;
 public enum ConsistencyLevel
 {
     ShadowState,
-    Historical
+    Historical,
+    Eventual = ShadowState,
+    BestEffort = ShadowState,
+    HISTORICAL = Historical
 }

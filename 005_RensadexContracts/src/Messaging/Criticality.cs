@@ -8,5 +8,8 @@ public enum Criticality
     RealTime,
     Normal,
     Critical,
-    Transactional
+    Transactional,
+    BestEffort,
+    HighPriority = Critical,
+    MissionCritical = Transactional
 }

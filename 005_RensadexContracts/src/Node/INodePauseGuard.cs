@@ -7,6 +7,7 @@ public sealed class NodePausedException(string message) : InvalidOperationExcept
 
 /// <summary>
 ///     Provides read-only access to the node's pause state and a guard method to prevent operations during pause.
+///     Lets operations check whether the node is paused.
 /// </summary>
 /// <remarks>
 ///     This interface is intended to be ACL-friendly and may be implemented by OS-owned services.
@@ -21,6 +22,7 @@ public interface INodePauseGuard
     ///     Throws <see cref="NodePausedException"/> if the node is paused.
     /// </summary>
     /// <param name="operation">The name of the operation being attempted, for diagnostics.</param>
+    /// <remarks>The operation name identifies which call was refused while paused.</remarks>
     void ThrowIfPaused(string operation);
 }
 

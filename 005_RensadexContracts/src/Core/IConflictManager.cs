@@ -1,0 +1,11 @@
+using Rensadex.Contracts.Primitives;
+
+namespace Rensadex.Contracts.Core;
+
+/// <summary>Time-limited locks on a consumer's resource, so that concurrent writers do not collide.</summary>
+public interface IConflictManager
+{
+    Task<bool> TryAcquireLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, OperatorKind operatorKind, TimeSpan timeToLive, CancellationToken cancellationToken);
+
+    Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
+}

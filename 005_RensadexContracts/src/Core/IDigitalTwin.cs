@@ -1,0 +1,20 @@
+using Rensadex.Contracts.Drivers;
+using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
+
+namespace Rensadex.Contracts.Core;
+
+/// <summary>Reads the last known state of a consumer's resource.</summary>
+public interface IDigitalTwinReader
+{
+    Task<object> GetResourceStateAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
+}
+
+/// <summary>Applies the outcome of an executed command to the twin.</summary>
+public interface IDigitalTwinWriter
+{
+    void ApplyUpdate(ConsumerId consumerId, CommandEnvelope command, DriverResult result);
+}
+
+/// <summary>The digital twin: the node's model of every consumer's resources.</summary>
+public interface IDigitalTwin : IDigitalTwinReader, IDigitalTwinWriter;

@@ -1,0 +1,9 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum AlertSeverity
+{
+    Info,
+    Warning,
+    Error,
+    Critical
+}

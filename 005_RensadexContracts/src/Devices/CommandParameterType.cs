@@ -1,0 +1,9 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum CommandParameterType
+{
+    String,
+    Number,
+    Boolean,
+    Enum
+}

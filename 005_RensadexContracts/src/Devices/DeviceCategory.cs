@@ -1,0 +1,9 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum DeviceCategory
+{
+    Unknown,
+    Audio,
+    Controller,
+    External
+}

@@ -1,0 +1,8 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum DeviceOperationalStatus
+{
+    Unknown,
+    Online,
+    Offline
+}

@@ -1,0 +1,9 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum DeviceParameterType
+{
+    String,
+    Number,
+    Boolean,
+    Enum
+}

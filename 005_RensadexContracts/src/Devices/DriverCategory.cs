@@ -1,0 +1,9 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum DriverCategory
+{
+    Generic,
+    Audio,
+    Streaming,
+    Control
+}

@@ -1,0 +1,9 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum DriverMatchKind
+{
+    Exact,
+    Prefix,
+    Contains,
+    Wildcard
+}

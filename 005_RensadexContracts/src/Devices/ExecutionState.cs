@@ -1,0 +1,13 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum ExecutionState
+{
+    Queued,
+    Running,
+    Completed,
+    Failed,
+    Rejected,
+    Cancelled,
+    Timeout,
+    TimedOut = Timeout
+}

@@ -1,0 +1,8 @@
+namespace Rensadex.Contracts.Devices;
+
+public enum HealthStatus
+{
+    Healthy,
+    Degraded,
+    Unreachable
+}
