@@ -15,3 +15,7 @@ internal sealed record DiscoveryConnectRequest(
     string DriverId,
     string Consumer,
     string Endpoint);
+
+internal sealed record ClaimRuntimeRequest(
+    string RegistrationToken,
+    string? Name);
