@@ -29,7 +29,6 @@ using Rensadex.IntentPort;
 using Rensadex.ProjectionEngine;
 using Rensadex.QueryPipeline;
 using Rensadex.RuntimeGateway;
-using Rensadex.RuntimeGateway.Contracts;
 using Rensadex.SimulationEngine;
 using Rensadex.SolutionSDK;
 using Rensadex.Solutions.RENSADEX.Composition;
@@ -58,6 +57,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.AspNetCore.Routing;
+using IRGraph.API.Features.Studio;
+using IRGraph.API.Filters;
+using Rensadex.ExternalApiGateway.Security;
 
 var startedAt = DateTimeOffset.UtcNow;
 
@@ -344,31 +346,12 @@ builder.Services.AddSingleton(sp => new NodeConfiguration
 {
     NodeName = Environment.MachineName
 });
-builder.Services.AddSingleton(sp =>
-{
-    var coordinator = sp.GetRequiredService<NodeCoordinator>();
-    var serviceManager = sp.GetRequiredService<IServiceManager>();
-
-    string localIp;
-    try
-    {
-        localIp = System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName())
-            .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-            ?.ToString() ?? "localhost";
-    }
-    catch
-    {
-        localIp = "localhost";
-    }
-
-    return new NodeStatusProvider(
-        coordinator.State,
-        coordinator.Identity,
-        coordinator.StartedAt,
-        localIp,
-        8091,
-        serviceManager.GetStatus());
-});
+builder.Services.AddSingleton(sp => new NodeStatusProvider(
+    sp.GetRequiredService<NodeStateMachine>(),
+    sp.GetRequiredService<NodeCoordinator>(),
+    sp.GetRequiredService<NodeConfiguration>(),
+    sp.GetRequiredService<IDeviceRegistry>(),
+    startedAt));
 
 builder.Services.AddSingleton<InProcessCommandBus>();
 builder.Services.AddSingleton<ICommandBus>(sp => sp.GetRequiredService<InProcessCommandBus>());
@@ -445,7 +428,7 @@ app.Use(async (context, next) =>
     try
     {
         var tokenService = context.RequestServices.GetRequiredService<LocalAccessTokenService>();
-        if (!await tokenService.VerifyAsync(token))
+        if (!await tokenService.ValidateAsync(token))
         {
             context.Response.StatusCode = StatusCodes.Status403Forbidden;
             await context.Response.WriteAsJsonAsync(new { error = "Invalid token" });
@@ -807,8 +790,11 @@ app.MapPost("/runtime/claim", async (
     CancellationToken ct) =>
 {
     // Validate the team token against the node's identity
+    var current = configHolder.Config ?? new RuntimeConfig();
+    var manifest = BuildNodeManifest(app.Services);
     var result = await nodeRegistration.RegisterAsync(
-        new NodeRegistrationRequest { Token = request.RegistrationToken });
+        Guid.TryParse(current.OrganizationId, out var organizationId) ? organizationId : Guid.Empty,
+        request.RegistrationToken, current.ControlPlaneUrl, manifest, ct);
 
     if (!result.Success)
         return Results.Json(new { error = result.Error }, statusCode: StatusCodes.Status403Forbidden);
@@ -816,18 +802,19 @@ app.MapPost("/runtime/claim", async (
     // Store claim in runtime config
     var config = new RuntimeConfig
     {
-        RuntimeId = result.RegisteredNode!.NodeId,
+        RuntimeId = result.RuntimeId,
         RuntimeName = request.Name ?? Environment.MachineName,
+        ControlPlaneUrl = current.ControlPlaneUrl,
+        OrganizationId = current.OrganizationId,
         TeamToken = request.RegistrationToken
     };
-    configHolder.UpdateConfig(config);
+    configHolder.Update(config);
 
     // Return node manifest — Studio uses this to auto-populate local devices
-    var manifest = await manifestBuilder.BuildAsync();
     return Results.Ok(new
     {
         claimed = true,
-        node = result.RegisteredNode,
+        node = result,
         manifest
     });
 });
@@ -869,7 +856,7 @@ app.MapGet("/runtime/info", (GatewayConfigHolder configHolder) =>
         runtimeId = config.RuntimeId,
         runtimeName = config.RuntimeName,
         organizationId = config.OrganizationId,
-        serverUrl = config.Server.BaseUrl
+        serverUrl = config.ControlPlaneUrl
     });
 });
 
@@ -1971,25 +1958,28 @@ _ = Task.Run(async () =>
     try
     {
         var registration = app.Services.GetRequiredService<INodeRegistration>();
-        var serverRegistered = await registration.RegisterWithServerAsync();
+        var config = app.Services.GetRequiredService<GatewayConfigHolder>().Config;
+        var serverRegistered = config?.TeamToken is { Length: > 0 } teamToken
+            && (await registration.RegisterAsync(
+                Guid.TryParse(config.OrganizationId, out var organizationId) ? organizationId : Guid.Empty,
+                teamToken, config.ControlPlaneUrl, BuildNodeManifest(app.Services))).Success;
         if (serverRegistered)
-            app.Services.GetRequiredService<ILogger>().LogInformation("Gateway registered with server successfully");
+            app.Logger.LogInformation("Gateway registered with server successfully");
     }
     catch (Exception ex)
     {
-        app.Services.GetRequiredService<ILogger>().LogWarning(ex, "Gateway registration failed — server may not be running");
+        app.Logger.LogWarning(ex, "Gateway registration failed — server may not be running");
     }
 
     // Capability registration (non-blocking)
     try
     {
-        var registration = app.Services.GetRequiredService<INodeRegistration>();
-        var caps = await registration.RegisterCapabilitiesAsync();
-        app.Services.GetRequiredService<ILogger>().LogInformation("Registered {Count} capabilities", caps.Count);
+        var caps = BuildNodeManifest(app.Services).Capabilities;
+        app.Logger.LogInformation("Registered {Count} capabilities", caps.Count);
     }
     catch (Exception ex)
     {
-        app.Services.GetRequiredService<ILogger>().LogWarning(ex, "Capability registration failed");
+        app.Logger.LogWarning(ex, "Capability registration failed");
     }
 });
 
@@ -2014,15 +2004,26 @@ app.Run();
 static ICommandPipeline BuildPipeline(
     ConflictValidationMiddleware conflictMw,
     CapabilityResolutionMiddleware capabilityMw,
-    ICommandPipeline terminal)
+    PlanAndExecuteTerminal terminal)
 {
-    ICommandPipeline First(ICommandMiddleware middleware, ICommandPipeline next) => envelope => middleware.ProcessAsync(envelope, next);
-    var second = First(capabilityMw, terminal);
-    return First(conflictMw, second);
+    return new DefaultCommandPipeline([conflictMw, capabilityMw], terminal.InvokeAsync);
 }
 
 static IEventStore BuildInMemoryEventStore()
 {
     var store = new SimpleInMemoryEventStore();
     return store;
+}
+
+static NodeManifest BuildNodeManifest(IServiceProvider services)
+{
+    var drivers = services.GetRequiredService<DriverLoader>().Config.Drivers
+        .Where(d => d.Enabled).Select(d => d.Id).ToList();
+    var capabilities = services.GetRequiredService<InMemoryCapabilityRegistry>().Snapshot()
+        .Select(r => r.CapabilityId.Value).Distinct().ToList();
+    var protocols = services.GetRequiredService<DriverResolutionEngine>().GetAllManifests()
+        .SelectMany(m => m.ProtocolRules.Select(r => r.Pattern)).Distinct().ToList();
+    var discoveryProviders = services.GetServices<IDiscoveryProvider>().Select(p => p.ProviderName).ToList();
+    return services.GetRequiredService<NodeManifestBuilder>().Build(
+        services.GetRequiredService<NodeIdentity>(), drivers, capabilities, protocols, discoveryProviders);
 }

@@ -4,6 +4,8 @@ public sealed class NodeConfiguration
 {
     public string NodeId { get; init; } = string.Empty;
 
+    public string NodeName { get; init; } = string.Empty;
+
     public string? OrganizationId { get; init; }
 
     public string Version { get; init; } = "0.0.0";

@@ -1,5 +1,10 @@
+using Rensadex.CapabilityRegistry;
 using Rensadex.Contracts.Events;
 using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
+using Rensadex.DriverRuntime;
+using Rensadex.Node.Core.Coordination;
+using Rensadex.Node.Core.Lifecycle;
 using Rensadex.ExternalApiGateway.Diagnostics;
 using Rensadex.Node.Security.Registration;
 using Rensadex.RuntimeGateway;
@@ -19,11 +24,51 @@ public sealed class GatewayHostedService(
     ILocalRuntimeExecutor localExecutor,
     ConnectivityTracker connectivityTracker,
     GatewayAgentHolder agentHolder,
-    ILogger<GatewayHostedService> logger)
+    ILogger<GatewayHostedService> logger,
+    NodeCoordinator nodeCoordinator,
+    DriverLoader driverLoader,
+    SwappableDriverFactory swappableFactory,
+    LocalDriverRuntime driverRuntime,
+    InMemoryCapabilityRegistry capabilityRegistry)
     : BackgroundService
 {
     private static readonly TimeSpan _heartbeatInterval = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan _reconnectDelay = TimeSpan.FromSeconds(10);
+    private const string _testDriverId = "fake";
+    private const string _testDriverConsumer = "fake-consumer";
+
+    /// <summary>
+    /// Loads the in-memory test driver and registers its capabilities, adding it to
+    /// rensadex-drivers.json first when the file does not list it; a disabled entry is left alone.
+    /// </summary>
+    public async Task RegisterTestDriverAsync(CancellationToken cancellationToken = default)
+    {
+        var entry = driverLoader.Config.Drivers.FirstOrDefault(d => d.Id == _testDriverId);
+        if (entry is null)
+        {
+            entry = new DriverEntry { Id = _testDriverId, Consumer = _testDriverConsumer };
+            driverLoader.UpdateConfig(new DriverConfig { Drivers = [.. driverLoader.Config.Drivers, entry] });
+        }
+        if (!entry.Enabled)
+            return;
+
+        var driverId = new DriverId(_testDriverId);
+        swappableFactory.Swap(driverLoader.BuildFactory());
+        if (!driverRuntime.LoadedDriverIds.Contains(driverId))
+            await driverRuntime.LoadDriverAsync(driverId, cancellationToken);
+        await DriverRegistrar.RegisterCapabilitiesAsync(driverRuntime, capabilityRegistry, driverId, entry.Consumer, cancellationToken);
+        logger.LogInformation("Test driver {DriverId} registered for consumer {Consumer}", _testDriverId, entry.Consumer);
+    }
+
+    /// <summary>
+    /// Node state follows the gateway link as far as the node's transition rules allow; a
+    /// transition they refuse (for example while paused) leaves the state as it is.
+    /// </summary>
+    private static void MarkNode(Action transition)
+    {
+        try { transition(); }
+        catch (NodeInvalidTransitionException) { }
+    }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -88,7 +133,9 @@ public sealed class GatewayHostedService(
             {
                 try
                 {
+                    MarkNode(nodeCoordinator.MarkConnecting);
                     await agent.ConnectAsync(stoppingToken);
+                    MarkNode(nodeCoordinator.MarkConnected);
                     logger.LogInformation(
                         "Gateway connected — state: {State}",
                         agent.State);
@@ -110,6 +157,7 @@ public sealed class GatewayHostedService(
                         await Task.Delay(_heartbeatInterval, stoppingToken);
                         await agent.SendHeartbeatAsync(stoppingToken);
                         agentHolder.State = agent.State;
+                        MarkNode(nodeCoordinator.MarkOperational);
                     }
                 }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)

@@ -13,6 +13,7 @@ public sealed class RuntimeConfig
     public string ControlPlaneUrl { get; init; } = "http://localhost:5180";
     public string RuntimeName { get; init; } = "My Runtime";
     public string OrganizationId { get; init; } = string.Empty;
+    public string? TeamToken { get; init; }
 
     public static RuntimeConfig? TryLoad()
     {

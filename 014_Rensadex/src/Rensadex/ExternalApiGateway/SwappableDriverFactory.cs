@@ -8,7 +8,7 @@ namespace Rensadex.ExternalApiGateway;
 /// An <see cref="IDriverFactory"/> whose inner factory can be replaced at runtime.
 /// Until a factory is swapped in, no drivers can be created.
 /// </summary>
-internal sealed class SwappableDriverFactory : IDriverFactory
+public sealed class SwappableDriverFactory : IDriverFactory
 {
     /// <summary>
     /// Volatile, so a Swap on one thread is seen by callers on other threads.
