@@ -82,7 +82,7 @@ internal static class ObsHandshake
         await transport.SendAsync(new TransportMessage(
             identifyPayload,
             TransportPriority.High,
-            Metadata: "Identify"), ct);
+            Destination: "Identify"), ct);
 
         // Each wait allows 5 s; running past that throws TimeoutException.
         await identifiedTcs.Task.WaitAsync(TimeSpan.FromSeconds(5), ct);
