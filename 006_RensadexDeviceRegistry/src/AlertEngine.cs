@@ -64,7 +64,8 @@ public sealed class AlertEngine : IRuntimeSubsystem
                             deviceId,
                             policy.Severity,
                             message,
-                            DateTimeOffset.UtcNow);
+                            DateTimeOffset.UtcNow,
+                            null);
 
                         // Overwriting drops the cleared entry for this key, so its retained
                         // history ends when the policy matches again.

@@ -151,16 +151,17 @@ public sealed class DeviceRegistryPersistence
         if (lifecycle is DeviceLifecycle.Connecting or DeviceLifecycle.Running)
             lifecycle = DeviceLifecycle.Disconnected;
 
-        // Latency is not persisted, so it is always null after a restart until a new measurement
-        // arrives.
+        // Latency and reachability are not persisted: latency is null and the device counts as
+        // unreachable after a restart until a new measurement or scan arrives.
         DeviceState state = new(
             Lifecycle: lifecycle,
             FirstSeenAt: dto.FirstSeenAt,
             LastSeenAt: dto.LastSeenAt,
             LastConnectedAt: dto.LastConnectedAt,
-            LastLatencyMs: null,
+            LatencyMs: null,
             ErrorCount: dto.ErrorCount,
-            LastError: dto.LastError);
+            LastError: dto.LastError,
+            IsReachable: false);
 
         // A profile is rebuilt only when a friendly name, location or role was saved. When all
         // three are null, the record gets no profile, and any saved tags or description are not

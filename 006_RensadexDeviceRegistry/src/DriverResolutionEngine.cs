@@ -101,10 +101,10 @@ public sealed class DriverResolutionEngine
 
         return new DriverResolutionResult(
             DeviceId: deviceId,
-            Success: true,
-            SelectedDriverId: candidates.Manifest.DriverId,
+            Resolved: true,
+            DriverId: candidates.Manifest.DriverId,
             Confidence: Math.Round(confidence, 3),
-            Reason: matchReason,
+            ResolutionReason: matchReason,
             RequiresConfiguration: candidates.Manifest.RequiresConfiguration,
             Trace: traceEntries,
             ResolvedAt: DateTimeOffset.UtcNow);
@@ -213,8 +213,8 @@ public sealed class DriverResolutionEngine
             ConnectionTypeMatch: ConnectionMatch,
             MatchedVendorRule: MatchedVendorRule,
             MatchedModelRule: MatchedModelRule,
-            Rejected: RawScore < minConfidence,
-            RejectionReason: RawScore < minConfidence
+            Eliminated: RawScore < minConfidence,
+            EliminationReason: RawScore < minConfidence
                 ? $"Score {RawScore:F2} below minimum {minConfidence:F2}"
                 : null);
     }

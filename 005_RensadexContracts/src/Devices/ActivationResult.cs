@@ -11,6 +11,8 @@ public enum ActivationHealthStatus
     Healthy,
     /// <summary>Connected but with degraded performance.</summary>
     Degraded,
+    /// <summary>Connected; the connection test reported warnings.</summary>
+    Warning,
 }
 
 /// <summary>

@@ -46,6 +46,11 @@ public interface IDeviceRegistry
     DeviceRecord? TryGetByFingerprint(DeviceFingerprint fingerprint);
 
     /// <summary>
+    /// Finds the record whose id or fingerprint equals the given resource id, ignoring case.
+    /// </summary>
+    Task<DeviceSearchResult> FindByResourceIdAsync(string resourceId, CancellationToken cancellationToken = default);
+
+    /// <summary>
     /// Raised after registry changes so observers need not poll.
     /// </summary>
     event EventHandler<DeviceRegistryChangedEventArgs>? Changed;

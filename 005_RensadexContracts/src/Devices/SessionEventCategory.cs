@@ -11,5 +11,6 @@ public enum SessionEventCategory
     Execution,
     Telemetry,
     Alert,
-    Security
+    Security,
+    Recovery
 }

@@ -6,5 +6,6 @@ namespace Rensadex.Contracts.Devices;
 public enum ThresholdDirection
 {
     Above,
-    Below
+    Below,
+    Exceeds = Above
 }

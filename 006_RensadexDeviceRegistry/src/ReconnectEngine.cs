@@ -1,0 +1,117 @@
+using System.Collections.Concurrent;
+using Rensadex.Contracts.Devices;
+using Rensadex.Contracts.Primitives;
+
+namespace Rensadex.DeviceRegistry;
+
+/// <summary>
+/// Retries a lost session with its driver's health probe, waiting between attempts as the
+/// <see cref="ReconnectPolicy"/> says, and reports success or exhaustion.
+/// </summary>
+public sealed class ReconnectEngine : IRuntimeSubsystem
+{
+    private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(10);
+
+    private readonly DriverSessionManager _sessionManager;
+    private readonly ConnectionProfileStore _profileStore;
+    private readonly IReadOnlyDictionary<string, IHealthProbe> _probesByDriver;
+    private readonly ReconnectPolicy _policy;
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _pending = new();
+    private CancellationTokenSource _stopping = new();
+
+    public ReconnectEngine(
+        DriverSessionManager sessionManager,
+        ConnectionProfileStore profileStore,
+        IEnumerable<IHealthProbe> probes,
+        ReconnectPolicy policy)
+    {
+        _sessionManager = sessionManager;
+        _profileStore = profileStore;
+        _probesByDriver = HeartbeatScheduler.ByDriver(probes);
+        _policy = policy;
+    }
+
+    public string SubsystemId => "reconnect-engine";
+
+    public event EventHandler<ReconnectResultEventArgs>? ReconnectSucceeded;
+    public event EventHandler<ReconnectResultEventArgs>? ReconnectExhausted;
+
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        if (_stopping.IsCancellationRequested) _stopping = new CancellationTokenSource();
+        return Task.CompletedTask;
+    }
+
+    public async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await _stopping.CancelAsync().ConfigureAwait(false);
+        _pending.Clear();
+    }
+
+    /// <summary>
+    /// Starts a retry loop for the device's session unless one is already running for it, so
+    /// repeated unreachable reports do not stack loops. The session is marked disconnected.
+    /// </summary>
+    public void ScheduleReconnect(DeviceId deviceId)
+    {
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(_stopping.Token);
+        if (!_pending.TryAdd(deviceId.Value, cts))
+        {
+            cts.Dispose();
+            return;
+        }
+
+        _sessionManager.GetSession(deviceId)?.MarkDisconnected("Reconnect scheduled.");
+        _ = Task.Run(() => RunAsync(deviceId, cts));
+    }
+
+    /// <summary>Stops a pending retry loop; nothing is reported for it.</summary>
+    public void CancelReconnect(DeviceId deviceId)
+    {
+        // The loop may be disposing its source at the same moment; it is ending anyway then.
+        if (_pending.TryRemove(deviceId.Value, out var cts))
+            try { cts.Cancel(); } catch (ObjectDisposedException) { }
+    }
+
+    private async Task RunAsync(DeviceId deviceId, CancellationTokenSource cts)
+    {
+        var lastReason = "No reconnect attempt was made.";
+        var attempt = 0;
+        try
+        {
+            while (++attempt <= _policy.MaxAttempts)
+            {
+                await Task.Delay(_policy.DelayFor(attempt), cts.Token).ConfigureAwait(false);
+                // A session closed meanwhile ends the loop without a report.
+                var session = _sessionManager.GetSession(deviceId);
+                if (session is null) return;
+
+                var result = await HeartbeatScheduler.ProbeAsync(session, _profileStore, _probesByDriver, ProbeTimeout, cts.Token)
+                    .ConfigureAwait(false);
+                if (result.IsReachable)
+                {
+                    session.MarkReconnected();
+                    if (Finish(deviceId, cts))
+                        ReconnectSucceeded?.Invoke(this, new ReconnectResultEventArgs(deviceId, attempt, string.Empty, result.LatencyMs));
+                    return;
+                }
+                lastReason = result.DiagnosticMessage ?? "Device not responding.";
+            }
+
+            if (Finish(deviceId, cts))
+                ReconnectExhausted?.Invoke(this, new ReconnectResultEventArgs(deviceId, attempt - 1, lastReason));
+        }
+        catch (OperationCanceledException) { }
+        finally
+        {
+            Finish(deviceId, cts);
+            cts.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Removes this loop's entry; false when it was already removed by a cancel or stop.
+    /// </summary>
+    private bool Finish(DeviceId deviceId, CancellationTokenSource cts) =>
+        _pending.TryRemove(new KeyValuePair<string, CancellationTokenSource>(deviceId.Value, cts));
+}
