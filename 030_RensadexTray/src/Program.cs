@@ -18,7 +18,9 @@ internal class Program
             return;
         }
 
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
