@@ -16,7 +16,6 @@ using Rensadex.CommandBus;
 using Rensadex.CommandPipeline;
 using Rensadex.ConflictManager;
 using Rensadex.DeviceRegistry;
-using Rensadex.DeviceRegistry.CommandPayloads;
 using Rensadex.DigitalTwin;
 using Rensadex.Driver.Fake;
 using Rensadex.ExecutionFabric;
@@ -137,7 +136,7 @@ builder.Services.AddSingleton(_ => new DeviceRegistryPersistence("rensadex-devic
 
 // --- Solution SDK composition ---
 // The RENSADEX Core Solution registers its built-in runtime services.
-var solutionManifest = new RensadexSolutionManifest();
+ISolutionManifest solutionManifest = new RensadexSolutionManifest();
 solutionManifest.Compose(builder.Services);
 
 // Register the manifest itself so the API can query its built-in capabilities
@@ -152,26 +151,17 @@ builder.Services.AddSingleton<IHealthRule, DriverHealthRule>();
 builder.Services.AddSingleton<IHealthRule, EquipmentHealthRule>();
 builder.Services.AddSingleton<IHealthRule, ConnectivityHealthRule>();
 builder.Services.AddSingleton<HealthEvaluator>();
-builder.Services.AddSingleton<DiagnosticsAggregator>(sp =>
-{
-    var webHost  = sp.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>();
-    var logger   = sp.GetRequiredService<ILoggerFactory>()
-                     .CreateLogger("DiagnosticsAggregator");
-    var env      = webHost.IsDevelopment() ? "Development" : "Production";
-    var nodeId   = Guid.TryParse(
-                        Environment.GetEnvironmentVariable("RENSADEX_NODE_ID"),
-                        out var g) ? g : Guid.Empty;  // Will be set by gateway boot
-    return new DiagnosticsAggregator(
-        sp.GetRequiredService<GatewayAgentHolder>(),
-        sp.GetRequiredService<DriverInitializationTracker>(),
-        sp.GetRequiredService<ConnectivityTracker>(),
-        sp.GetRequiredService<LocalDriverRuntime>(),
-        sp.GetServices<IHealthRule>(),
-        sp.GetRequiredService<HealthEvaluator>(),
-        logger,
-        nodeId,
-        env);
-});
+builder.Services.AddSingleton(sp => new DiagnosticsAggregator(
+    sp.GetRequiredService<LocalDriverRuntime>(),
+    sp.GetRequiredService<DriverLoader>(),
+    sp.GetRequiredService<DriverInitializationTracker>(),
+    sp.GetRequiredService<IDeviceRegistry>(),
+    sp.GetServices<IDiscoveryProvider>(),
+    sp.GetRequiredService<ConnectivityTracker>(),
+    sp.GetRequiredService<HealthEvaluator>(),
+    sp.GetRequiredService<GatewayConfigHolder>(),
+    () => sp.GetRequiredService<GatewayAgentHolder>().State,
+    startedAt));
 
 // --- Device Intelligence ---
 builder.Services.AddSingleton<DeviceAutoProvisioner>();
@@ -191,9 +181,12 @@ builder.Services.AddSingleton(sp =>
         ? DriverResolutionPolicy.Development
         : DriverResolutionPolicy.Default);
 builder.Services.AddSingleton(sp =>
-    new DriverResolutionEngine(
-        sp.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>(),
-        sp.GetRequiredService<DriverResolutionPolicy>()));
+{
+    var engine = new DriverResolutionEngine(sp.GetRequiredService<DriverResolutionPolicy>());
+    foreach (var manifest in solutionManifest.AllDriverManifests)
+        engine.RegisterManifest(manifest);
+    return engine;
+});
 builder.Services.AddSingleton(sp => new ConnectionProfileStore(
     "rensadex-profiles.json",
     sp.GetRequiredService<ICredentialStore>()));
@@ -1337,7 +1330,7 @@ app.MapGet("/devices/{id}/explorer", (
     var session = sessionManager.GetSession(deviceId);
     var telemetryLatest = telemetryStore.GetLatestAll(deviceId);
     var alerts = alertEngine.GetAllAlerts(deviceId);
-    var recentEvents = eventLog.GetEntries(deviceId, take: 100);
+    var recentEvents = eventLog.GetEntries(deviceId, limit: 100);
 
     return Results.Ok(new
     {
@@ -1576,7 +1569,7 @@ app.MapGet("/devices/{id}/events", (
     SessionEventCategory? cat = category is not null
         && Enum.TryParse<SessionEventCategory>(category, true, out var parsed)
         ? parsed : null;
-    var entries = eventLog.GetEntries(deviceId, cat, take: limit ?? 50);
+    var entries = eventLog.GetEntries(deviceId, cat, limit: limit ?? 50);
     return Results.Ok(new { deviceId = id, count = entries.Count, events = entries });
 });
 

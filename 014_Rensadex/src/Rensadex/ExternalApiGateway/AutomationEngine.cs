@@ -57,7 +57,7 @@ internal sealed class AutomationEngine
 
         try
         {
-            var port = _services.GetRequiredService<IntentPort>();
+            var port = _services.GetRequiredService<Rensadex.IntentPort.IntentPort>();
             await port.SubmitAsync(record.Command, new OperatorId(record.OperatorId), ct);
             record.LastRunAt = DateTimeOffset.UtcNow;
             record.RunCount++;

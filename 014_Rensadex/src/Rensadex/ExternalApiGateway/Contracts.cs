@@ -19,3 +19,9 @@ internal sealed record DiscoveryConnectRequest(
 internal sealed record ClaimRuntimeRequest(
     string RegistrationToken,
     string? Name);
+
+internal sealed record AiPlanRequest(string Input);
+
+internal sealed record AiExecuteRequest(IReadOnlyList<string> Commands);
+
+internal record AiCommandResult(string Command, string TraceId, bool Success, string? Error);

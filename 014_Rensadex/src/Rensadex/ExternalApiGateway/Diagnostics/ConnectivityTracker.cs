@@ -41,11 +41,11 @@ public sealed class ConnectivityTracker
         };
 
         return new ConnectivityStatus(
-            ConnectionState: connectionState,
-            IsStable: isStable,
+            GatewayConnection: connectionState,
+            StreamingActive: isStable,
             LastReconnectAt: _lastReconnectAt,
-            RecentReconnectCount: reconnectCount,
-            UptimeSinceLastReconnect: null,
+            ReconnectCountLast1h: reconnectCount,
+            LastKnownLatency: null,
             Quality: quality);
     }
 }

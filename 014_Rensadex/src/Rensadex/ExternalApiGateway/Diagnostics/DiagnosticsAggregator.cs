@@ -83,15 +83,15 @@ public sealed class DiagnosticsAggregator
         var process = Process.GetCurrentProcess();
         var cfg = _configHolder.Config;
         return new RuntimeInfo(
-            ProtocolVersion: typeof(global::Program).Assembly.GetName().Version?.ToString() ?? "0.0.0",
-            NodeVersion: typeof(global::Program).Assembly.GetName().Version?.ToString() ?? "0.0.0",
+            Version: typeof(global::Program).Assembly.GetName().Version?.ToString() ?? "0.0.0",
+            BuildId: typeof(global::Program).Assembly.GetName().Version?.ToString() ?? "0.0.0",
             StartedAt: _startedAt,
             Uptime: DateTimeOffset.UtcNow - _startedAt,
             ProcessId: process.Id,
-            OsVersion: Environment.OSVersion.ToString(),
+            OperatingSystem: Environment.OSVersion.ToString(),
             Configuration: new ConfigurationSummary(
                 ControlPlaneUrl: cfg?.ControlPlaneUrl ?? string.Empty,
-                DriverCount: _driverLoader.Config.Drivers.Count,
+                ConfiguredDriverCount: _driverLoader.Config.Drivers.Count,
                 EnabledDriverCount: _driverLoader.Config.Drivers.Count(d => d.Enabled)));
     }
 
@@ -110,11 +110,11 @@ public sealed class DiagnosticsAggregator
 
         return new ResourceUsage(
             CpuPercent: cpu,
-            MemoryMB: memoryMB,
+            MemoryWorkingSetMb: memoryMB,
             ThreadCount: threads,
             HandleCount: handles,
-            Storage: new StorageUsage(UsedBytes: 0L, TotalBytes: null),
-            Network: new NetworkStatus(Available: true, BandwidthMbps: null));
+            Storage: new StorageUsage(UsedMb: 0L, TotalMb: null),
+            Network: new NetworkStatus(Reachable: true, Detail: string.Empty));
     }
 
     private async Task<IReadOnlyList<DriverDiagnostic>> BuildDriverDiagnosticsAsync(CancellationToken cancellationToken)
@@ -128,8 +128,8 @@ public sealed class DiagnosticsAggregator
             var errors = _driverFailures.GetErrors(driverId.Value);
             result.Add(new DriverDiagnostic(
                 DriverId: driverId.Value,
-                Health: health.ToString(),
-                Errors: errors));
+                State: health.ToString(),
+                InitializationErrors: errors));
         }
 
         // Also surface drivers that failed to load (never registered in LocalDriverRuntime)
@@ -150,11 +150,10 @@ public sealed class DiagnosticsAggregator
     private EquipmentSummary BuildEquipmentSummary()
     {
         var all = _deviceRegistry.GetAll();
-        // Devices in any other lifecycle state fall into none of these counts. Disabled and
-        // Removed count as errored.
+        // Devices in any other lifecycle state fall into none of these counts.
         var connected    = all.Count(d => d.State.Lifecycle is DeviceLifecycle.Running or DeviceLifecycle.Synchronized);
         var offline      = all.Count(d => d.State.Lifecycle is DeviceLifecycle.Offline);
-        var errored      = all.Count(d => d.State.Lifecycle is DeviceLifecycle.Errored or DeviceLifecycle.Disabled or DeviceLifecycle.Removed);
+        var discovered   = all.Count(d => d.State.Lifecycle is DeviceLifecycle.Discovered);
 
         // This keeps the ten most recently seen errors, redacted because the text is exported.
         var recentErrors = all
@@ -168,14 +167,14 @@ public sealed class DiagnosticsAggregator
         var protocols = _discoveryProviders
             .Select(p => new ProtocolStatus(
                 ProviderName: p.ProviderName,
-                Active: p.SupportedConnectionTypes.Select(c => c.ToString()).ToList()))
+                ConnectionTypes: p.SupportedConnectionTypes.Select(c => c.ToString()).ToList()))
             .ToList();
 
         return new EquipmentSummary(
-            Connected: connected,
-            Offline: offline,
-            Errored: errored,
+            ConnectedCount: connected,
+            DiscoveredCount: discovered,
+            OfflineCount: offline,
             Protocols: protocols,
-            RecentErrors: recentErrors);
+            RecentCommunicationErrors: recentErrors);
     }
 }

@@ -1,5 +1,4 @@
 using Rensadex.RuntimeGateway;
-using Rensadex.RuntimeGateway.Contracts;
 
 namespace Rensadex.ExternalApiGateway.Diagnostics;
 
