@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 /// <see cref="IDriverRuntime"/> running drivers inside their host process. Talks to drivers only
 /// through <see cref="IDriver"/>.
 /// </summary>
-public sealed class LocalDriverRuntime : IDriverRuntime
+public sealed class LocalDriverRuntime : ILocalDriverRuntime
 {
     private readonly IDriverFactory _driverFactory;
     private readonly ILogger<LocalDriverRuntime> _logger;

@@ -122,7 +122,6 @@ builder.Services.AddSingleton<IDigitalTwin>(sp => sp.GetRequiredService<InMemory
 builder.Services.AddSingleton<IDigitalTwinWriter>(sp => sp.GetRequiredService<InMemoryDigitalTwin>());
 builder.Services.AddSingleton(_ => new InMemoryCapabilityRegistry(new Dictionary<CapabilityId, Rensadex.Contracts.Capabilities.CapabilityDefinition>()));
 builder.Services.AddSingleton<ICapabilityRegistry>(sp => sp.GetRequiredService<InMemoryCapabilityRegistry>());
-builder.Services.AddSingleton<IConflictManager, HumanFirstConflictManager>();
 // Swappable factory that the driver loader can atomically replace at runtime.
 var swappableFactory = new SwappableDriverFactory();
 builder.Services.AddSingleton(_ => swappableFactory);
@@ -297,7 +296,6 @@ builder.Services.AddSingleton<IExecutionPlanner>(sp =>
     new ExecutionPlanner(new CapabilityResolver(sp.GetRequiredService<ICapabilityRegistry>())));
 builder.Services.AddSingleton<IExecutionFabric>(sp =>
     new DriverExecutionFabric(sp.GetRequiredService<LocalDriverRuntime>()));
-builder.Services.AddSingleton<ISimulationEngine, SimulationEngine>();
 builder.Services.AddSingleton(sp =>
     new PlanAndExecuteTerminal(
         sp.GetRequiredService<IExecutionPlanner>(),
@@ -362,6 +360,7 @@ builder.Services.AddCors(options =>
     });
 });
 
+Program.AddVersion3Services(builder);
 var app = builder.Build();
 
 // --- Private Network Access (CORS preflight) ---
@@ -576,15 +575,6 @@ diag.MapGet("/equipment", async (
 {
     var snapshot = await aggregator.BuildSnapshotAsync(cancellationToken);
     return Results.Json(snapshot.Equipment, DiagnosticsJson.Options);
-});
-
-// Full bundle — stateless, can be called any time
-diag.MapGet("/bundle", async (
-    DiagnosticsAggregator aggregator,
-    CancellationToken cancellationToken) =>
-{
-    var snapshot = await aggregator.BuildSnapshotAsync(cancellationToken);
-    return Results.Json(snapshot, DiagnosticsJson.Options);
 });
 
 diag.MapGet("/bundle/export", async (
@@ -1990,6 +1980,8 @@ _ = Task.Run(async () =>
     catch { }
 });
 
+Program.MapVersion3(app);
+Program.MapVersion5(app);
 app.Run();
 
 // ── Local helpers ──────────────────────────────────────────────
@@ -1999,7 +1991,7 @@ static ICommandPipeline BuildPipeline(
     CapabilityResolutionMiddleware capabilityMw,
     PlanAndExecuteTerminal terminal)
 {
-    return new DefaultCommandPipeline([conflictMw, capabilityMw], terminal.InvokeAsync);
+    return new DefaultCommandPipeline([new IdempotencyMiddleware(), conflictMw, capabilityMw], terminal.InvokeAsync);
 }
 
 static IEventStore BuildInMemoryEventStore()

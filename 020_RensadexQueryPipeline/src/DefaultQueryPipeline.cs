@@ -70,4 +70,28 @@ public sealed class DefaultQueryPipeline : IQueryPipeline
 
         return state;
     }
+
+    /// <summary>
+    /// Reads the resource through <see cref="ProcessAsync"/> at eventual consistency. A resource the
+    /// twin has never seen (version zero) is a NotFound failure.
+    /// </summary>
+    public async Task<QueryReceipt> QueryResourceAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken)
+    {
+        var query = new QueryEnvelope
+        {
+            CorrelationId = CorrelationId.NewId(),
+            Timestamp = DateTimeOffset.UtcNow,
+            ProducerId = new OperatorId("query-pipeline"),
+            QueryType = "GetResourceState",
+            ConsumerId = consumerId,
+            ResourceTarget = resourceTarget,
+            Parameters = new Dictionary<string, object>(),
+            Consistency = ConsistencyLevel.Eventual
+        };
+        var value = await ProcessAsync(query, cancellationToken).ConfigureAwait(false);
+        var version = await _digitalTwin.GetResourceVersionAsync(consumerId, resourceTarget, cancellationToken).ConfigureAwait(false);
+        return version == 0
+            ? new QueryReceipt(query.CorrelationId.Value, false, null, 0, "NotFound", $"The twin holds no state for '{resourceTarget}' on consumer '{consumerId}'.")
+            : new QueryReceipt(query.CorrelationId.Value, true, value, version, null, null);
+    }
 }

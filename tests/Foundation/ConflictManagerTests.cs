@@ -53,4 +53,28 @@ public class ConflictManagerTests
         Assert.True(await manager.TryAcquireLockAsync(Consumer, "c", other, OperatorKind.Human, Ttl, default));
         Assert.False(await manager.TryAcquireLockAsync(Consumer, "a", other, OperatorKind.Human, Ttl, default));
     }
+
+    private sealed class ExternalSystemsPreempt : IConflictStrategy
+    {
+        public bool CanTakeOver(ConsumerId consumerId, string resourceTarget, OperatorKind holderKind, OperatorKind requesterKind) =>
+            requesterKind == OperatorKind.ExternalSystem;
+    }
+
+    [Theory]
+    [InlineData(false, OperatorKind.Automation, OperatorKind.Human, true)]
+    [InlineData(false, OperatorKind.Human, OperatorKind.ExternalSystem, false)]
+    [InlineData(true, OperatorKind.Human, OperatorKind.ExternalSystem, true)]
+    [InlineData(true, OperatorKind.Automation, OperatorKind.Human, false)]
+    public async Task The_in_memory_manager_lets_its_strategy_decide_takeovers_else_human_first(bool withStrategy, OperatorKind holder, OperatorKind challenger, bool expected)
+    {
+        var bus = new RecordingBus();
+        var manager = new InMemoryConflictManager(bus, withStrategy ? new ExternalSystemsPreempt() : null);
+        Assert.True(await manager.TryAcquireLockAsync(Consumer, "fader/1", new OperatorId("first"), holder, Ttl, default));
+        Assert.True(await manager.TryAcquireLockAsync(Consumer, "fader/1", new OperatorId("first"), holder, Ttl, default));
+
+        Assert.Equal(expected, await manager.TryAcquireLockAsync(Consumer, "fader/1", new OperatorId("second"), challenger, Ttl, default));
+        Assert.Equal(expected ? "LockAcquired" : "LockConflict", bus.Types[^1]);
+        await manager.ReleaseLockAsync(Consumer, "fader/1", default);
+        Assert.True(await manager.TryAcquireLockAsync(Consumer, "fader/1", new OperatorId("third"), OperatorKind.Automation, Ttl, default));
+    }
 }

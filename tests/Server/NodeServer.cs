@@ -14,7 +14,7 @@ namespace Rensadex.Tests.Server;
 public sealed class NodeServer : IAsyncLifetime
 {
     public string Directory { get; } = Path.Combine(Path.GetTempPath(), $"rensadex-node-{Guid.NewGuid():N}");
-    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    internal WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public string Token { get; private set; } = null!;
 

@@ -8,6 +8,9 @@ namespace Rensadex.Contracts.Core;
 public interface IDigitalTwinReader
 {
     Task<object> GetResourceStateAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
+
+    /// <summary>How many times the resource changed; zero for one never seen.</summary>
+    Task<long> GetResourceVersionAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
 }
 
 /// <summary>Applies the outcome of an executed command to the twin.</summary>

@@ -1,4 +1,5 @@
 using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
 
 namespace Rensadex.Contracts.Services;
 
@@ -8,4 +9,7 @@ namespace Rensadex.Contracts.Services;
 public interface IQueryPipeline
 {
     Task<object> ProcessAsync(QueryEnvelope query, CancellationToken cancellationToken);
+
+    /// <summary>Reads a consumer's resource and reports it on a receipt with its version.</summary>
+    Task<QueryReceipt> QueryResourceAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
 }

@@ -1,0 +1,66 @@
+using System.Collections.Concurrent;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Rensadex.Contracts.Core;
+using Rensadex.Contracts.Events;
+using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
+
+namespace Rensadex.ConflictManager;
+
+/// <summary>
+/// Locks kept in memory, one per consumer resource. An expired lock, or one the same operator
+/// holds, is taken at once; a live lock of another operator is taken over only where the
+/// <see cref="IConflictStrategy"/> allows it (without one: a human from a non-human). Every
+/// decision is published on the event bus as LockAcquired, LockConflict or LockReleased.
+/// </summary>
+public sealed class InMemoryConflictManager(
+    IEventBus eventBus,
+    IConflictStrategy? strategy = null,
+    ILogger<InMemoryConflictManager>? logger = null) : IConflictManager
+{
+    private static readonly OperatorId _systemOperatorId = new("conflict-manager");
+
+    private readonly ILogger _logger = logger ?? NullLogger<InMemoryConflictManager>.Instance;
+    private readonly ConcurrentDictionary<(ConsumerId ConsumerId, string ResourceTarget), LockEntry> _locks = new();
+
+    public async Task<bool> TryAcquireLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, OperatorKind operatorKind, TimeSpan timeToLive, CancellationToken cancellationToken)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var requested = new LockEntry(operatorId, operatorKind, now + timeToLive);
+        var acquired = false;
+        var held = _locks.AddOrUpdate((consumerId, resourceTarget), requested, (_, existing) =>
+        {
+            // Set on every run, as AddOrUpdate may call this more than once under contention.
+            acquired = existing.ExpiresAt <= now || existing.OperatorId == operatorId
+                || (strategy?.CanTakeOver(consumerId, resourceTarget, existing.OperatorKind, operatorKind)
+                    ?? (operatorKind == OperatorKind.Human && existing.OperatorKind != OperatorKind.Human));
+            return acquired ? requested : existing;
+        });
+        acquired |= ReferenceEquals(held, requested);
+
+        if (!acquired)
+            _logger.LogInformation("Lock on {ConsumerId}/{ResourceTarget} refused to {OperatorId}: {HolderId} holds it", consumerId, resourceTarget, operatorId, held.OperatorId);
+        await PublishAsync(acquired ? "LockAcquired" : "LockConflict", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
+        return acquired;
+    }
+
+    public async Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken)
+    {
+        _locks.TryRemove((consumerId, resourceTarget), out _);
+        await PublishAsync("LockReleased", consumerId, resourceTarget, _systemOperatorId, cancellationToken).ConfigureAwait(false);
+    }
+
+    private ValueTask PublishAsync(string eventType, ConsumerId consumerId, string resourceTarget, OperatorId producerId, CancellationToken cancellationToken) =>
+        eventBus.PublishAsync(new EventEnvelope
+        {
+            EventId = Rensadex.Contracts.Primitives.EventId.NewId(),
+            CorrelationId = CorrelationId.NewId(),
+            Timestamp = DateTimeOffset.UtcNow,
+            ProducerId = producerId,
+            EventType = eventType,
+            Payload = new Dictionary<string, object> { ["consumerId"] = consumerId, ["resourceTarget"] = resourceTarget }
+        }, cancellationToken);
+
+    private sealed record LockEntry(OperatorId OperatorId, OperatorKind OperatorKind, DateTimeOffset ExpiresAt);
+}

@@ -1,0 +1,6 @@
+using Rensadex.Node.Core.Security;
+
+namespace Rensadex.Node.Security;
+
+/// <summary>The public <see cref="IExecutionSigner"/> registered with the node's services.</summary>
+public sealed class RensadexHmacSigner : IExecutionSigner;
