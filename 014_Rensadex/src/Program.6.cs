@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Rensadex.CapabilityRegistry;
 using Rensadex.CommandPipeline;
-using Rensadex.Contracts.Descriptors;
 using Rensadex.Contracts.Devices;
 using Rensadex.Contracts.Drivers;
 using Rensadex.Contracts.Messaging;
@@ -28,10 +27,43 @@ using Microsoft.AspNetCore.Http.Features;
 using Rensadex.Contracts.Events;
 using System.Security.Cryptography;
 using System.Text;
+using Rensadex.Managed.PolicyAuthority.Engine;
+using Rensadex.ExternalApiGateway.Security;
+using IRGraph.API.Features.Studio;
+using IRGraph.API.Filters;
 
 internal partial class Program
 {
-    public static async Task Main(string[] args)
+    const string OpenCorsPolicy = "AllowAll";
+
+    /// <summary>Paths Program.6 lets through without authentication (and everything under /api/discovery/).</summary>
+    static readonly HashSet<string> Version6PublicPaths = new()
+    {
+        "/api/status",
+        "/api/v2/status",
+        "/api/discovery/scan",
+        "/api/discovery/candidates",
+        "/api/drivers/catalog",
+        "/api/intent/submit",
+        "/api/intent/state",
+        "/api/env/discover",
+        "/api/migration/analyze",
+        "/api/system/pause",
+        "/api/system/resume",
+        "/api/system/shutdown",
+        "/openapi.json",
+        "/openapi",
+        "/health",
+    };
+
+    internal static bool IsVersion6PublicPath(string path) =>
+        Version6PublicPaths.Contains(path) || path.StartsWith("/api/discovery/", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The command-line modes (--selftest, --help, --net.install-service, --net.uninstall-service),
+    /// run from the top of Program.cs before anything starts; true when one ran and the process ends.
+    /// </summary>
+    internal static bool RunCommandLineModes(string[] args)
     {
         if (args.Contains("--selftest"))
         {
@@ -47,7 +79,7 @@ internal partial class Program
             Console.WriteLine("Running OperatorConsole self-test...");
             Rensadex.OperatorConsole.OperatorConsoleSpec.RunSelfTest();
             Console.WriteLine("All subsystem self-tests passed.");
-            return;
+            return true;
         }
 
         if (args.Contains("--help") || args.Contains("-h"))
@@ -60,21 +92,26 @@ internal partial class Program
             Console.WriteLine("  ExternalApiGateway --net.install-service  Install as systemd/launchd service");
             Console.WriteLine("  ExternalApiGateway --net.uninstall-service Remove system service");
             Console.WriteLine("  ExternalApiGateway --help                 Show this help");
-            return;
+            return true;
         }
 
-        var builder = WebApplication.CreateBuilder(args);
+        var configuration = new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build();
 
         if (args.Contains("--net.install-service"))
         {
-            ServiceInstaller.Install();
-            return;
+            ServiceInstaller.Install(configuration);
+            return true;
         }
         if (args.Contains("--net.uninstall-service"))
         {
-            ServiceInstaller.Uninstall();
-            return;
+            ServiceInstaller.Uninstall(configuration);
+            return true;
         }
+        return false;
+    }
+
+    static void AddVersion6Services(WebApplicationBuilder builder)
+    {
         var completeKeyB64 = builder.Configuration["UpdateKey"];
         Func<string, byte[]?> keyResolver = kid =>
         {
@@ -95,12 +132,12 @@ internal partial class Program
                 client.DefaultRequestHeaders.Add("X-Arco-Token", token);
         });
 
+        // Added to the node's other addresses, with the WebSocket transport's own (WebSocket:Listen).
+        var urls = $"{builder.WebHost.GetSetting(WebHostDefaults.ServerUrlsKey) ?? "http://localhost:5000"};http://{builder.Configuration["WebSocket:Listen"] ?? "0.0.0.0:3000"}";
         if (builder.Environment.IsProduction())
-            builder.WebHost.UseUrls("http://0.0.0.0:53738");
+            builder.WebHost.UseUrls($"{urls};http://0.0.0.0:53738");
         else
-            builder.WebHost.UseUrls("http://localhost:53738");
-
-        const string OpenCorsPolicy = "AllowAll";
+            builder.WebHost.UseUrls($"{urls};http://localhost:53738");
 
         builder.Services.AddCors(options =>
         {
@@ -118,20 +155,15 @@ internal partial class Program
         builder.Services.AddDeviceRegistry();
         builder.Services.AddDigitalTwin();
 
-        var solutionManifest = SolutionLoader.Apply(builder.Services, builder.Configuration);
+        SolutionLoader.Apply(builder.Services, builder.Configuration);
         builder.Services.AddExecutionFabric();
         builder.Services.AddRuntimeGateway();
         builder.Services.AddIntentPortService();
         builder.Services.AddRuntimeManagement();
         builder.Services.AddWebSocketTransport();
 
-        var swappableFactory = new SwappableDriverFactory();
-
-        builder.Services.AddSingleton<LocalDriverRuntime>();
         builder.Services.AddSingleton<ThreadOwnershipGuard>();
-        builder.Services.AddSingleton(sp => swappableFactory);
-        builder.Services.AddSingleton<IDriverRuntimeGateway>(sp => sp.GetRequiredService<LocalDriverRuntime>());
-        builder.Services.AddSingleton<IDriverFactory>(sp => swappableFactory);
+        builder.Services.AddSingleton<Rensadex.Contracts.Integration.IDriverRuntime>(sp => sp.GetRequiredService<LocalDriverRuntime>());
 
         builder.Services.Configure<RuntimeGatewayOptions>(options =>
         {
@@ -140,19 +172,14 @@ internal partial class Program
             options.DefaultNssPath = Path.GetFullPath(options.DefaultNssPath);
         });
 
-        builder.Services.AddSingleton<CommandCatalog>();
-        builder.Services.AddSingleton<IEventBusPublisher, InMemoryEventBusPublisher>();
         builder.Services.AddSingleton<Rensadex.DigitalTwin.OperatorPresenceManager>();
         builder.Services.AddSingleton<Rensadex.DigitalTwin.IOperatorPresenceManager>(sp => sp.GetRequiredService<Rensadex.DigitalTwin.OperatorPresenceManager>());
-        builder.Services.AddSingleton<IIntentPort>(sp => new InMemoryIntentPort(sp.GetService<IEventBusPublisher>()));
+        builder.Services.AddSingleton<IIntentPort>(sp => sp.GetRequiredService<Rensadex.IntentPort.IntentPort>());
         builder.Services.AddSingleton<Rensadex.IntentPort.SchemaValidationGate>();
         builder.Services.AddSingleton<Rensadex.IntentPort.ConfirmationGate>();
-        builder.Services.AddSingleton<Rensadex.IntentPort.ConflictGate>();
+        builder.Services.AddSingleton<Rensadex.IntentPort.ConflictValidationMiddleware>();
         builder.Services.AddSingleton<Rensadex.IntentPort.AuthorizationGate>();
         builder.Services.AddSingleton<Rensadex.IntentPort.AuthorizationService>();
-        builder.Services.AddSingleton<ICommandPipeline, CommandPipelineService>();
-        builder.Services.AddSingleton<IQueryPipeline, QueryPipelineService>();
-        builder.Services.AddSingleton<DriverLoader>();
 
         builder.Services.AddSingleton(sp =>
             new DriverManagementEngine(
@@ -164,14 +191,6 @@ internal partial class Program
         builder.Services.AddSingleton<IDriverSelectionEngine, DriverSelectionEngine>();
 
         builder.Services.AddHostedService<DeviceBootstrapService>();
-
-        builder.Services.AddSingleton<Rensadex.Node.Core.NodeConfiguration>(_ => new Rensadex.Node.Core.NodeConfiguration
-        {
-            NodeId = $"gateway-{Environment.MachineName.ToLowerInvariant().Replace(".", "-")}",
-            NodeRole = Rensadex.Node.Core.NodeRole.Controller,
-            OperatingMode = Rensadex.Node.Core.OperatingMode.Prod,
-            SolutionId = "RENSADEX",
-        });
 
         // --- Node.Security: Authentication & Authorization Gates ---
         var dataDirectory = builder.Configuration["Security:DataDirectory"] ?? "/var/lib/rensadex";
@@ -195,7 +214,7 @@ internal partial class Program
         );
 
         var rensadexConsumer = ConsumerDefinition.Create(
-            id: ConsumerId.Create("rensadex-main"),
+            id: new ConsumerId("rensadex-main"),
             manifestRef: rensadexManifest.Id,
             heartbeatIntervalMs: 5000,
             heartbeatTimeoutMs: 15000,
@@ -250,29 +269,17 @@ internal partial class Program
 
         builder.Services.AddSingleton<IN8nClient, N8nClient>();
 
-        var app = builder.Build();
+    }
+
+    static void MapVersion6(WebApplication app)
+    {
+        var nodeIdentity = app.Services.GetRequiredService<FileNodeIdentity>();
+        var solutionManifest = app.Services.GetRequiredService<ISolutionManifest>();
+        var swappableFactory = app.Services.GetRequiredService<SwappableDriverFactory>();
 
         // --- Node.Security Middleware (runs BEFORE endpoints) ---
         var startedAt = DateTimeOffset.UtcNow;
 
-        var publicPaths = new HashSet<string>
-        {
-            "/api/status",
-            "/api/v2/status",
-            "/api/discovery/scan",
-            "/api/discovery/candidates",
-            "/api/drivers/catalog",
-            "/api/intent/submit",
-            "/api/intent/state",
-            "/api/env/discover",
-            "/api/migration/analyze",
-            "/api/system/pause",
-            "/api/system/resume",
-            "/api/system/shutdown",
-            "/openapi.json",
-            "/openapi",
-            "/health",
-        };
 
         app.Use(async (context, next) =>
         {
@@ -326,7 +333,7 @@ internal partial class Program
         {
             var path = context.Request.Path.Value ?? "";
             // Skip security for public endpoints
-            if (publicPaths.Contains(path) || path.StartsWith("/api/discovery/", StringComparison.OrdinalIgnoreCase))
+            if (IsVersion6PublicPath(path))
             {
                 await next();
                 return;
@@ -360,6 +367,8 @@ internal partial class Program
             context.Response.Headers["X-Served-By"] = Environment.MachineName;
             await next();
         });
+
+        app.UseMiddleware<ActualizeMiddleware>();
 
         app.Use(async (context, next) =>
         {
@@ -406,7 +415,7 @@ internal partial class Program
             app.Run(async ctx =>
             {
                 ctx.Response.ContentType = "application/json";
-                await ctx.Response.WriteAsync(BuildStatusJson(builder, solutionManifest, swappableFactory, startedAt));
+                await ctx.Response.WriteAsync(BuildStatusJson(app, solutionManifest, swappableFactory, startedAt));
             });
         });
 
@@ -865,7 +874,7 @@ internal partial class Program
         }).WithName("EventStoreGraphql").WithTags("Events");
 
         // GraphQL resolver endpoints — aligned with EventStore schema
-        app.MapGet("/api/events/streams", async (string? consumerId, int limit, CancellationToken ct) =>
+        app.MapGet("/api/events/streams", async (string? consumerId, CancellationToken ct, int limit = 0) =>
         {
             var results = await Task.Run(() =>
             {
@@ -896,6 +905,24 @@ internal partial class Program
             return Results.Ok(result);
         }).WithName("EventStoreGetStream").WithTags("Events");
 
-        app.Run();
     }
+
+    /// <summary>The /health answer: the node's version, environment, solution, uptime and configured drivers.</summary>
+    static string BuildStatusJson(IApplicationBuilder app, ISolutionManifest solutionManifest, SwappableDriverFactory swappableFactory, DateTimeOffset startedAt) =>
+        JsonSerializer.Serialize(new
+        {
+            status = "ok",
+            version = NodeVersion.AppVersion,
+            environment = app.ApplicationServices.GetRequiredService<IWebHostEnvironment>().EnvironmentName,
+            solution = solutionManifest.Name,
+            domainPacks = solutionManifest.DomainPacks.Select(p => p.GetType().Name),
+            startedAt,
+            uptimeSeconds = (long)(DateTimeOffset.UtcNow - startedAt).TotalSeconds,
+            drivers = app.ApplicationServices.GetRequiredService<DriverLoader>().Config.Drivers.Select(d => new
+            {
+                id = d.Id,
+                enabled = d.Enabled,
+                buildable = swappableFactory.CanCreate(new DriverId(d.Id)),
+            }),
+        }, JsonSerializerOptions.Web);
 }

@@ -60,6 +60,9 @@ using IRGraph.API.Features.Studio;
 using IRGraph.API.Filters;
 using Rensadex.ExternalApiGateway.Security;
 
+if (Program.RunCommandLineModes(args))
+    return;
+
 var startedAt = DateTimeOffset.UtcNow;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -337,7 +340,11 @@ builder.Services.AddSingleton<IAutoStartProvider, WindowsAutoStartProvider>();
 builder.Services.AddSingleton<NodeCoordinator>();
 builder.Services.AddSingleton(sp => new NodeConfiguration
 {
-    NodeName = Environment.MachineName
+    NodeName = Environment.MachineName,
+    NodeId = $"gateway-{Environment.MachineName.ToLowerInvariant().Replace(".", "-")}",
+    NodeRole = NodeRole.Controller,
+    OperatingMode = OperatingMode.Prod,
+    SolutionId = "RENSADEX",
 });
 builder.Services.AddSingleton(sp => new NodeStatusProvider(
     sp.GetRequiredService<NodeStateMachine>(),
@@ -362,6 +369,7 @@ builder.Services.AddCors(options =>
     });
 });
 
+Program.AddVersion6Services(builder);
 var app = builder.Build();
 
 // --- Private Network Access (CORS preflight) ---
@@ -403,7 +411,7 @@ var publicPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 app.Use(async (context, next) =>
 {
     var path = context.Request.Path.Value ?? "";
-    if (publicPaths.Contains(path))
+    if (publicPaths.Contains(path) || IsVersion6PublicPath(path))
     {
         await next();
         return;
@@ -1990,6 +1998,7 @@ _ = Task.Run(async () =>
     catch { }
 });
 
+Program.MapVersion6(app);
 app.Run();
 
 // ── Local helpers ──────────────────────────────────────────────

@@ -14,7 +14,7 @@ namespace Rensadex.Tests.Server;
 public sealed class NodeServer : IAsyncLifetime
 {
     public string Directory { get; } = Path.Combine(Path.GetTempPath(), $"rensadex-node-{Guid.NewGuid():N}");
-    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    internal WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public string Token { get; private set; } = null!;
 
@@ -29,6 +29,8 @@ public sealed class NodeServer : IAsyncLifetime
         StartSecretService();
         Environment.CurrentDirectory = Directory;
         Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_RENSADEX", Directory);
+        // The gateway's identity lives in this run's directory.
+        Environment.SetEnvironmentVariable("Security__DataDirectory", Directory);
         await File.WriteAllTextAsync("rensadex-runtime.json", $$"""{ "controlPlaneUrl": "{{ControlPlane.BaseAddress}}" }""");
         var stubs = new DirectoryInfo(AppContext.BaseDirectory);
         while (!System.IO.Directory.Exists(Path.Combine(stubs.FullName, "stubs"))) stubs = stubs.Parent!;

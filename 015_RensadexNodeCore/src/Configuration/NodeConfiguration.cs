@@ -15,4 +15,10 @@ public sealed class NodeConfiguration
     public string ControlPlaneUrl { get; init; } = "https://api.portal.example";
 
     public int ApiPort { get; init; } = 5000;
+
+    public NodeRole NodeRole { get; init; } = NodeRole.Controller;
+
+    public OperatingMode OperatingMode { get; init; } = OperatingMode.Prod;
+
+    public string? SolutionId { get; init; }
 }

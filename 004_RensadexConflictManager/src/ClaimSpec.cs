@@ -1,0 +1,17 @@
+using Rensadex.ConflictManager.Classification;
+
+namespace Rensadex.ConflictManager;
+
+/// <summary>A producer's claim on a resource: "read" claims share it, any other claim type holds it alone.</summary>
+public sealed record ClaimSpec
+{
+    public required string ProducerId { get; init; }
+
+    public required string ResourceId { get; init; }
+
+    public required string ClaimType { get; init; }
+
+    public PriorityClass PriorityClass { get; init; } = PriorityClass.Normal;
+
+    public bool IsRead => string.Equals(ClaimType, "read", StringComparison.OrdinalIgnoreCase);
+}

@@ -1,0 +1,4 @@
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>Client of the n8n automation server.</summary>
+public interface IN8nClient;

@@ -1,0 +1,7 @@
+namespace Rensadex.Node.Security.Credentials;
+
+/// <summary>The kind of secret a credential is.</summary>
+public enum CredentialType
+{
+    ApiKey,
+}
