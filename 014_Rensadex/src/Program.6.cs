@@ -280,7 +280,6 @@ internal partial class Program
         // --- Node.Security Middleware (runs BEFORE endpoints) ---
         var startedAt = DateTimeOffset.UtcNow;
 
-
         app.Use(async (context, next) =>
         {
             var credentialResolver = new Func<string, Rensadex.Node.Security.Credentials.CredentialValue?>(id => null);
