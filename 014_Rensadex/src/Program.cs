@@ -60,6 +60,9 @@ using IRGraph.API.Features.Studio;
 using IRGraph.API.Filters;
 using Rensadex.ExternalApiGateway.Security;
 
+if (Program.RunCommandLineModes(args))
+    return;
+
 var startedAt = DateTimeOffset.UtcNow;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -335,7 +338,11 @@ builder.Services.AddSingleton<IAutoStartProvider, WindowsAutoStartProvider>();
 builder.Services.AddSingleton<NodeCoordinator>();
 builder.Services.AddSingleton(sp => new NodeConfiguration
 {
-    NodeName = Environment.MachineName
+    NodeName = Environment.MachineName,
+    NodeId = $"gateway-{Environment.MachineName.ToLowerInvariant().Replace(".", "-")}",
+    NodeRole = NodeRole.Controller,
+    OperatingMode = OperatingMode.Prod,
+    SolutionId = "RENSADEX",
 });
 builder.Services.AddSingleton(sp => new NodeStatusProvider(
     sp.GetRequiredService<NodeStateMachine>(),
@@ -361,6 +368,7 @@ builder.Services.AddCors(options =>
 });
 
 Program.AddVersion3Services(builder);
+Program.AddVersion6Services(builder);
 var app = builder.Build();
 
 // --- Private Network Access (CORS preflight) ---
@@ -402,7 +410,7 @@ var publicPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 app.Use(async (context, next) =>
 {
     var path = context.Request.Path.Value ?? "";
-    if (publicPaths.Contains(path))
+    if (publicPaths.Contains(path) || IsVersion6PublicPath(path))
     {
         await next();
         return;
@@ -1982,6 +1990,7 @@ _ = Task.Run(async () =>
 
 Program.MapVersion3(app);
 Program.MapVersion5(app);
+Program.MapVersion6(app);
 app.Run();
 
 // ── Local helpers ──────────────────────────────────────────────
