@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Rensadex.Contracts.Capabilities;
 using Rensadex.Contracts.Devices;
 using Rensadex.Contracts.Node;
 using Rensadex.Contracts.Primitives;
@@ -119,6 +120,46 @@ public sealed class DeviceProvisioningService
 
         await ContinueActivationAsync(deviceId, record, resolution, timeline, cancellationToken)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Provisions the device with the given id and reports how far it got: successful unless a
+    /// step failed. An unknown device fails with no steps.
+    /// </summary>
+    public async Task<ProvisioningOutcome> ProvisionDeviceAsync(string deviceId, CancellationToken cancellationToken = default)
+    {
+        var id = new DeviceId(deviceId);
+        if (_registry.TryGet(id) is null)
+            return new ProvisioningOutcome(false, []);
+
+        await ProvisionAsync(id, cancellationToken).ConfigureAwait(false);
+        var timeline = _provisioningStore.GetTimeline(id);
+        return new ProvisioningOutcome(timeline is not null && timeline.Status != ProvisioningStatus.Failed, timeline?.Entries ?? []);
+    }
+
+    /// <summary>
+    /// Checks the device's resolved driver against the execution profile and, when the driver
+    /// offers every required capability and no forbidden one, records the profile as the device's
+    /// role. A driver with a live session counts as loaded.
+    /// </summary>
+    public Task<ProfileSelectionResult> SelectAndApplyProfileAsync(string deviceId, ExecutionProfileDefinition profile)
+    {
+        var id = new DeviceId(deviceId);
+        var record = _registry.TryGet(id);
+        var offered = record?.ResolvedDriverId is { } driverId
+            ? _resolutionEngine.GetAllManifests().FirstOrDefault(m => m.DriverId == driverId)?.Capabilities ?? []
+            : [];
+        bool Offers(CapabilityId capability) => offered.Contains(capability.Value, StringComparer.OrdinalIgnoreCase);
+
+        var missing = profile.RequiredCapabilities.Where(c => !Offers(c)).ToList();
+        var forbidden = profile.ForbiddenCapabilities.Where(Offers).ToList();
+        var considered = profile.RequiredCapabilities.Concat(profile.OptionalCapabilities).ToList();
+        var score = forbidden.Count > 0 ? 0.0 : considered.Count == 0 ? 1.0 : (double)considered.Count(Offers) / considered.Count;
+        var success = record?.ResolvedDriverId is not null && missing.Count == 0 && forbidden.Count == 0;
+        if (success)
+            _registry.UpdateProfile(id, (record!.Profile ?? new DeviceProfile(id, null, null, null, [], null)) with { Role = profile.ProfileId });
+
+        return Task.FromResult(new ProfileSelectionResult(success, new ProfileValidation(Math.Round(score, 3), missing, forbidden), _sessionManager.HasSession(id)));
     }
 
     /// <summary>

@@ -1,5 +1,8 @@
 using Rensadex.Contracts.Devices;
 using Rensadex.Contracts.Primitives;
+using Rensadex.DriverPlatformSDK.Models;
+using Rensadex.SolutionSDK;
+using NuGet.Versioning;
 using System.Collections.Concurrent;
 
 namespace Rensadex.DeviceRegistry;
@@ -109,6 +112,89 @@ public sealed class DriverResolutionEngine
             Trace: traceEntries,
             ResolvedAt: DateTimeOffset.UtcNow);
     }
+
+    /// <summary>
+    /// Resolves a registered device and lists every candidate with its package, confidence and
+    /// whether it was chosen. An unresolved device has an empty selected driver id.
+    /// </summary>
+    public Task<DriverResolutionPlan> ResolveDeviceAsync(DeviceRecord device)
+    {
+        var result = Resolve(device.Id, device.Discovery);
+        var maxScore = result.Trace.Count > 0 ? result.Trace.Max(c => c.Score) : 0;
+        var candidates = result.Trace.Select(c => new DriverPlanCandidate(
+            c.DriverId, PackageOf(c.DriverId), c.Score, Math.Round(Normalise(c.Score, maxScore), 3),
+            c.DriverId == result.DriverId,
+            c.DriverId == result.DriverId ? null : c.EliminationReason ?? result.ResolutionReason)).ToList();
+        var selected = candidates.FirstOrDefault(c => c.IsSelected);
+        return Task.FromResult(new DriverResolutionPlan(
+            result.DriverId ?? new DriverId(string.Empty), selected?.PackageId, selected?.Score ?? 0, result.Confidence, candidates));
+    }
+
+    /// <summary>The drivers whose manifests match the device well enough, best first, with the rules they matched.</summary>
+    public Task<IReadOnlyList<DriverCandidate>> GetCompatibleDriversAsync(DeviceRecord device)
+    {
+        IReadOnlyList<DriverCandidate> compatible = Resolve(device.Id, device.Discovery).Trace
+            .Where(c => !c.Eliminated && _manifests.ContainsKey(c.DriverId.Value))
+            .Select(c => new DriverCandidate(_manifests[c.DriverId.Value], c.Score,
+                new[] { c.MatchedVendorRule, c.MatchedModelRule, c.ProtocolMatch ? "protocol" : null, c.ConnectionTypeMatch ? "connection type" : null }
+                    .OfType<string>().ToList()))
+            .ToList();
+        return Task.FromResult(compatible);
+    }
+
+    /// <summary>
+    /// The drivers that answer the query, best first. Drivers here run on this node's platform
+    /// and on the local route, so a query for another platform or only for remote routes finds
+    /// none; transports and category must match; the score is the share of required capabilities
+    /// a driver offers, and a driver offering none of them is left out.
+    /// </summary>
+    public Task<IReadOnlyList<DriverCandidate>> QueryDriversAsync(DriverQuery query, CancellationToken cancellationToken = default)
+    {
+        var platform = OperatingSystem.IsWindows() ? PlatformType.Windows : OperatingSystem.IsMacOS() ? PlatformType.MacOS : PlatformType.Linux;
+        if (query.Platform is { } wanted && wanted != platform || query.Routes.Count > 0 && !query.Routes.Contains(RouteType.Local))
+            return Task.FromResult<IReadOnlyList<DriverCandidate>>([]);
+
+        var required = query.Requirements.Capabilities.Count;
+        IReadOnlyList<DriverCandidate> candidates = _manifests.Values
+            .Where(m => (query.DriverId is null || m.DriverId == query.DriverId) && (query.Category is null || m.Category == query.Category))
+            .Where(m => query.Transports.All(t => m.ConnectionTypes.Any(type => type.ToString() == t.ToString())))
+            .Select(m => (Manifest: m, Met: query.Requirements.CountMetBy(m.Capabilities)))
+            .Where(c => required == 0 || c.Met > 0)
+            .Select(c => new DriverCandidate(c.Manifest, required == 0 ? 1.0 : Math.Round((double)c.Met / required, 3),
+                [$"platform {platform}", $"route {RouteType.Local}", $"transports {string.Join(", ", c.Manifest.ConnectionTypes)}",
+                 $"{c.Met} of {required} required capabilities", $"priority {c.Manifest.Priority}"]))
+            .OrderByDescending(c => c.Score).ThenByDescending(c => c.Manifest.Priority)
+            .ToList();
+        return Task.FromResult(candidates);
+    }
+
+    /// <summary>
+    /// For every driver the solution brings, whether it fits the device: its vendor or model rules
+    /// match the device, and the solution meets the driver's minimum runtime version.
+    /// </summary>
+    public IReadOnlyList<DriverRequirementMatch> EvaluateRequirementMatches(ISolutionManifest solution, DeviceRecord device) =>
+        solution.AllDriverManifests.Select(manifest =>
+        {
+            var identity = MatchRules(manifest.VendorRules, device.Discovery.Manufacturer).matched
+                || MatchRules(manifest.ModelRules, device.Discovery.Model).matched;
+            var version = manifest.MinimumRuntimeVersion is null
+                || SemanticVersion.TryParse(manifest.MinimumRuntimeVersion, out var minimum) && solution.Version >= minimum;
+            var reason = (identity, version) switch
+            {
+                (true, true) => "The driver's rules match the device and the solution meets its runtime version.",
+                (false, _) => $"No vendor or model rule matches '{device.Discovery.Manufacturer} {device.Discovery.Model}'.",
+                _ => $"The solution {solution.Version} is below the driver's minimum runtime version {manifest.MinimumRuntimeVersion}."
+            };
+            return new DriverRequirementMatch(new RequirementId($"{solution.Id}:{manifest.DriverId}"), manifest.DriverId,
+                device.Id, solution.Id, identity, version, identity && version, reason);
+        }).ToList();
+
+    /// <summary>The connection types each registered driver supports, by driver id.</summary>
+    public IReadOnlyDictionary<string, IReadOnlyList<string>> GetMatrixSnapshot() =>
+        _manifests.Values.OrderBy(m => m.DriverId.Value, StringComparer.Ordinal)
+            .ToDictionary(m => m.DriverId.Value, m => (IReadOnlyList<string>)m.ConnectionTypes.Select(type => type.ToString()).ToList());
+
+    private string? PackageOf(DriverId driverId) => _manifests.GetValueOrDefault(driverId.Value)?.PackageId;
 
     private ScoredCandidate Score(
         DriverManifest manifest,

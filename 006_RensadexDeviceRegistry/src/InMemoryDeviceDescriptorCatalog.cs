@@ -21,4 +21,12 @@ public sealed class InMemoryDeviceDescriptorCatalog : IDeviceDescriptorCatalog
         _byDriver.Values.FirstOrDefault(d => d.MatchesModel(model));
 
     public IReadOnlyList<DeviceDescriptor> GetAll() => _byDriver.Values.ToList();
+
+    /// <summary>Matches the device's model, or its manufacturer and model, against each loaded driver's descriptor.</summary>
+    public Task<LocalDriverDescriptor?> ResolveLocalDriverDescriptorAsync(DeviceRecord device, CancellationToken cancellationToken = default) =>
+        Task.FromResult<LocalDriverDescriptor?>(_byDriver
+            .Where(entry => entry.Value.MatchesModel(device.Discovery.Model)
+                || entry.Value.MatchesModel($"{device.Discovery.Manufacturer} {device.Discovery.Model}"))
+            .Select(entry => new LocalDriverDescriptor(new DriverId(entry.Key), entry.Value))
+            .FirstOrDefault() is { Descriptor: not null } found ? found : null);
 }

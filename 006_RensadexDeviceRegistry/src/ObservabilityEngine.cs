@@ -53,6 +53,17 @@ public sealed class ObservabilityEngine : IRuntimeSubsystem
     public ObservabilitySnapshot GetLatestSnapshot() =>
         _latest ?? _snapshotBuilder.Build(_metricsCollector.CollectNow());
 
+    /// <summary>The latest snapshot narrowed to one device: its session, telemetry and alerts.</summary>
+    public Task<ObservabilitySnapshot> GetDeviceObservabilityAsync(string deviceId)
+    {
+        var latest = GetLatestSnapshot();
+        var sessions = latest.Sessions.Where(s => s.DeviceId.Value == deviceId).ToList();
+        return Task.FromResult(_snapshotBuilder.Build(new MetricsSnapshot(latest.TakenAt, sessions)) with
+        {
+            ActiveAlerts = latest.GetAlerts(new Rensadex.Contracts.Primitives.DeviceId(deviceId))
+        });
+    }
+
     private void OnSnapshotCollected(object? sender, MetricsSnapshot metrics)
     {
         foreach (var session in metrics.Sessions)

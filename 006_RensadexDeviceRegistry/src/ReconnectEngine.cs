@@ -17,6 +17,7 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
     private readonly IReadOnlyDictionary<string, IHealthProbe> _probesByDriver;
     private readonly ReconnectPolicy _policy;
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _pending = new();
+    private readonly ConcurrentDictionary<string, ConcurrentQueue<ReconnectAttempt>> _history = new();
     private CancellationTokenSource _stopping = new();
 
     public ReconnectEngine(
@@ -66,6 +67,32 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
     }
 
     /// <summary>Stops a pending retry loop; nothing is reported for it.</summary>
+    /// <summary>
+    /// Drops the session's link and probes its device once, now (a session is named by its
+    /// device's id). A device that answers is reconnected; one that does not is left to the
+    /// scheduled reconnect loop. The attempt joins the device's history.
+    /// </summary>
+    public async Task<ReconnectAttempt> ForceReconnectAsync(string sessionId, CancellationToken cancellationToken = default)
+    {
+        var deviceId = new DeviceId(sessionId);
+        var session = _sessionManager.GetSession(deviceId);
+        if (session is null)
+            return new ReconnectAttempt(deviceId, 0, false, $"Session '{sessionId}' was not found.", null, DateTimeOffset.UtcNow);
+
+        session.MarkDisconnected("Forced reconnect.");
+        var result = await HeartbeatScheduler.ProbeAsync(session, _profileStore, _probesByDriver, ProbeTimeout, cancellationToken)
+            .ConfigureAwait(false);
+        if (result.IsReachable)
+            session.MarkReconnected();
+        else
+            ScheduleReconnect(deviceId);
+        return Record(deviceId, 1, result);
+    }
+
+    /// <summary>The device's most recent reconnect attempts, oldest first.</summary>
+    public Task<IReadOnlyList<ReconnectAttempt>> GetHistoryAsync(DeviceId deviceId) =>
+        Task.FromResult<IReadOnlyList<ReconnectAttempt>>(_history.TryGetValue(deviceId.Value, out var attempts) ? [.. attempts] : []);
+
     public void CancelReconnect(DeviceId deviceId)
     {
         // The loop may be disposing its source at the same moment; it is ending anyway then.
@@ -88,6 +115,7 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
 
                 var result = await HeartbeatScheduler.ProbeAsync(session, _profileStore, _probesByDriver, ProbeTimeout, cts.Token)
                     .ConfigureAwait(false);
+                Record(deviceId, attempt, result);
                 if (result.IsReachable)
                 {
                     session.MarkReconnected();
@@ -112,6 +140,17 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
     /// <summary>
     /// Removes this loop's entry; false when it was already removed by a cancel or stop.
     /// </summary>
+    /// <summary>Keeps the last 50 attempts per device.</summary>
+    private ReconnectAttempt Record(DeviceId deviceId, int attempt, HealthProbeResult result)
+    {
+        var entry = new ReconnectAttempt(deviceId, attempt, result.IsReachable,
+            result.IsReachable ? null : result.DiagnosticMessage ?? "Device not responding.", result.LatencyMs, DateTimeOffset.UtcNow);
+        var attempts = _history.GetOrAdd(deviceId.Value, _ => new ConcurrentQueue<ReconnectAttempt>());
+        attempts.Enqueue(entry);
+        while (attempts.Count > 50 && attempts.TryDequeue(out _)) { }
+        return entry;
+    }
+
     private bool Finish(DeviceId deviceId, CancellationTokenSource cts) =>
         _pending.TryRemove(new KeyValuePair<string, CancellationTokenSource>(deviceId.Value, cts));
 }

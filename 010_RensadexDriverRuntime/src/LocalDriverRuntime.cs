@@ -18,6 +18,10 @@ public sealed class LocalDriverRuntime : IDriverRuntime
     private readonly IDriverFactory _driverFactory;
     private readonly ILogger<LocalDriverRuntime> _logger;
     private readonly ConcurrentDictionary<DriverId, IDriver> _loadedDrivers = new();
+    private readonly ConcurrentDictionary<string, DriverInstance> _instances = new();
+
+    /// <summary>Drivers that <see cref="RunSnapshotAsync"/> loaded, and that it may therefore unload again.</summary>
+    private readonly ConcurrentDictionary<DriverId, bool> _loadedForInstances = new();
 
     public LocalDriverRuntime(IDriverFactory driverFactory, ILogger<LocalDriverRuntime>? logger = null)
     {
@@ -113,6 +117,56 @@ public sealed class LocalDriverRuntime : IDriverRuntime
         }
 
         _logger.LogInformation("Driver {DriverId} unloaded", driverId);
+    }
+
+    /// <summary>The state of every loaded driver, by driver id.</summary>
+    public IReadOnlyDictionary<string, DriverState> GetDriverSessionSnapshots() =>
+        _loadedDrivers.ToDictionary(entry => entry.Key.Value, entry => entry.Value.State);
+
+    /// <summary>
+    /// Runs the driver of the given type and provider (the driver "type-provider", or "type" when
+    /// there is no provider): loads it unless it is loaded already, and records an instance of it.
+    /// </summary>
+    public async Task<DriverInstance> RunSnapshotAsync(string driverType, string provider, string loadType, string? connectionTarget, CancellationToken cancellationToken)
+    {
+        var driverId = new DriverId(string.IsNullOrWhiteSpace(provider) ? driverType : $"{driverType}-{provider}");
+        if (!_loadedDrivers.ContainsKey(driverId))
+        {
+            await LoadDriverAsync(driverId, cancellationToken).ConfigureAwait(false);
+            _loadedForInstances[driverId] = true;
+        }
+
+        var instance = new DriverInstance(Guid.NewGuid().ToString("N")[..12], driverId, driverType, provider ?? string.Empty,
+            loadType, connectionTarget, DateTimeOffset.UtcNow, _loadedDrivers[driverId].State);
+        _instances[instance.InstanceId] = instance;
+        return instance;
+    }
+
+    /// <summary>The recorded instances, oldest first, each with its driver's current state.</summary>
+    public Task<IReadOnlyList<DriverInstance>> GetCurrentDriverStateAsync(CancellationToken cancellationToken) =>
+        Task.FromResult<IReadOnlyList<DriverInstance>>(_instances.Values.OrderBy(i => i.LoadedAt)
+            .Select(i => i with { State = _loadedDrivers.TryGetValue(i.DriverId, out var driver) ? driver.State : DriverState.Stopped })
+            .ToList());
+
+    /// <summary>Forgets one instance; false when there is none with that id. Its driver stays loaded.</summary>
+    public bool UnloadInstance(string instanceId) => _instances.TryRemove(instanceId, out _);
+
+    /// <summary>Unloads the drivers loaded for instances that no instance uses any more.</summary>
+    public async Task CloseIfNoWorkAsync(CancellationToken cancellationToken)
+    {
+        foreach (var driverId in _loadedForInstances.Keys.Where(id => _instances.Values.All(i => i.DriverId != id)).ToList())
+        {
+            _loadedForInstances.TryRemove(driverId, out _);
+            if (_loadedDrivers.ContainsKey(driverId))
+                await UnloadDriverAsync(driverId, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Forgets every instance and unloads the drivers that were loaded for them.</summary>
+    public Task UnloadSnapshotAsync(CancellationToken cancellationToken)
+    {
+        _instances.Clear();
+        return CloseIfNoWorkAsync(cancellationToken);
     }
 
     private IDriver GetLoadedDriver(DriverId driverId)

@@ -218,35 +218,6 @@ builder.Services.AddSingleton(sp => new MetricsCollector(
 builder.Services.AddSingleton<InMemoryTelemetryStore>();
 builder.Services.AddSingleton<ITelemetryWriter>(sp => sp.GetRequiredService<InMemoryTelemetryStore>());
 builder.Services.AddSingleton<SessionEventLog>();
-builder.Services.AddSingleton(sp => new AlertEngine(
-    policies:       [
-        new SustainedAlertPolicy
-        {
-            PolicyId            = "latency-high",
-            Label               = "High Latency",
-            Severity            = AlertSeverity.Warning,
-            Metric              = MetricDefinition.LatencyMs,
-            Threshold           = 300,
-            Direction           = ThresholdDirection.Above,
-            ConsecutiveReadings = 3
-        },
-        new AvailabilityDropAlertPolicy
-        {
-            PolicyId       = "low-availability",
-            Label          = "Low Availability",
-            Severity       = AlertSeverity.Error,
-            MinimumPercent = 80.0
-        },
-        new ThresholdAlertPolicy
-        {
-            PolicyId  = "latency-critical",
-            Label     = "Critical Latency",
-            Severity  = AlertSeverity.Error,
-            Metric    = MetricDefinition.LatencyMs,
-            Threshold = 1000,
-            Direction = ThresholdDirection.Above
-        }]
-));
 builder.Services.AddSingleton<RuntimeEventStreamHub>();
 builder.Services.AddSingleton<ObservabilitySnapshotBuilder>();
 builder.Services.AddSingleton<ObservabilityEngine>();
@@ -362,6 +333,7 @@ builder.Services.AddCors(options =>
     });
 });
 
+Program.AddVersion2Services(builder);
 var app = builder.Build();
 
 // --- Private Network Access (CORS preflight) ---
@@ -1794,69 +1766,14 @@ app.MapPost("/discovery/scan", async (CancellationToken ct) =>
     return Results.Ok(new { candidates });
 });
 
-app.MapPost("/discovery/connect", async (
+app.MapPost("/discovery/connect", (
     DiscoveryConnectRequest request,
     DriverLoader loader,
     SwappableDriverFactory swappable,
     LocalDriverRuntime runtime,
     InMemoryCapabilityRegistry registry,
     InMemoryDeviceDescriptorCatalog descriptorCatalog,
-    CancellationToken ct) =>
-{
-    var config = loader.Config;
-    var drivers = config.Drivers.ToList();
-
-    // Replace existing entry or add new one
-    var existing = drivers.FirstOrDefault(d => d.Id == request.DriverId);
-    if (existing != null)
-        drivers.Remove(existing);
-
-    drivers.Add(new DriverEntry
-    {
-        Id       = request.DriverId,
-        Consumer = request.Consumer,
-        Enabled  = true,
-        Endpoint = request.Endpoint ?? "",
-        Password = ""
-    });
-
-    var newConfig = new DriverConfig { Drivers = drivers };
-    loader.UpdateConfig(newConfig);
-
-    // Unload existing if loaded
-    var driverId = new DriverId(request.DriverId);
-    if (runtime.LoadedDriverIds.Contains(driverId))
-        await runtime.UnloadDriverAsync(driverId, ct);
-
-    // Rebuild factory and load
-    var factory = loader.BuildFactory();
-    swappable.Swap(factory);
-
-    if (factory.CanCreate(driverId))
-    {
-        try
-        {
-            await runtime.LoadDriverAsync(driverId, ct);
-            await DriverRegistrar.RegisterCapabilitiesAsync(
-                runtime, registry, driverId, request.Consumer, ct);
-            DeviceDescriptorRegistrar.RegisterIfProvided(runtime, descriptorCatalog, driverId);
-
-            var state = await runtime.GetHealthAsync(driverId, ct);
-            return Results.Ok(new { driverId = request.DriverId, status = state.ToString() });
-        }
-        catch (Exception ex)
-        {
-            return Results.Problem($"Driver configured but load failed: {ex.Message}");
-        }
-    }
-
-    return Results.Ok(new
-    {
-        driverId = request.DriverId,
-        status = "Configured",
-        error = "Driver added to config but factory cannot build it. Install the driver plugin first."
-    });
-});
+    CancellationToken ct) => DiscoveryConnectAsync(request, loader, swappable, runtime, registry, descriptorCatalog, ct));
 
 app.MapPost("/drivers/{driverId}/reload", async (
     string driverId,
@@ -1990,6 +1907,7 @@ _ = Task.Run(async () =>
     catch { }
 });
 
+Program.MapVersion2(app);
 app.Run();
 
 // ── Local helpers ──────────────────────────────────────────────

@@ -6,13 +6,15 @@ public sealed record RuntimeMetricsSnapshot(
     double AverageLatencyMs,
     long MaxLatencyMs,
     DateTimeOffset? LastCommandAt,
-    double UptimeSeconds);
+    double UptimeSeconds,
+    IReadOnlyDictionary<string, long> IntentsByStatus,
+    long ValidationFailures);
 
 /// <summary>
 /// Counts the commands the API runs and how long they take. Created at start-up, so uptime runs
 /// from the node's start.
 /// </summary>
-public sealed class RuntimeMetricsCollector
+public sealed class RuntimeMetricsCollector : Rensadex.Node.Core.Observability.IMetricsProvider
 {
     private readonly DateTimeOffset _startedAt = DateTimeOffset.UtcNow;
     private readonly Lock _lock = new();
@@ -21,6 +23,8 @@ public sealed class RuntimeMetricsCollector
     private long _latencySumMs;
     private long _maxLatencyMs;
     private DateTimeOffset? _lastCommandAt;
+    private readonly Dictionary<string, long> _intentsByStatus = [];
+    private long _validationFailures;
 
     public void RecordCommand(long latencyMs, bool success)
     {
@@ -34,6 +38,18 @@ public sealed class RuntimeMetricsCollector
         }
     }
 
+    /// <summary>Counts a structured intent by how it ended.</summary>
+    public void RecordIntent(string status)
+    {
+        using (_lock.EnterScope())
+            _intentsByStatus[status] = _intentsByStatus.GetValueOrDefault(status) + 1;
+    }
+
+    /// <summary>Counts an intent that was refused or failed validation.</summary>
+    public void RecordValidationFailure() => Interlocked.Increment(ref _validationFailures);
+
+    public Task<RuntimeMetricsSnapshot> GetMetricsAsync(CancellationToken cancellationToken) => Task.FromResult(GetSnapshot());
+
     public RuntimeMetricsSnapshot GetSnapshot()
     {
         using (_lock.EnterScope())
@@ -42,7 +58,8 @@ public sealed class RuntimeMetricsCollector
                 _total, _succeeded, _total - _succeeded,
                 _total == 0 ? 0 : (double)_latencySumMs / _total,
                 _maxLatencyMs, _lastCommandAt,
-                (DateTimeOffset.UtcNow - _startedAt).TotalSeconds);
+                (DateTimeOffset.UtcNow - _startedAt).TotalSeconds,
+                new Dictionary<string, long>(_intentsByStatus), Interlocked.Read(ref _validationFailures));
         }
     }
 }

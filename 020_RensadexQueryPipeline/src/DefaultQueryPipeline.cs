@@ -20,14 +20,32 @@ public sealed class DefaultQueryPipeline : IQueryPipeline
 
     private readonly IDigitalTwin _digitalTwin;
     private readonly IProjectionEngine _projectionEngine;
+    private readonly ICapabilityRegistry? _capabilityRegistry;
 
-    public DefaultQueryPipeline(IDigitalTwin digitalTwin, IProjectionEngine projectionEngine)
+    public DefaultQueryPipeline(IDigitalTwin digitalTwin, IProjectionEngine projectionEngine, ICapabilityRegistry? capabilityRegistry = null)
     {
         ArgumentNullException.ThrowIfNull(digitalTwin);
         ArgumentNullException.ThrowIfNull(projectionEngine);
 
         _digitalTwin = digitalTwin;
         _projectionEngine = projectionEngine;
+        _capabilityRegistry = capabilityRegistry;
+    }
+
+    /// <summary>
+    /// Answers with the capability's definition from the capability catalog, versioned by the
+    /// definition's version; a capability the catalog lacks (or no catalog) is not found.
+    /// </summary>
+    public async Task<CapabilityQueryResult> ExecuteQueryAsync(CapabilityQuery query, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(query);
+
+        var definition = _capabilityRegistry is null
+            ? null
+            : await _capabilityRegistry.GetDefinitionAsync(query.Capability, cancellationToken).ConfigureAwait(false);
+        return definition is null
+            ? new CapabilityQueryResult(false, null, null, QueryFailureKind.NotFound, $"Capability '{query.Capability}' is not in the capability catalog.")
+            : new CapabilityQueryResult(true, definition, definition.Version, QueryFailureKind.None, null);
     }
 
     public async Task<Object> ProcessAsync(QueryEnvelope query, CancellationToken cancellationToken)

@@ -1,5 +1,7 @@
+using System.Reflection;
 using Rensadex.Contracts.Devices;
 using Microsoft.Extensions.DependencyInjection;
+using NuGet.Versioning;
 
 namespace Rensadex.SolutionSDK;
 
@@ -12,6 +14,25 @@ public interface ISolutionManifest
 {
     string Name { get; }
     IReadOnlyList<IDomainPack> DomainPacks { get; }
+
+    public SolutionId Id => new(Name.ToLowerInvariant());
+
+    /// <summary>
+    /// The version the solution's assembly was built as, with the build metadata (the source
+    /// revision) when the build recorded one.
+    /// </summary>
+    public SemanticVersion Version
+    {
+        get
+        {
+            var assembly = GetType().Assembly;
+            var informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            var version = assembly.GetName().Version ?? new Version(1, 0, 0);
+            return SemanticVersion.TryParse(informational ?? string.Empty, out var parsed)
+                ? parsed
+                : new SemanticVersion(version.Major, version.Minor, Math.Max(version.Build, 0));
+        }
+    }
 
     /// <summary>Registers every domain pack's services. Call once while building the host.</summary>
     public void Compose(IServiceCollection services)

@@ -7,7 +7,23 @@ using Rensadex.Contracts.Primitives;
 namespace Rensadex.DigitalTwin;
 
 /// <summary>One resource of the twin: its last known value and how many times it changed.</summary>
-public sealed record TwinResourceState(ConsumerId ConsumerId, string ResourceTarget, object? Value, long Version, DateTimeOffset UpdatedAt);
+public sealed record TwinResourceState(ConsumerId ConsumerId, string ResourceTarget, object? Value, long Version, DateTimeOffset UpdatedAt)
+{
+    /// <summary>Names the resource across consumers: "consumer/resource".</summary>
+    public string ResourceId => $"{ConsumerId.Value}/{ResourceTarget}";
+
+    /// <summary>Why the last command on the resource failed; null again once a command succeeds.</summary>
+    public string? DegradationReason { get; init; }
+
+    /// <summary>The last command on the resource failed, so its value may no longer be the device's.</summary>
+    public bool HasOperationalAttention => DegradationReason is not null;
+
+    /// <summary>1 when the driver confirmed the value, 0 when the twin took it from the command or a store.</summary>
+    public double AdapterConfidence { get; init; }
+
+    /// <summary>The capability and the operator of the last successful command.</summary>
+    public IReadOnlyDictionary<string, string> ExtraProperties { get; init; } = new Dictionary<string, string>();
+}
 
 /// <summary>
 /// The node's model of every consumer's resources, kept in memory. Only successful results
@@ -23,20 +39,34 @@ public sealed class InMemoryDigitalTwin : IDigitalTwin
 
     /// <summary>
     /// Records a successful result: the driver's confirmed value when it reports one, else the
-    /// command's parameters. Failed, partial and timed-out results leave the twin unchanged.
+    /// command's parameters. Failed, partial and timed-out results leave the value and version
+    /// unchanged and mark a known resource with the failure.
     /// </summary>
     public void ApplyUpdate(ConsumerId consumerId, CommandEnvelope command, DriverResult result)
     {
         if (result.Status == DriverResultStatus.Success)
-            SetResourceState(consumerId, command.ResourceTarget, result.ConfirmedValue ?? command.Parameters);
+            Set(consumerId, command.ResourceTarget, result.ConfirmedValue ?? command.Parameters, state => state with
+            {
+                DegradationReason = null,
+                AdapterConfidence = result.ConfirmedValue is null ? 0 : 1,
+                ExtraProperties = new Dictionary<string, string> { ["capability"] = command.CapabilityId.Value, ["producer"] = command.ProducerId.Value }
+            });
+        else
+            while (_resources.TryGetValue((consumerId, command.ResourceTarget), out var existing)
+                && !_resources.TryUpdate((consumerId, command.ResourceTarget), existing with { DegradationReason = result.ErrorMessage ?? result.Status.ToString() }, existing))
+            {
+            }
     }
 
     /// <summary>Writes a resource's value directly, as the hydration from durable stores does.</summary>
     public void SetResourceState(ConsumerId consumerId, string resourceTarget, object? value) =>
+        Set(consumerId, resourceTarget, value, state => state with { DegradationReason = null, AdapterConfidence = 0 });
+
+    private void Set(ConsumerId consumerId, string resourceTarget, object? value, Func<TwinResourceState, TwinResourceState> describe) =>
         _resources.AddOrUpdate(
             (consumerId, resourceTarget),
-            _ => new TwinResourceState(consumerId, resourceTarget, value, 1, DateTimeOffset.UtcNow),
-            (_, existing) => existing with { Value = value, Version = existing.Version + 1, UpdatedAt = DateTimeOffset.UtcNow });
+            _ => describe(new TwinResourceState(consumerId, resourceTarget, value, 1, DateTimeOffset.UtcNow)),
+            (_, existing) => describe(existing with { Value = value, Version = existing.Version + 1, UpdatedAt = DateTimeOffset.UtcNow }));
 
     /// <summary>The resource's value, or null when the twin has never seen it.</summary>
     public Task<object> GetResourceStateAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken) =>

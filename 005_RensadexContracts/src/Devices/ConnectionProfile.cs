@@ -30,10 +30,14 @@ public sealed record ConnectionProfile(
     public string? Host => Fields.TryGetValue("host", out var h) ? h
                          : Fields.TryGetValue("ip", out var ip) ? ip
                          : Fields.TryGetValue("address", out var addr) ? addr
+                         : Fields.TryGetValue(ConnectionSettingKeys.TargetEndpoint, out var target) ? target.Split(':')[0]
                          : null;
 
     /// <summary>Convenience accessor: port number.</summary>
     public int? Port => Fields.TryGetValue("port", out var p) && int.TryParse(p, out var port)
+                          ? port
+                          : Fields.TryGetValue(ConnectionSettingKeys.TargetEndpoint, out var target)
+                            && target.Split(':') is [_, var targetPort] && int.TryParse(targetPort, out port)
                           ? port
                           : null;
 

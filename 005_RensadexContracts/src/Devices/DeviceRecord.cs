@@ -28,4 +28,25 @@ public sealed record DeviceRecord(
             return Profile?.FriendlyName is { Length: > 0 } name ? $"{name} ({baseName})" : baseName;
         }
     }
+
+    /// <summary>The driver type of the resolved driver id "type-provider", e.g. "x32" of "x32-osc".</summary>
+    public string? SuggestedDriverType => ResolvedDriverId?.Value.Split('-', 2)[0];
+
+    /// <summary>The provider of the resolved driver id "type-provider", e.g. "osc" of "x32-osc".</summary>
+    public string? SuggestedProvider => ResolvedDriverId?.Value.Split('-', 2) is [_, var provider] ? provider : null;
+
+    /// <summary>The connection type discovery reported, when it names a known one.</summary>
+    public IReadOnlyList<ConnectionCandidate> ConnectionCandidates =>
+        Enum.TryParse<ConnectionType>(Discovery.Metadata.Get(DeviceMetadata.Keys.ConnectionType), true, out var type)
+            ? [new ConnectionCandidate(type)]
+            : [];
+
+    /// <summary>The endpoint discovery found the device at ("ip:port"), for a driver factory; null without an address.</summary>
+    public ConnectionSettings? SuggestedFactoryConnectionSettings =>
+        Discovery.Metadata.Get(DeviceMetadata.Keys.IpAddress) is { Length: > 0 } ip
+            ? new ConnectionSettings(new Dictionary<string, string>
+            {
+                [ConnectionSettingKeys.TargetEndpoint] = Discovery.Metadata.Get(DeviceMetadata.Keys.Port) is { Length: > 0 } port ? $"{ip}:{port}" : ip
+            })
+            : null;
 }

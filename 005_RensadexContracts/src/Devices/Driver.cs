@@ -24,6 +24,12 @@ public sealed record DriverManifest(
     bool RequiresConfiguration,
     IReadOnlyList<string> Capabilities)
 {
+    /// <summary>The package the driver ships in, when its manifest names one.</summary>
+    public string? PackageId { get; init; }
+
+    /// <summary>Whether the manifest claims any devices by vendor, model or protocol.</summary>
+    public bool HasClaims => VendorRules.Count + ModelRules.Count + ProtocolRules.Count > 0;
+
     /// <summary>
     /// Every vendor, model and protocol string becomes an Exact rule. Prefix, Contains or Wildcard
     /// rules need the full constructor. A null capabilities list becomes an empty array.

@@ -11,4 +11,10 @@ public interface IDeviceDescriptorCatalog
     DeviceDescriptor? FindByModel(string model);
 
     IReadOnlyList<DeviceDescriptor> GetAll();
+
+    /// <summary>
+    /// The descriptor a loaded driver gives for the device's model, with that driver; null when no
+    /// loaded driver describes it.
+    /// </summary>
+    Task<LocalDriverDescriptor?> ResolveLocalDriverDescriptorAsync(DeviceRecord device, CancellationToken cancellationToken = default);
 }

@@ -8,4 +8,7 @@ namespace Rensadex.Contracts.Services;
 public interface IQueryPipeline
 {
     Task<object> ProcessAsync(QueryEnvelope query, CancellationToken cancellationToken);
+
+    /// <summary>What the node knows about one capability.</summary>
+    Task<CapabilityQueryResult> ExecuteQueryAsync(CapabilityQuery query, CancellationToken cancellationToken);
 }

@@ -3,6 +3,7 @@ using System.Text;
 
 using Rensadex.Node.Security.Crypto;
 using Rensadex.Node.Security.Credentials;
+using Rensadex.Node.Security.Identity;
 
 namespace Rensadex.Node.Security.Authentication;
 
@@ -25,10 +26,33 @@ public sealed class LocalAccessTokenService
     /// </summary>
     private string? _cachedToken;
 
-    public LocalAccessTokenService(ICredentialStore credentialStore, ICryptoProvider? crypto = null)
+    private readonly NodeIdentity? _identity;
+
+    public LocalAccessTokenService(ICredentialStore credentialStore, ICryptoProvider? crypto = null, NodeIdentity? identity = null)
     {
         _credentialStore = credentialStore;
         _crypto = crypto ?? new DefaultCryptoProvider();
+        _identity = identity;
+    }
+
+    /// <summary>
+    /// Issues the local token as a grant for a client of the node at <paramref name="issuer"/>
+    /// (the node's base URL): the token with the node's security id and this machine's name.
+    /// </summary>
+    public async Task<LocalAccessGrant> GetOrIssueAsync(string issuer, CancellationToken cancellationToken = default) =>
+        new(await GetOrCreateAsync(cancellationToken), _identity?.ToString() ?? string.Empty, "node", Environment.MachineName,
+            DateTime.UtcNow, issuer);
+
+    /// <summary>
+    /// Deletes the stored token, so the next request for one creates a new token and every
+    /// client must fetch it again. False when no token was stored.
+    /// </summary>
+    public async Task<bool> ResetAsync(CancellationToken cancellationToken = default)
+    {
+        var existed = await _credentialStore.ExistsAsync(CredentialKey, cancellationToken);
+        await _credentialStore.DeleteAsync(CredentialKey, cancellationToken);
+        _cachedToken = null;
+        return existed;
     }
 
     public async Task<string> GetOrCreateAsync(CancellationToken cancellationToken = default)

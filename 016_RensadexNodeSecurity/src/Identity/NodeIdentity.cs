@@ -12,4 +12,10 @@ public sealed record NodeIdentity(Guid NodeId, DateTimeOffset CreatedAt, string 
     /// </summary>
     public static NodeIdentity Create(string version)
         => new(Guid.NewGuid(), DateTimeOffset.UtcNow, version);
+
+    /// <summary>The node's security id: its NodeId in the hyphenated form.</summary>
+    public override string ToString() => NodeId.ToString("D");
+
+    /// <summary>The security id as 32 lower-case hex digits, for comparing ids from headers and files.</summary>
+    public string ToNormalizedString() => NodeId.ToString("N");
 }

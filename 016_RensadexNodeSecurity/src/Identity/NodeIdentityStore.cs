@@ -18,6 +18,14 @@ public sealed class NodeIdentityStore
     }
 
     /// <summary>
+    /// The normalized security id of the node this process runs, from the identity file in the
+    /// working directory (created on first use, with the entry assembly's version).
+    /// </summary>
+    public static string GetSidForCurrentProcess() =>
+        new NodeIdentityStore().LoadOrCreate(
+            System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "1.0.0").ToNormalizedString();
+
+    /// <summary>
     /// The version passed in is only recorded on a newly created identity; an existing file keeps
     /// its stored version unchanged.
     /// </summary>

@@ -34,6 +34,38 @@ internal sealed class AutomationEngine
         return record;
     }
 
+    /// <summary>
+    /// Defines (or redefines) the automation with the id as an intent for the capability: the
+    /// payload names the "consumer" and the "resource", its other values are the parameters. It
+    /// runs on demand, or every interval (in milliseconds, rounded up to whole seconds) when one
+    /// is given.
+    /// </summary>
+    public AutomationRecord Define(string? automationId, string? capabilityId, Dictionary<string, System.Text.Json.JsonElement>? payload, int intervalMs)
+    {
+        var values = payload ?? [];
+        string Text(string key) => values.TryGetValue(key, out var value) ? value.ToString() : string.Empty;
+        var parameters = values.Where(v => v.Key is not ("consumer" or "resource")).Select(v => $"|{v.Key}={v.Value}");
+        var record = new AutomationRecord
+        {
+            Id = string.IsNullOrWhiteSpace(automationId) ? Guid.NewGuid().ToString("N") : automationId,
+            Name = string.IsNullOrWhiteSpace(automationId) ? capabilityId ?? string.Empty : automationId,
+            TriggerType = intervalMs > 0 ? "Timer" : "Manual",
+            IntervalSeconds = (intervalMs + 999) / 1000,
+            Command = $"{Text("consumer")}|{capabilityId}|{Text("resource")}{string.Concat(parameters)}",
+            OperatorId = "automation"
+        };
+        _automations[record.Id] = record;
+        return record;
+    }
+
+    /// <summary>Disables the automation so its timer no longer runs it; null when there is none.</summary>
+    public AutomationRecord? Stop(string id)
+    {
+        if (!_automations.TryGetValue(id, out var record)) return null;
+        record.Enabled = false;
+        return record;
+    }
+
     public bool Delete(string id) => _automations.TryRemove(id, out _);
 
     public AutomationRecord? Toggle(string id)

@@ -5,11 +5,23 @@ internal sealed record CreateAutomationRequest(
     string TriggerType,
     int IntervalSeconds,
     string Command,
-    string OperatorId);
+    string OperatorId)
+{
+    /// <summary>For an automation of a capability: its id, the capability, its payload and period (0: on demand).</summary>
+    public string? AutomationId { get; init; }
+    public string? CapabilityId { get; init; }
+    public Dictionary<string, System.Text.Json.JsonElement>? Payload { get; init; }
+    public int IntervalMs { get; init; }
+}
 
 internal sealed record SubmitIntentRequest(
     string RawIntent,
-    string OperatorId);
+    string OperatorId)
+{
+    /// <summary>For a structured intent: the capability and its payload (naming "consumer" and "resource").</summary>
+    public string? Action { get; init; }
+    public Dictionary<string, System.Text.Json.JsonElement>? Payload { get; init; }
+}
 
 internal sealed record DiscoveryConnectRequest(
     string DriverId,
@@ -22,6 +34,13 @@ internal sealed record ClaimRuntimeRequest(
 
 internal sealed record AiPlanRequest(string Input);
 
-internal sealed record AiExecuteRequest(IReadOnlyList<string> Commands);
+internal sealed record AiExecuteRequest(IReadOnlyList<string> Commands)
+{
+    /// <summary>For one structured action: the capability and its payload (naming "consumer" and "resource").</summary>
+    public string? Action { get; init; }
+    public Dictionary<string, System.Text.Json.JsonElement>? Payload { get; init; }
+}
 
 internal record AiCommandResult(string Command, string TraceId, bool Success, string? Error);
+
+internal sealed record DriverInstanceRequest(string InstanceId);

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Rensadex.Contracts.Events;
 using Rensadex.Contracts.Messaging;
+using Rensadex.Contracts.Primitives;
 
 namespace Rensadex.ExternalApiGateway;
 
@@ -47,6 +48,32 @@ public sealed class DiagnosticsEventRecorder : IDisposable
         return [.. matching];
     }
 
+    /// <summary>The most recent <paramref name="count"/> events, oldest first.</summary>
+    public IReadOnlyList<EventEnvelope> GetRecentEvents(int count) => [.. RecentEvents.TakeLast(count)];
+
+    /// <summary>Records a diagnostic event of the node itself (not from the bus), with its detail as payload.</summary>
+    public void Record(string eventType, object detail) =>
+        RecordAsync(new EventEnvelope
+        {
+            EventId = Rensadex.Contracts.Primitives.EventId.NewId(),
+            CorrelationId = CorrelationId.NewId(),
+            Timestamp = DateTimeOffset.UtcNow,
+            ProducerId = new OperatorId("diagnostics"),
+            EventType = eventType,
+            Payload = new Dictionary<string, object> { ["detail"] = detail }
+        }, CancellationToken.None);
+
+    /// <summary>
+    /// The most recent event with the correlation id, or null. A command's event names its
+    /// pipeline trace by the same id, given as the record's domain.
+    /// </summary>
+    public DiagnosticEventRecord? GetRecord(string correlationId)
+    {
+        var found = RecentEvents.LastOrDefault(e => string.Equals(e.CorrelationId.ToString(), correlationId, StringComparison.OrdinalIgnoreCase));
+        return found is null ? null
+            : new DiagnosticEventRecord(found, found.EventType == Rensadex.DigitalTwin.CommandExecutedEvent.EventType ? found.CorrelationId.ToString() : null);
+    }
+
     private Task RecordAsync(EventEnvelope domainEvent, CancellationToken cancellationToken)
     {
         _recent.Enqueue(domainEvent);
@@ -61,3 +88,6 @@ public sealed class DiagnosticsEventRecorder : IDisposable
 
     public void Dispose() => _subscription.Dispose();
 }
+
+/// <summary>A recorded event, with the pipeline trace id it belongs to (its domain) when it is a command's.</summary>
+public sealed record DiagnosticEventRecord(EventEnvelope Event, string? Domain);

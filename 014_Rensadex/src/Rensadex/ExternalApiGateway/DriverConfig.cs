@@ -28,6 +28,19 @@ public sealed class DriverConfig
     public void Save() => File.WriteAllText(_fileName, JsonSerializer.Serialize(this, _json));
 
     public List<DriverEntry> Drivers { get; init; } = [];
+
+    /// <summary>
+    /// For one driver asked for by type and provider (the driver "type-provider"): how it loads
+    /// and where it connects. Left out of the drivers file when unset.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public string? DriverType { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public string? Provider { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public string? LoadType { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public string? ConnectionTarget { get; init; }
 }
 
 public sealed class DriverEntry

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Rensadex.Contracts.Devices;
 using Rensadex.Contracts.Drivers;
 using Rensadex.Contracts.Messaging;
 using Rensadex.Contracts.Primitives;
@@ -68,6 +69,93 @@ public sealed class DriverLoader
         Config.Save();
     }
 
+    // ── Drivers by type and provider ──────────────────────────────────────────
+
+    /// <summary>The drivers <see cref="BuildFactory"/> can build, as type, provider and load type.</summary>
+    private static readonly IReadOnlyList<LayeredDriverEntry> _layeredDrivers =
+    [
+        new("obs", "websocket", "tcp"),
+        new("reaper", "osc", "udp"),
+        new("x32", "osc", "udp"),
+        new("fake", string.Empty, "in-process")
+    ];
+
+    private readonly List<LayeredDriverEntry> _recent = [];
+
+    /// <summary>The drivers last configured through <see cref="LoadAndConnectAsync"/>, most recent first, one per driver.</summary>
+    public IReadOnlyList<LayeredDriverEntry> RecentDrivers
+    {
+        get { lock (_recent) return [.. _recent]; }
+    }
+
+    public IReadOnlyList<LayeredDriverEntry> DiscoverLayeredDrivers() => _layeredDrivers;
+
+    /// <summary>The recent driver with the instance type ("type-provider"), or null.</summary>
+    public LayeredDriverEntry? GetByInstanceType(string instanceType) =>
+        RecentDrivers.FirstOrDefault(e => string.Equals(e.InstanceType, instanceType, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Splits "type-provider" at its first '-'; false unless both parts are there.</summary>
+    public static bool TryParseInstanceType(string instanceType, out string driverType, out string provider)
+    {
+        var parts = (instanceType ?? string.Empty).Split('-', 2, StringSplitOptions.TrimEntries);
+        (driverType, provider) = parts is [{ Length: > 0 } type, { Length: > 0 } name] ? (type, name) : (string.Empty, string.Empty);
+        return driverType.Length > 0;
+    }
+
+    /// <summary>Each buildable driver with the manifest its driver package ships, if it ships one.</summary>
+    public IReadOnlyList<DriverManifestInfo> DiscoverDriverManifests() => _layeredDrivers.Select(entry =>
+    {
+        IDriverManifestProvider? provider = entry.InstanceType switch
+        {
+            "obs-websocket" => new ObsDriverManifest(),
+            "reaper-osc"    => new ReaperDriverManifest(),
+            "x32-osc"       => new X32DriverManifest(),
+            _               => null
+        };
+        var manifest = provider?.GetManifest();
+        return new DriverManifestInfo(entry.DriverType, entry.Provider, manifest?.Priority ?? 0, manifest is not null);
+    }).ToList();
+
+    /// <summary>
+    /// Configures the driver "type-provider" to connect to the target (keeping its consumer and
+    /// password, or taking the type as consumer) and remembers it among the recent drivers; the
+    /// driver loads when the factory is next built. The connection type, when known, is the more
+    /// exact load type. The node's drivers are built in, so no driver binary is read.
+    /// </summary>
+    public Task<DriverConfig> LoadAndConnectAsync(string driverType, string provider, string loadType, string? driverBinaryPath,
+        string? connectionTarget, string? connectionType, CancellationToken cancellationToken)
+    {
+        var layered = _layeredDrivers.FirstOrDefault(e => e.DriverType == driverType && e.Provider == (provider ?? string.Empty))
+            ?? throw new InvalidOperationException($"No driver '{driverType}-{provider}' is built into this node.");
+        var existing = Config.Drivers.FirstOrDefault(d => d.Id == layered.InstanceType);
+        var endpoint = connectionTarget is null ? existing?.Endpoint ?? string.Empty
+            : layered.InstanceType == "obs-websocket" && !connectionTarget.Contains("://") ? $"ws://{connectionTarget}"
+            : connectionTarget;
+        var drivers = Config.Drivers.Where(d => d.Id != layered.InstanceType).ToList();
+        drivers.Add(new DriverEntry
+        {
+            Id       = layered.InstanceType,
+            Consumer = existing?.Consumer ?? driverType,
+            Enabled  = true,
+            Endpoint = endpoint,
+            Password = existing?.Password ?? string.Empty
+        });
+        UpdateConfig(new DriverConfig { Drivers = drivers });
+
+        var used = layered with { LoadType = string.IsNullOrWhiteSpace(connectionType) ? loadType : connectionType };
+        lock (_recent)
+        {
+            _recent.RemoveAll(e => e.InstanceType == used.InstanceType);
+            _recent.Insert(0, used);
+            if (_recent.Count > 10) _recent.RemoveAt(10);
+        }
+
+        return Task.FromResult(new DriverConfig
+        {
+            Drivers = drivers, DriverType = driverType, Provider = layered.Provider, LoadType = used.LoadType, ConnectionTarget = endpoint
+        });
+    }
+
     // ── Factory helpers ───────────────────────────────────────────────────────
 
     private static async Task<(IDriver Driver, IDriverContext Context)> CreateObsDriverAsync(DriverEntry entry, ICredentialStore credentialStore, CancellationToken ct)
@@ -125,6 +213,17 @@ public sealed class DriverLoader
         return Task.FromResult((IDriver: (IDriver)driver, IDriverContext: (IDriverContext)context));
     }
 }
+
+/// <summary>A driver by type and provider; its instance type "type-provider" (or "type") is its driver id.</summary>
+public sealed record LayeredDriverEntry(string DriverType, string Provider, string LoadType)
+{
+    public string InstanceType => Provider.Length == 0 ? DriverType : $"{DriverType}-{Provider}";
+
+    public override string ToString() => $"{InstanceType} ({LoadType})";
+}
+
+/// <summary>A buildable driver and whether its package ships a manifest (with the manifest's priority).</summary>
+public sealed record DriverManifestInfo(string DriverName, string Provider, int Priority, bool HasManifest);
 
 // ── Minimal driver context ──────────────────────────────────────────────────
 

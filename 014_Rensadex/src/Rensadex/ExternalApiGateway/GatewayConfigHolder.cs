@@ -19,4 +19,13 @@ public sealed class GatewayConfigHolder
         config.Save();
         _config = config;
     }
+
+    /// <summary>Holds the given configuration, as <see cref="Update"/> does, or holds none when it is null.</summary>
+    public void Replace(RuntimeConfig? config)
+    {
+        if (config is null)
+            _config = null;
+        else
+            Update(config);
+    }
 }

@@ -15,6 +15,12 @@ public sealed class RuntimeConfig
     public string OrganizationId { get; init; } = string.Empty;
     public string? TeamToken { get; init; }
 
+    /// <summary>A copy without the team token, safe to keep in memory or show.</summary>
+    public RuntimeConfig ToSnapshot() => new()
+    {
+        RuntimeId = RuntimeId, ControlPlaneUrl = ControlPlaneUrl, RuntimeName = RuntimeName, OrganizationId = OrganizationId
+    };
+
     public static RuntimeConfig? TryLoad()
     {
         if (!File.Exists(_fileName)) return null;

@@ -8,4 +8,9 @@ internal sealed record DeviceProfileRequest(
     string? Location,
     string? Role,
     string[] Tags,
-    string? Description);
+    string? Description)
+{
+    /// <summary>For selecting an execution profile: its id and display name.</summary>
+    public string? ProfileId { get; init; }
+    public string? DisplayName { get; init; }
+}

@@ -6,4 +6,9 @@ namespace IRGraph.API.Filters;
 internal sealed record ExecuteCommandRequest(
     string CommandType,
     Dictionary<string, object?>? Parameters,
-    string? CorrelationId);
+    string? CorrelationId)
+{
+    /// <summary>The command's id in the device's command catalog, and the session it runs in.</summary>
+    public string? CommandId { get; init; }
+    public string? SessionId { get; init; }
+}

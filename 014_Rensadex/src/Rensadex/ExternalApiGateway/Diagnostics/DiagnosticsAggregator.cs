@@ -52,6 +52,28 @@ public sealed class DiagnosticsAggregator
     }
 
     /// <summary>
+    /// The snapshot as plain ASCII text, one fact per line, for pasting where JSON does not fit;
+    /// characters outside ASCII become '?'.
+    /// </summary>
+    public string CollectDiagnosticsAscii(DiagnosticSnapshot snapshot)
+    {
+        var text = new System.Text.StringBuilder();
+        text.AppendLine($"status: {snapshot.Health.Status} (ready: {snapshot.Health.Ready}, live: {snapshot.Health.Live})");
+        text.AppendLine($"runtime: {snapshot.Runtime.Version} on {snapshot.Runtime.OperatingSystem}, process {snapshot.Runtime.ProcessId}, up {snapshot.Runtime.Uptime:c}");
+        text.AppendLine($"resources: {snapshot.Resources.CpuPercent:F1}% cpu, {snapshot.Resources.MemoryWorkingSetMb} MB, {snapshot.Resources.ThreadCount} threads");
+        text.AppendLine($"gateway: {snapshot.Connectivity.GatewayConnection} ({snapshot.Connectivity.Quality})");
+        foreach (var component in snapshot.Health.Components)
+            text.AppendLine($"component {component.Name}: {component.Status} {component.Detail}");
+        foreach (var driver in snapshot.Drivers)
+            text.AppendLine($"driver {driver.DriverId}: {driver.State} {string.Join("; ", driver.InitializationErrors)}");
+        text.AppendLine($"equipment: {snapshot.Equipment.ConnectedCount} connected, {snapshot.Equipment.DiscoveredCount} discovered, {snapshot.Equipment.OfflineCount} offline");
+        foreach (var reason in snapshot.Health.FailureReasons)
+            text.AppendLine($"failure {reason.Component}/{reason.Code} [{reason.Severity}]: {reason.Message}");
+        text.AppendLine($"generated: {snapshot.GeneratedAt:O}");
+        return new string(text.ToString().Select(c => c < 128 ? c : '?').ToArray());
+    }
+
+    /// <summary>
     /// Drivers, equipment and connectivity are gathered first because health is evaluated from
     /// them.
     /// </summary>
