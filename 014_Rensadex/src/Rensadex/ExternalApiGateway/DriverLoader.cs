@@ -117,16 +117,16 @@ public sealed class DriverLoader
     }).ToList();
 
     /// <summary>
-    /// Configures the driver "type-provider" (without a provider, the first of the type) to connect
-    /// to the target (keeping its consumer and password, or taking the type as consumer) and
-    /// remembers it among the recent drivers; the driver loads when the factory is next built. The
-    /// connection type, when known, is the more exact load type. The node's drivers are built in,
-    /// so no driver binary is read.
+    /// Configures the driver "type-provider" (for no provider or "default", the first of the type)
+    /// to connect to the target (keeping its consumer and password, or taking the type as
+    /// consumer) and remembers it among the recent drivers; the driver loads when the factory is
+    /// next built. The connection type, when known, is the more exact load type. The node's
+    /// drivers are built in, so no driver binary is read.
     /// </summary>
     public Task<DriverConfig> LoadAndConnectAsync(string driverType, string provider, string loadType, string? driverBinaryPath,
         string? connectionTarget, string? connectionType, CancellationToken cancellationToken)
     {
-        var layered = _layeredDrivers.FirstOrDefault(e => e.DriverType == driverType && (e.Provider == provider || string.IsNullOrEmpty(provider)))
+        var layered = _layeredDrivers.FirstOrDefault(e => e.DriverType == driverType && (e.Provider == provider || string.IsNullOrEmpty(provider) || provider == "default"))
             ?? throw new InvalidOperationException($"No driver '{driverType}-{provider}' is built into this node.");
         var existing = Config.Drivers.FirstOrDefault(d => d.Id == layered.InstanceType);
         var endpoint = connectionTarget is null ? existing?.Endpoint ?? string.Empty
