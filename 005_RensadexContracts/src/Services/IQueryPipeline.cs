@@ -12,4 +12,7 @@ public interface IQueryPipeline
 
     /// <summary>Reads a consumer's resource and reports it on a receipt with its version.</summary>
     Task<QueryReceipt> QueryResourceAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
+
+    /// <summary>What the node knows about one capability.</summary>
+    Task<CapabilityQueryResult> ExecuteQueryAsync(CapabilityQuery query, CancellationToken cancellationToken);
 }
