@@ -63,6 +63,13 @@ public sealed class HumanFirstConflictManager : IConflictManager
 		await PublishAsync("LockReleased", consumerId, resourceTarget, _systemOperatorId, cancellationToken).ConfigureAwait(false);
 	}
 
+	public IReadOnlyList<ConflictLockStatus> GetStatus()
+	{
+		var now = DateTimeOffset.UtcNow;
+		return [.. _locks.Where(l => l.Value.ExpiresAt > now)
+			.Select(l => new ConflictLockStatus(l.Key.ConsumerId, l.Key.ResourceTarget, l.Value.OperatorId, l.Value.OperatorKind, l.Value.ExpiresAt))];
+	}
+
 	private static bool CanAcquire(LockEntry existing, LockEntry requested, DateTimeOffset now)
 	{
 		// A lock counts as expired at exactly its expiry instant. The same operator re-acquiring

@@ -11,7 +11,7 @@ namespace Rensadex.DeviceRegistry;
 /// Operator state (friendly name, location, role, tags, description) is preserved
 /// across process restarts so field assignments are not lost on reboot.
 /// </summary>
-public sealed class DeviceRegistryPersistence
+public sealed class DeviceRegistryPersistence : IDeviceRegistryStore, IDeviceRuntimeStatusStore
 {
     /// <summary>
     /// Null fields are omitted when writing and read back as null. Enum values are written as their

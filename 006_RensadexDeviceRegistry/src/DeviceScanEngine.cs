@@ -13,7 +13,7 @@ namespace Rensadex.DeviceRegistry;
 /// The scan loop is intentionally simple today: for each provider, stream results,
 /// register or refresh each device.
 /// </summary>
-public sealed class DeviceScanEngine
+public sealed class DeviceScanEngine : IScanProgress
 {
     private readonly IDeviceRegistry          _registry;
     private readonly List<IDiscoveryProvider> _providers;
@@ -21,6 +21,8 @@ public sealed class DeviceScanEngine
     private readonly InMemoryDeviceRegistry _internalRegistry;
     private readonly DeviceAutoProvisioner? _autoProvisioner;
     private readonly INodePauseGuard _pauseGuard;
+
+    public event Func<object, CancellationToken, Task>? ScanCompleted;
 
     /// <summary>At most one scan at a time (feedback pipeline uses <see cref="TriggerImmediateScanAsync"/>).</summary>
     private int _scanning;
@@ -115,6 +117,9 @@ public sealed class DeviceScanEngine
 
         // Persist after each scan
         _persistence.Save(_internalRegistry);
+
+        foreach (var handler in ScanCompleted?.GetInvocationList().Cast<Func<object, CancellationToken, Task>>() ?? [])
+            await handler(this, cancellationToken).ConfigureAwait(false);
 
         // Process auto-provision for recovered devices
         if (_autoProvisioner is not null && offlineBeforeScan.Count > 0)

@@ -11,13 +11,15 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 /// <summary>
 /// <see cref="IDriverRuntime"/> running drivers inside their host process. Talks to drivers only
-/// through <see cref="IDriver"/>.
+/// through <see cref="IDriver"/>. It also keeps the catalog of drivers registered as live.
 /// </summary>
-public sealed class LocalDriverRuntime : IDriverRuntime
+public sealed class LocalDriverRuntime : ILocalDriverRuntime, IRegisteredDriverCatalog
 {
     private readonly IDriverFactory _driverFactory;
     private readonly ILogger<LocalDriverRuntime> _logger;
     private readonly ConcurrentDictionary<DriverId, IDriver> _loadedDrivers = new();
+    private RegisteredDriverRuntime _registered = new("none", null, []);
+    private long _revision;
 
     public LocalDriverRuntime(IDriverFactory driverFactory, ILogger<LocalDriverRuntime>? logger = null)
     {
@@ -31,6 +33,19 @@ public sealed class LocalDriverRuntime : IDriverRuntime
     /// concurrently.
     /// </summary>
     public IReadOnlyCollection<DriverId> LoadedDriverIds => _loadedDrivers.Keys.ToArray();
+
+    public IDriverFactory DriverFactory => _driverFactory;
+
+    /// <summary>Counts the loads, unloads and registrations this runtime has made.</summary>
+    public long Revision => Interlocked.Read(ref _revision);
+
+    public RegisteredDriverRuntime GetRuntime() => _registered;
+
+    public void Register(IReadOnlyList<RegisteredDriver> drivers, string catalogRef)
+    {
+        var revision = Interlocked.Increment(ref _revision);
+        _registered = new RegisteredDriverRuntime($"{catalogRef}#{revision}", catalogRef, drivers);
+    }
 
     public async Task<IDriver> LoadDriverAsync(DriverId driverId, CancellationToken cancellationToken)
     {
@@ -74,6 +89,7 @@ public sealed class LocalDriverRuntime : IDriverRuntime
             throw new InvalidOperationException($"Driver '{driverId}' is already loaded.");
         }
 
+        Interlocked.Increment(ref _revision);
         _logger.LogInformation("Driver {DriverId} loaded, state {DriverState}", driverId, driver.State);
 
         return driver;
@@ -100,6 +116,7 @@ public sealed class LocalDriverRuntime : IDriverRuntime
             throw new KeyNotFoundException($"Driver '{driverId}' is not loaded.");
         }
 
+        Interlocked.Increment(ref _revision);
         _logger.LogInformation("Unloading driver {DriverId}", driverId);
 
         try

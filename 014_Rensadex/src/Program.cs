@@ -37,6 +37,7 @@ using Rensadex.Node.Core.Coordination;
 using Rensadex.Node.Core.Lifecycle;
 using Rensadex.Node.Core.Platform;
 using Rensadex.Node.Core.Status;
+using Rensadex.Node.Security;
 using Rensadex.Node.Security.Authentication;
 using Rensadex.Node.Security.Identity;
 using Rensadex.Node.Security.Manifest;
@@ -121,8 +122,6 @@ builder.Services.AddSingleton<InMemoryDigitalTwin>();
 builder.Services.AddSingleton<IDigitalTwin>(sp => sp.GetRequiredService<InMemoryDigitalTwin>());
 builder.Services.AddSingleton<IDigitalTwinWriter>(sp => sp.GetRequiredService<InMemoryDigitalTwin>());
 builder.Services.AddSingleton(_ => new InMemoryCapabilityRegistry(new Dictionary<CapabilityId, Rensadex.Contracts.Capabilities.CapabilityDefinition>()));
-builder.Services.AddSingleton<ICapabilityRegistry>(sp => sp.GetRequiredService<InMemoryCapabilityRegistry>());
-builder.Services.AddSingleton<IConflictManager, HumanFirstConflictManager>();
 // Swappable factory that the driver loader can atomically replace at runtime.
 var swappableFactory = new SwappableDriverFactory();
 builder.Services.AddSingleton(_ => swappableFactory);
@@ -131,7 +130,6 @@ builder.Services.AddSingleton<LocalDriverRuntime>();
 builder.Services.AddSingleton<InMemoryDeviceRegistry>();
 builder.Services.AddSingleton<IDeviceRegistry>(sp => sp.GetRequiredService<InMemoryDeviceRegistry>());
 builder.Services.AddSingleton<InMemoryDeviceDescriptorCatalog>();
-builder.Services.AddSingleton<IDeviceDescriptorCatalog>(sp => sp.GetRequiredService<InMemoryDeviceDescriptorCatalog>());
 builder.Services.AddSingleton(_ => new DeviceRegistryPersistence("rensadex-devices.json"));
 
 // --- Solution SDK composition ---
@@ -194,7 +192,6 @@ builder.Services.AddSingleton<IConnectionValidator, FakeConnectionValidator>();
 builder.Services.AddSingleton(sp =>
     new ConnectionValidationService(sp.GetServices<IConnectionValidator>()));
 builder.Services.AddSingleton<ActivationPipeline>();
-builder.Services.AddSingleton<DeviceProvisioningStore>();
 
 // --- Session Management ---
 builder.Services.AddSingleton<DriverSessionManager>();
@@ -362,6 +359,7 @@ builder.Services.AddCors(options =>
     });
 });
 
+Program.AddVersion4Services(builder);
 var app = builder.Build();
 
 // --- Private Network Access (CORS preflight) ---
@@ -399,6 +397,11 @@ var publicPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     "/runtime/claim",
     "/runtime/local-token"
 };
+// Program.4's check (LocalApiAuthMiddleware) has public paths of its own; each check lets the
+// other's public paths through.
+var securityPolicy = app.Services.GetRequiredService<NodeSecurityPolicy>();
+publicPaths.UnionWith(securityPolicy.PublicPaths);
+securityPolicy.PublicPaths.UnionWith(publicPaths);
 
 app.Use(async (context, next) =>
 {
@@ -1990,6 +1993,7 @@ _ = Task.Run(async () =>
     catch { }
 });
 
+Program.MapVersion4(app);
 app.Run();
 
 // ── Local helpers ──────────────────────────────────────────────

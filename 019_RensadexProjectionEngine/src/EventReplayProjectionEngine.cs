@@ -43,6 +43,10 @@ public sealed class EventReplayProjectionEngine : IProjectionEngine
 
     private readonly IEventStore _eventStore;
     private readonly IDigitalTwinWriter _digitalTwinWriter;
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _consumerStates = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _capabilityStates = new();
+    private long _revision;
+    private bool _rebuilt;
 
     /// <summary>
     /// Composes the engine from the two capabilities it needs.
@@ -82,7 +86,22 @@ public sealed class EventReplayProjectionEngine : IProjectionEngine
                 // Each parsed event makes exactly one call, with no batching and no reset, so
                 // whatever the writer held before the rebuild stays underneath.
                 _digitalTwinWriter.ApplyUpdate(consumer, command, result);
+                _consumerStates[consumer.Value] = result.Status.ToString();
+                _capabilityStates[command.CapabilityId.Value] = result.Status.ToString();
+                Interlocked.Increment(ref _revision);
             }
         }
+
+        _rebuilt = true;
     }
+
+    /// <summary>
+    /// Stale until a rebuild has run; the outcomes are those of the replayed commands, per
+    /// consumer and per capability.
+    /// </summary>
+    public ProjectionSnapshot GetSnapshot() => new(
+        Interlocked.Read(ref _revision),
+        !_rebuilt,
+        new Dictionary<string, string>(_consumerStates),
+        new Dictionary<string, string>(_capabilityStates));
 }

@@ -8,4 +8,7 @@ public interface IConflictManager
     Task<bool> TryAcquireLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, OperatorKind operatorKind, TimeSpan timeToLive, CancellationToken cancellationToken);
 
     Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
+
+    /// <summary>The locks held now, expired ones left out.</summary>
+    IReadOnlyList<ConflictLockStatus> GetStatus();
 }

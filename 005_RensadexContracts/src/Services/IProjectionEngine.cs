@@ -8,4 +8,6 @@ namespace Rensadex.Contracts.Services;
 public interface IProjectionEngine
 {
     Task RebuildAsync(string projectionName, SessionId sessionId, CancellationToken cancellationToken);
+
+    ProjectionSnapshot GetSnapshot();
 }

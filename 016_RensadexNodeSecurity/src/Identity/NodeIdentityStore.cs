@@ -30,8 +30,11 @@ public sealed class NodeIdentityStore
                 var existing = JsonSerializer.Deserialize<NodeIdentity>(File.ReadAllText(_filePath), Json);
                 // An empty NodeId counts as no identity, so a file that deserializes to the
                 // default Guid triggers reissue instead of being returned.
-                if (existing is not null && existing.NodeId != Guid.Empty)
+                if (existing is not null && existing.NodeId != Guid.Empty && existing.PublicKeyB64 is not null)
                     return existing;
+                // An identity from before the node had keys keeps its id and gets its keys now.
+                if (existing is not null && existing.NodeId != Guid.Empty)
+                    return Save(existing.WithNewKeys());
             }
         }
         catch
@@ -40,7 +43,11 @@ public sealed class NodeIdentityStore
             // reissued rather than the node failing to start.
         }
 
-        var identity = NodeIdentity.Create(currentVersion);
+        return Save(NodeIdentity.Create(currentVersion));
+    }
+
+    private NodeIdentity Save(NodeIdentity identity)
+    {
         try
         {
             // If this write fails, the next start finds no file and issues a different NodeId.

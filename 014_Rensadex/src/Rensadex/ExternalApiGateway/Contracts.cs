@@ -20,8 +20,17 @@ internal sealed record ClaimRuntimeRequest(
     string RegistrationToken,
     string? Name);
 
-internal sealed record AiPlanRequest(string Input);
+internal sealed record EnrolAuditorKeyRequest(string PublicKeyB64);
 
-internal sealed record AiExecuteRequest(IReadOnlyList<string> Commands);
+internal sealed record OnboardingSchemaUpsertRequest(
+    uint ProtocolId,
+    string Label,
+    string Transport,
+    IReadOnlyList<Rensadex.Contracts.Devices.OnboardingField> Fields)
+{
+    public OnboardingSchemaRegistration ToRegistration() => new(ProtocolId, Label, Transport, Fields);
+}
 
-internal record AiCommandResult(string Command, string TraceId, bool Success, string? Error);
+internal sealed record CommunitySchemaInstallRequest(IReadOnlyList<OnboardingSchemaUpsertRequest> Schemas);
+
+internal sealed record CommunitySchemaInstallResponse(int InstalledCount);

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace Rensadex.ExternalApiGateway;
@@ -28,6 +30,15 @@ public sealed class DriverConfig
     public void Save() => File.WriteAllText(_fileName, JsonSerializer.Serialize(this, _json));
 
     public List<DriverEntry> Drivers { get; init; } = [];
+
+    /// <summary>Counts the updates made through <see cref="DriverLoader.UpdateConfig"/>.</summary>
+    public long Revision { get; set; }
+
+    /// <summary>The organization of the claimed runtime these drivers run for.</summary>
+    public string? OrganizationId { get; set; }
+
+    /// <summary>SHA-256 of the driver list as JSON, as lowercase hex.</summary>
+    public string Checksum => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(Drivers, _json))));
 }
 
 public sealed class DriverEntry
@@ -37,4 +48,9 @@ public sealed class DriverEntry
     public bool   Enabled  { get; init; } = true;
     public string Endpoint { get; init; } = string.Empty;
     public string Password { get; init; } = string.Empty;
+
+    /// <summary>The device this driver serves, when the entry names one (devices.json).</summary>
+    public string? Manufacturer { get; init; }
+    public string? Model { get; init; }
+    public string? DisplayName { get; init; }
 }

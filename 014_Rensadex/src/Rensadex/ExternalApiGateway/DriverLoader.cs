@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Rensadex.Contracts.Commands;
 using Rensadex.Contracts.Drivers;
 using Rensadex.Contracts.Messaging;
 using Rensadex.Contracts.Primitives;
@@ -19,11 +20,12 @@ namespace Rensadex.ExternalApiGateway;
 /// Creates a real driver from a <see cref="DriverEntry"/> — no session chaining.
 /// The driver owns its transport from the moment the factory returns.
 /// </summary>
-public sealed class DriverLoader
+public sealed class DriverLoader : IDriverLoader
 {
     public DriverConfig Config { get; private set; }
 
     private readonly ICredentialStore _credentialStore;
+    private readonly List<Func<DriverConfig, Task>> _watchers = [];
 
     public DriverLoader(ICredentialStore credentialStore)
     {
@@ -64,8 +66,82 @@ public sealed class DriverLoader
 
     public void UpdateConfig(DriverConfig config)
     {
+        config.Revision = Config.Revision + 1;
+        config.OrganizationId ??= Config.OrganizationId;
         Config = config;
         Config.Save();
+        _ = NotifyWatchersAsync();
+    }
+
+    /// <summary>
+    /// On first run, when the working directory has no rensadex-drivers.json, writes it from the
+    /// devices.json shipped next to the program, or empty when that is missing too.
+    /// </summary>
+    public async Task EnsureBootstrapAsync()
+    {
+        var configFile = Path.GetFullPath("rensadex-drivers.json");
+        if (File.Exists(configFile)) return;
+        var shipped = Path.Combine(AppContext.BaseDirectory, "devices.json");
+        await File.WriteAllTextAsync(configFile, File.Exists(shipped) ? await File.ReadAllTextAsync(shipped) : "{ \"drivers\": [] }");
+    }
+
+    /// <summary>Reads rensadex-drivers.json again.</summary>
+    public Task LoadAsync(CancellationToken cancellationToken = default)
+    {
+        Config = DriverConfig.Load();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Reads rensadex-drivers.json again and tells the watchers.</summary>
+    public async Task ReloadAsync(CancellationToken cancellationToken = default)
+    {
+        await LoadAsync(cancellationToken);
+        await NotifyWatchersAsync();
+    }
+
+    /// <summary>Calls <paramref name="onChange"/> with the config now and after every reload or update.</summary>
+    public async Task WatchAsync(Func<DriverConfig, Task> onChange)
+    {
+        lock (_watchers) _watchers.Add(onChange);
+        await onChange(Config);
+    }
+
+    /// <summary>
+    /// Loads every enabled driver of the config that the runtime has not loaded, and registers the
+    /// enabled drivers it then runs, against the command catalog, as the runtime's live drivers.
+    /// A driver that fails to load (its device is not answering) is left out.
+    /// </summary>
+    public async Task<IReadOnlyList<RegisteredDriver>> LiveLoadAsync(
+        ILocalDriverRuntime runtime, ICommandCatalog catalog, IRegisteredDriverCatalog driverCatalog, CancellationToken cancellationToken)
+    {
+        (runtime.DriverFactory as SwappableDriverFactory)?.Swap(BuildFactory());
+        foreach (var entry in Config.Drivers.Where(d => d.Enabled))
+        {
+            var driverId = new DriverId(entry.Id);
+            if (runtime.LoadedDriverIds.Contains(driverId) || !runtime.DriverFactory.CanCreate(driverId)) continue;
+            try
+            {
+                await runtime.LoadDriverAsync(driverId, cancellationToken);
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+            }
+        }
+
+        var live = Config.Drivers
+            .Where(d => d.Enabled && runtime.LoadedDriverIds.Contains(new DriverId(d.Id)))
+            .Select(d => new RegisteredDriver(new DriverId(d.Id), d.Consumer, d.Endpoint, d.Enabled))
+            .ToList();
+        driverCatalog.Register(live, catalog.CatalogRef);
+        return live;
+    }
+
+    private async Task NotifyWatchersAsync()
+    {
+        Func<DriverConfig, Task>[] watchers;
+        lock (_watchers) watchers = [.. _watchers];
+        foreach (var watcher in watchers)
+            await watcher(Config);
     }
 
     // ── Factory helpers ───────────────────────────────────────────────────────

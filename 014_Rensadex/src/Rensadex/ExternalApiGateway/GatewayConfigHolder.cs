@@ -4,19 +4,24 @@ namespace Rensadex.ExternalApiGateway;
 /// Mutable holder for the Runtime's persisted configuration. Updates are saved to disk
 /// and then replace the held configuration.
 /// </summary>
-public sealed class GatewayConfigHolder
+public sealed class GatewayConfigHolder : IGatewayConfigHolder
 {
     /// <summary>
     /// Volatile, so the gateway's polling loop sees an Update made on another thread.
     /// </summary>
     private volatile RuntimeConfig? _config = RuntimeConfig.TryLoad();
+    private long _revision;
 
     public RuntimeConfig? Config => _config;
+
+    /// <summary>Counts the updates made since start.</summary>
+    public long Revision => Interlocked.Read(ref _revision);
 
     public void Update(RuntimeConfig config)
     {
         // The file is saved first, so a failed write throws and leaves the held config unchanged.
         config.Save();
         _config = config;
+        Interlocked.Increment(ref _revision);
     }
 }

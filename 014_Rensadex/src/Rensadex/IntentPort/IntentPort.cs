@@ -12,7 +12,7 @@ namespace Rensadex.IntentPort;
 /// the command pipeline in order, and records every outcome as a CommandExecuted event in the
 /// event store and on the event bus.
 /// </summary>
-public sealed class IntentPort(INormalizer normalizer, ICommandPipeline pipeline, IEventStore eventStore, IEventBus eventBus)
+public sealed class IntentPort(INormalizer normalizer, ICommandPipeline pipeline, IEventStore eventStore, IEventBus eventBus) : IIntentPort
 {
     /// <summary>One driver result per command, in the order the intent named them.</summary>
     public async Task<IReadOnlyList<DriverResult>> SubmitAsync(string rawIntent, OperatorId operatorId, CancellationToken cancellationToken)

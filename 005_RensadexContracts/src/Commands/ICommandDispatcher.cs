@@ -1,0 +1,6 @@
+namespace Rensadex.Contracts.Commands;
+
+/// <summary>
+/// Hands validated commands on to the node's execution path.
+/// </summary>
+public interface ICommandDispatcher;

@@ -1,0 +1,6 @@
+namespace Rensadex.Contracts.Commands;
+
+/// <summary>
+/// Checks commands against the parameter schemas of the command catalog.
+/// </summary>
+public interface ICommandSchemaValidator;

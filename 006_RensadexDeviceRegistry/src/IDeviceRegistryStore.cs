@@ -1,0 +1,4 @@
+namespace Rensadex.DeviceRegistry;
+
+/// <summary>Durable store of the device registry's records.</summary>
+public interface IDeviceRegistryStore;

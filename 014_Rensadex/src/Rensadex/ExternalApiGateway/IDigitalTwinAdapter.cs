@@ -1,0 +1,4 @@
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>Connects the gateway to the digital twin.</summary>
+public interface IDigitalTwinAdapter;

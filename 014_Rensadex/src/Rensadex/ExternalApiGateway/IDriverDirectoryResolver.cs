@@ -1,0 +1,7 @@
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>Where the node's driver packages live.</summary>
+public interface IDriverDirectoryResolver
+{
+    string DriversDirectory { get; }
+}

@@ -1,0 +1,4 @@
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>Runs the commands of device provisioning.</summary>
+public interface IProvisioningCommandExecutor;

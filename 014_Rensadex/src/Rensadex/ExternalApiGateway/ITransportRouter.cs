@@ -1,0 +1,7 @@
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>The gateway's transports.</summary>
+public interface ITransportRouter
+{
+    IReadOnlyList<ITransportAdapter> Adapters { get; }
+}

@@ -1,0 +1,4 @@
+namespace Rensadex.ExternalApiGateway;
+
+/// <summary>Signs the messages this node sends to its local clients, with the node's signing key.</summary>
+public sealed class LocalMessageSigner : ILocalMessageSigner;
