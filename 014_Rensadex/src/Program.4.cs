@@ -163,7 +163,6 @@ public partial class Program
         builder.Services.AddSingleton(new DeviceProvisioningStore(Path.Combine(AppContext.BaseDirectory, "state", "provisioning.json")));
         builder.Services.AddSingleton<IProvisioningCommandExecutor, DriverRuntimeProvisioningExecutor>();
         builder.Services.AddSingleton(new TransportState());
-        builder.Services.AddSingleton<IDigitalTwinAdapter, InMemoryDigitalTwinAdapter>();
         builder.Services.AddSingleton<IntentPortOscMessageFactory>();
     }
 

@@ -115,7 +115,11 @@ public sealed class NodeGatewayTests(NodeServer server)
     [Fact]
     public async Task A_driver_is_reloaded_and_its_health_read()
     {
-        var reloaded = await SendAsync(HttpMethod.Post, "/drivers/reload");
+        // The node adds the test driver to its config and loads it just after start.
+        JsonNode reloaded;
+        for (var attempt = 0; !(reloaded = await SendAsync(HttpMethod.Post, "/drivers/reload"))["loadedDrivers"]!.AsArray()
+            .Any(d => d!["driverId"]!.ToString() == "fake") && attempt < 50; attempt++)
+            await Task.Delay(200);
         Assert.Contains(reloaded["loadedDrivers"]!.AsArray(), d => d!["driverId"]!.ToString() == "fake");
         var health = await SendAsync(HttpMethod.Get, "/drivers/fake/health");
         Assert.Equal(("Healthy", "fake-consumer"), (health["health"]!.ToString(), health["consumer"]!.ToString()));

@@ -27,6 +27,12 @@ public sealed class DriverLoader : IDriverLoader
     private readonly ICredentialStore _credentialStore;
     private readonly List<Func<DriverConfig, Task>> _watchers = [];
 
+    /// <summary>
+    /// Serializes reading and writing rensadex-drivers.json, so a config loaded at start cannot
+    /// undo an update made meanwhile (the test driver's entry is added from a background task).
+    /// </summary>
+    private readonly object _fileLock = new();
+
     public DriverLoader(ICredentialStore credentialStore)
     {
         _credentialStore = credentialStore;
@@ -66,10 +72,13 @@ public sealed class DriverLoader : IDriverLoader
 
     public void UpdateConfig(DriverConfig config)
     {
-        config.Revision = Config.Revision + 1;
-        config.OrganizationId ??= Config.OrganizationId;
-        Config = config;
-        Config.Save();
+        lock (_fileLock)
+        {
+            config.Revision = Config.Revision + 1;
+            config.OrganizationId ??= Config.OrganizationId;
+            Config = config;
+            Config.Save();
+        }
         _ = NotifyWatchersAsync();
     }
 
@@ -77,18 +86,23 @@ public sealed class DriverLoader : IDriverLoader
     /// On first run, when the working directory has no rensadex-drivers.json, writes it from the
     /// devices.json shipped next to the program, or empty when that is missing too.
     /// </summary>
-    public async Task EnsureBootstrapAsync()
+    public Task EnsureBootstrapAsync()
     {
-        var configFile = Path.GetFullPath("rensadex-drivers.json");
-        if (File.Exists(configFile)) return;
-        var shipped = Path.Combine(AppContext.BaseDirectory, "devices.json");
-        await File.WriteAllTextAsync(configFile, File.Exists(shipped) ? await File.ReadAllTextAsync(shipped) : "{ \"drivers\": [] }");
+        lock (_fileLock)
+        {
+            var configFile = Path.GetFullPath("rensadex-drivers.json");
+            var shipped = Path.Combine(AppContext.BaseDirectory, "devices.json");
+            if (!File.Exists(configFile))
+                File.WriteAllText(configFile, File.Exists(shipped) ? File.ReadAllText(shipped) : "{ \"drivers\": [] }");
+        }
+        return Task.CompletedTask;
     }
 
     /// <summary>Reads rensadex-drivers.json again.</summary>
     public Task LoadAsync(CancellationToken cancellationToken = default)
     {
-        Config = DriverConfig.Load();
+        lock (_fileLock)
+            Config = DriverConfig.Load();
         return Task.CompletedTask;
     }
 
