@@ -51,6 +51,13 @@ public sealed class InMemoryConflictManager(
         await PublishAsync("LockReleased", consumerId, resourceTarget, _systemOperatorId, cancellationToken).ConfigureAwait(false);
     }
 
+    public IReadOnlyList<ConflictLockStatus> GetStatus()
+    {
+        var now = DateTimeOffset.UtcNow;
+        return [.. _locks.Where(l => l.Value.ExpiresAt > now)
+            .Select(l => new ConflictLockStatus(l.Key.ConsumerId, l.Key.ResourceTarget, l.Value.OperatorId, l.Value.OperatorKind, l.Value.ExpiresAt))];
+    }
+
     private ValueTask PublishAsync(string eventType, ConsumerId consumerId, string resourceTarget, OperatorId producerId, CancellationToken cancellationToken) =>
         eventBus.PublishAsync(new EventEnvelope
         {

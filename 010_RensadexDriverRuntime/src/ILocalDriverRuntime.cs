@@ -5,12 +5,14 @@ using Rensadex.Contracts.Integration;
 using Rensadex.Contracts.Primitives;
 
 /// <summary>
-/// The surface of a <see cref="LocalDriverRuntime"/> beyond <see cref="IDriverRuntime"/>: the
-/// loaded drivers themselves.
+/// The in-process driver runtime: <see cref="IDriverRuntime"/> plus the loaded drivers and the
+/// factory that creates them.
 /// </summary>
 public interface ILocalDriverRuntime : IDriverRuntime
 {
     IReadOnlyCollection<DriverId> LoadedDriverIds { get; }
 
     IDriver GetDriver(DriverId driverId);
+
+    IDriverFactory DriverFactory { get; }
 }

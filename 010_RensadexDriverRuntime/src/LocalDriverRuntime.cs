@@ -11,9 +11,9 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 /// <summary>
 /// <see cref="IDriverRuntime"/> running drivers inside their host process. Talks to drivers only
-/// through <see cref="IDriver"/>.
+/// through <see cref="IDriver"/>. It also keeps the catalog of drivers registered as live.
 /// </summary>
-public sealed class LocalDriverRuntime : ILocalDriverRuntime
+public sealed class LocalDriverRuntime : ILocalDriverRuntime, IRegisteredDriverCatalog
 {
     private readonly IDriverFactory _driverFactory;
     private readonly ILogger<LocalDriverRuntime> _logger;
@@ -22,6 +22,9 @@ public sealed class LocalDriverRuntime : ILocalDriverRuntime
 
     /// <summary>Drivers that <see cref="RunSnapshotAsync"/> loaded, and that it may therefore unload again.</summary>
     private readonly ConcurrentDictionary<DriverId, bool> _loadedForInstances = new();
+
+    private RegisteredDriverRuntime _registered = new("none", null, []);
+    private long _revision;
 
     public LocalDriverRuntime(IDriverFactory driverFactory, ILogger<LocalDriverRuntime>? logger = null)
     {
@@ -35,6 +38,19 @@ public sealed class LocalDriverRuntime : ILocalDriverRuntime
     /// concurrently.
     /// </summary>
     public IReadOnlyCollection<DriverId> LoadedDriverIds => _loadedDrivers.Keys.ToArray();
+
+    public IDriverFactory DriverFactory => _driverFactory;
+
+    /// <summary>Counts the loads, unloads and registrations this runtime has made.</summary>
+    public long Revision => Interlocked.Read(ref _revision);
+
+    public RegisteredDriverRuntime GetRuntime() => _registered;
+
+    public void Register(IReadOnlyList<RegisteredDriver> drivers, string catalogRef)
+    {
+        var revision = Interlocked.Increment(ref _revision);
+        _registered = new RegisteredDriverRuntime($"{catalogRef}#{revision}", catalogRef, drivers);
+    }
 
     public async Task<IDriver> LoadDriverAsync(DriverId driverId, CancellationToken cancellationToken)
     {
@@ -78,6 +94,7 @@ public sealed class LocalDriverRuntime : ILocalDriverRuntime
             throw new InvalidOperationException($"Driver '{driverId}' is already loaded.");
         }
 
+        Interlocked.Increment(ref _revision);
         _logger.LogInformation("Driver {DriverId} loaded, state {DriverState}", driverId, driver.State);
 
         return driver;
@@ -104,6 +121,7 @@ public sealed class LocalDriverRuntime : ILocalDriverRuntime
             throw new KeyNotFoundException($"Driver '{driverId}' is not loaded.");
         }
 
+        Interlocked.Increment(ref _revision);
         _logger.LogInformation("Unloading driver {DriverId}", driverId);
 
         try

@@ -396,7 +396,6 @@ internal partial class Program
             context.Response.StatusCode = 204;
             await global::System.Threading.Tasks.Task.CompletedTask.ConfigureAwait(false);
         });
-        app.MapGet("/config", (global::Rensadex.ExternalApiGateway.GatewayConfigHolder configHolder) => global::Microsoft.AspNetCore.Http.Results.Ok(configHolder.Config));
         app.MapGet("/driver/recent", (global::Rensadex.ExternalApiGateway.DriverLoader loader) => global::Microsoft.AspNetCore.Http.Results.Ok(loader.RecentDrivers.Select(entry => entry.ToString())));
         app.MapGet("/auth/local-access-token", async (global::Rensadex.Node.Security.Authentication.LocalAccessTokenService tokenService, global::System.Threading.CancellationToken ct) =>
         {
@@ -477,7 +476,7 @@ internal partial class Program
         })));
         app.MapGet("/api/v1/pipelines/last", (global::PipelineTraceStore store) => global::Microsoft.AspNetCore.Http.Results.Ok(store.TryGetLast() ?? global::PipelineBootstrap.EmptyLast));
         app.MapGet("/api/v1/pipelines/{traceId}/trace", (string traceId, global::PipelineTraceStore store) => global::Microsoft.AspNetCore.Http.Results.Ok(global::PipelineTraceHydrator.HydrateTraceResponse(traceId, store)));
-        app.MapPost("/api/v1/ai/plan", (global::Rensadex.ExternalApiGateway.AiPlanRequest request) => global::Microsoft.AspNetCore.Http.Results.Ok(new
+        app.MapPost("/api/v1/ai/plan", (global::AiPlanRequest request) => global::Microsoft.AspNetCore.Http.Results.Ok(new
         {
             potentialEffects = new object[]
             {
@@ -486,7 +485,7 @@ internal partial class Program
             {
             }
         }));
-        app.MapPost("/api/v1/ai/execute", async (global::Rensadex.ExternalApiGateway.AiExecuteRequest request, global::Rensadex.IntentPort.IntentPort intentPort, global::PipelineTraceStore traceStore, global::RuntimeMetricsCollector metrics, global::System.Threading.CancellationToken ct) =>
+        app.MapPost("/api/v1/ai/execute", async (global::AiExecuteRequest request, global::Rensadex.IntentPort.IntentPort intentPort, global::PipelineTraceStore traceStore, global::RuntimeMetricsCollector metrics, global::System.Threading.CancellationToken ct) =>
         {
             if (string.IsNullOrWhiteSpace(request.Action))
             {

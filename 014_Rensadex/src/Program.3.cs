@@ -53,7 +53,6 @@ internal partial class Program
             WriteIndented = false
         };
 
-        builder.Services.AddSingleton<IConflictManager, InMemoryConflictManager>();
         builder.Services.AddSingleton<IDigitalTwinReader>(sp => sp.GetRequiredService<InMemoryDigitalTwin>());
         builder.Services.AddSingleton<ISolutionCompositionService, SolutionCompositionService>();
         builder.Services.AddHttpContextAccessor();

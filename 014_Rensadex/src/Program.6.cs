@@ -274,8 +274,6 @@ internal partial class Program
     static void MapVersion6(WebApplication app)
     {
         var nodeIdentity = app.Services.GetRequiredService<FileNodeIdentity>();
-        var solutionManifest = app.Services.GetRequiredService<ISolutionManifest>();
-        var swappableFactory = app.Services.GetRequiredService<SwappableDriverFactory>();
 
         // --- Node.Security Middleware (runs BEFORE endpoints) ---
         var startedAt = DateTimeOffset.UtcNow;
@@ -408,15 +406,6 @@ internal partial class Program
         app.UseCors(OpenCorsPolicy);
 
         app.UseRouting();
-
-        ((IApplicationBuilder)app).Map("/health", app =>
-        {
-            app.Run(async ctx =>
-            {
-                ctx.Response.ContentType = "application/json";
-                await ctx.Response.WriteAsync(BuildStatusJson(app, solutionManifest, swappableFactory, startedAt));
-            });
-        });
 
         var webSocketAccept = app.Configuration["WebSocket:Listen"] ?? "0.0.0.0:3000";
         var wsParts = webSocketAccept.Split(':');
@@ -906,22 +895,4 @@ internal partial class Program
 
     }
 
-    /// <summary>The /health answer: the node's version, environment, solution, uptime and configured drivers.</summary>
-    static string BuildStatusJson(IApplicationBuilder app, ISolutionManifest solutionManifest, SwappableDriverFactory swappableFactory, DateTimeOffset startedAt) =>
-        JsonSerializer.Serialize(new
-        {
-            status = "ok",
-            version = NodeVersion.AppVersion,
-            environment = app.ApplicationServices.GetRequiredService<IWebHostEnvironment>().EnvironmentName,
-            solution = solutionManifest.Name,
-            domainPacks = solutionManifest.DomainPacks.Select(p => p.GetType().Name),
-            startedAt,
-            uptimeSeconds = (long)(DateTimeOffset.UtcNow - startedAt).TotalSeconds,
-            drivers = app.ApplicationServices.GetRequiredService<DriverLoader>().Config.Drivers.Select(d => new
-            {
-                id = d.Id,
-                enabled = d.Enabled,
-                buildable = swappableFactory.CanCreate(new DriverId(d.Id)),
-            }),
-        }, JsonSerializerOptions.Web);
 }

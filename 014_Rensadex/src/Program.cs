@@ -37,6 +37,7 @@ using Rensadex.Node.Core.Coordination;
 using Rensadex.Node.Core.Lifecycle;
 using Rensadex.Node.Core.Platform;
 using Rensadex.Node.Core.Status;
+using Rensadex.Node.Security;
 using Rensadex.Node.Security.Authentication;
 using Rensadex.Node.Security.Identity;
 using Rensadex.Node.Security.Manifest;
@@ -124,7 +125,6 @@ builder.Services.AddSingleton<InMemoryDigitalTwin>();
 builder.Services.AddSingleton<IDigitalTwin>(sp => sp.GetRequiredService<InMemoryDigitalTwin>());
 builder.Services.AddSingleton<IDigitalTwinWriter>(sp => sp.GetRequiredService<InMemoryDigitalTwin>());
 builder.Services.AddSingleton(_ => new InMemoryCapabilityRegistry(new Dictionary<CapabilityId, Rensadex.Contracts.Capabilities.CapabilityDefinition>()));
-builder.Services.AddSingleton<ICapabilityRegistry>(sp => sp.GetRequiredService<InMemoryCapabilityRegistry>());
 // Swappable factory that the driver loader can atomically replace at runtime.
 var swappableFactory = new SwappableDriverFactory();
 builder.Services.AddSingleton(_ => swappableFactory);
@@ -133,7 +133,6 @@ builder.Services.AddSingleton<LocalDriverRuntime>();
 builder.Services.AddSingleton<InMemoryDeviceRegistry>();
 builder.Services.AddSingleton<IDeviceRegistry>(sp => sp.GetRequiredService<InMemoryDeviceRegistry>());
 builder.Services.AddSingleton<InMemoryDeviceDescriptorCatalog>();
-builder.Services.AddSingleton<IDeviceDescriptorCatalog>(sp => sp.GetRequiredService<InMemoryDeviceDescriptorCatalog>());
 builder.Services.AddSingleton(_ => new DeviceRegistryPersistence("rensadex-devices.json"));
 
 // --- Solution SDK composition ---
@@ -196,7 +195,6 @@ builder.Services.AddSingleton<IConnectionValidator, FakeConnectionValidator>();
 builder.Services.AddSingleton(sp =>
     new ConnectionValidationService(sp.GetServices<IConnectionValidator>()));
 builder.Services.AddSingleton<ActivationPipeline>();
-builder.Services.AddSingleton<DeviceProvisioningStore>();
 
 // --- Session Management ---
 builder.Services.AddSingleton<DriverSessionManager>();
@@ -340,6 +338,7 @@ builder.Services.AddCors(options =>
 
 Program.AddVersion2Services(builder);
 Program.AddVersion3Services(builder);
+Program.AddVersion4Services(builder);
 Program.AddVersion6Services(builder);
 var app = builder.Build();
 
@@ -378,6 +377,12 @@ var publicPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     "/runtime/claim",
     "/runtime/local-token"
 };
+// Program.4's check (LocalApiAuthMiddleware) has public paths of its own; each check lets the
+// other's public paths through.
+var securityPolicy = app.Services.GetRequiredService<NodeSecurityPolicy>();
+publicPaths.UnionWith(securityPolicy.PublicPaths);
+securityPolicy.PublicPaths.UnionWith(publicPaths);
+securityPolicy.AlsoPublic = IsVersion6PublicPath;
 
 app.Use(async (context, next) =>
 {
@@ -1907,6 +1912,7 @@ _ = Task.Run(async () =>
 
 Program.MapVersion2(app);
 Program.MapVersion3(app);
+Program.MapVersion4(app);
 Program.MapVersion5(app);
 Program.MapVersion6(app);
 app.Run();

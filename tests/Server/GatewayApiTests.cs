@@ -48,7 +48,7 @@ public sealed class GatewayApiTests(NodeServer server)
     {
         using var anonymous = Anonymous();
         var health = await ReadAsync(await anonymous.GetAsync("/health"));
-        Assert.Equal(("ok", "RENSADEX"), (health["status"]!.ToString(), health["solution"]!.ToString()));
+        Assert.Equal(("ok", "gateway"), (health["status"]!.ToString(), health["service"]!.ToString()));
         Assert.NotNull((await ReadAsync(await anonymous.GetAsync("/api/v2/status")))["operational"]);
 
         using var stream = new StreamReader(await _client.GetStreamAsync("/api/v2/status/stream"));

@@ -32,15 +32,19 @@ internal sealed record ClaimRuntimeRequest(
     string RegistrationToken,
     string? Name);
 
-internal sealed record AiPlanRequest(string Input);
-
-internal sealed record AiExecuteRequest(IReadOnlyList<string> Commands)
-{
-    /// <summary>For one structured action: the capability and its payload (naming "consumer" and "resource").</summary>
-    public string? Action { get; init; }
-    public Dictionary<string, System.Text.Json.JsonElement>? Payload { get; init; }
-}
-
-internal record AiCommandResult(string Command, string TraceId, bool Success, string? Error);
+internal sealed record EnrolAuditorKeyRequest(string PublicKeyB64);
 
 internal sealed record DriverInstanceRequest(string InstanceId);
+
+internal sealed record OnboardingSchemaUpsertRequest(
+    uint ProtocolId,
+    string Label,
+    string Transport,
+    IReadOnlyList<Rensadex.Contracts.Devices.OnboardingField> Fields)
+{
+    public OnboardingSchemaRegistration ToRegistration() => new(ProtocolId, Label, Transport, Fields);
+}
+
+internal sealed record CommunitySchemaInstallRequest(IReadOnlyList<OnboardingSchemaUpsertRequest> Schemas);
+
+internal sealed record CommunitySchemaInstallResponse(int InstalledCount);

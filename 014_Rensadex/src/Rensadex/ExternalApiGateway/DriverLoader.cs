@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Rensadex.Contracts.Devices;
+using Rensadex.Contracts.Commands;
 using Rensadex.Contracts.Drivers;
 using Rensadex.Contracts.Messaging;
 using Rensadex.Contracts.Primitives;
@@ -20,11 +21,18 @@ namespace Rensadex.ExternalApiGateway;
 /// Creates a real driver from a <see cref="DriverEntry"/> — no session chaining.
 /// The driver owns its transport from the moment the factory returns.
 /// </summary>
-public sealed class DriverLoader
+public sealed class DriverLoader : IDriverLoader
 {
     public DriverConfig Config { get; private set; }
 
     private readonly ICredentialStore _credentialStore;
+    private readonly List<Func<DriverConfig, Task>> _watchers = [];
+
+    /// <summary>
+    /// Serializes reading and writing rensadex-drivers.json, so a config loaded at start cannot
+    /// undo an update made meanwhile (the test driver's entry is added from a background task).
+    /// </summary>
+    private readonly object _fileLock = new();
 
     public DriverLoader(ICredentialStore credentialStore)
     {
@@ -65,8 +73,90 @@ public sealed class DriverLoader
 
     public void UpdateConfig(DriverConfig config)
     {
-        Config = config;
-        Config.Save();
+        lock (_fileLock)
+        {
+            config.Revision = Config.Revision + 1;
+            config.OrganizationId ??= Config.OrganizationId;
+            Config = config;
+            Config.Save();
+        }
+        _ = NotifyWatchersAsync();
+    }
+
+    /// <summary>
+    /// On first run, when the working directory has no rensadex-drivers.json, writes it from the
+    /// devices.json shipped next to the program, or empty when that is missing too.
+    /// </summary>
+    public Task EnsureBootstrapAsync()
+    {
+        lock (_fileLock)
+        {
+            var configFile = Path.GetFullPath("rensadex-drivers.json");
+            var shipped = Path.Combine(AppContext.BaseDirectory, "devices.json");
+            if (!File.Exists(configFile))
+                File.WriteAllText(configFile, File.Exists(shipped) ? File.ReadAllText(shipped) : "{ \"drivers\": [] }");
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Reads rensadex-drivers.json again.</summary>
+    public Task LoadAsync(CancellationToken cancellationToken = default)
+    {
+        lock (_fileLock)
+            Config = DriverConfig.Load();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Reads rensadex-drivers.json again and tells the watchers.</summary>
+    public async Task ReloadAsync(CancellationToken cancellationToken = default)
+    {
+        await LoadAsync(cancellationToken);
+        await NotifyWatchersAsync();
+    }
+
+    /// <summary>Calls <paramref name="onChange"/> with the config now and after every reload or update.</summary>
+    public async Task WatchAsync(Func<DriverConfig, Task> onChange)
+    {
+        lock (_watchers) _watchers.Add(onChange);
+        await onChange(Config);
+    }
+
+    /// <summary>
+    /// Loads every enabled driver of the config that the runtime has not loaded, and registers the
+    /// enabled drivers it then runs, against the command catalog, as the runtime's live drivers.
+    /// A driver that fails to load (its device is not answering) is left out.
+    /// </summary>
+    public async Task<IReadOnlyList<RegisteredDriver>> LiveLoadAsync(
+        ILocalDriverRuntime runtime, ICommandCatalog catalog, IRegisteredDriverCatalog driverCatalog, CancellationToken cancellationToken)
+    {
+        (runtime.DriverFactory as SwappableDriverFactory)?.Swap(BuildFactory());
+        foreach (var entry in Config.Drivers.Where(d => d.Enabled))
+        {
+            var driverId = new DriverId(entry.Id);
+            if (runtime.LoadedDriverIds.Contains(driverId) || !runtime.DriverFactory.CanCreate(driverId)) continue;
+            try
+            {
+                await runtime.LoadDriverAsync(driverId, cancellationToken);
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+            }
+        }
+
+        var live = Config.Drivers
+            .Where(d => d.Enabled && runtime.LoadedDriverIds.Contains(new DriverId(d.Id)))
+            .Select(d => new RegisteredDriver(new DriverId(d.Id), d.Consumer, d.Endpoint, d.Enabled))
+            .ToList();
+        driverCatalog.Register(live, catalog.CatalogRef);
+        return live;
+    }
+
+    private async Task NotifyWatchersAsync()
+    {
+        Func<DriverConfig, Task>[] watchers;
+        lock (_watchers) watchers = [.. _watchers];
+        foreach (var watcher in watchers)
+            await watcher(Config);
     }
 
     // ── Drivers by type and provider ──────────────────────────────────────────
