@@ -116,7 +116,6 @@ internal partial class Program
         // The router is resolved from the container, so the hosted service and the injected router are the
         // same object.
         builder.Services.AddHostedService(sp => sp.GetRequiredService<LocalInvocationRouter>());
-        builder.Services.AddSingleton<ILocalDriverRuntime>(sp => sp.GetRequiredService<LocalDriverRuntime>());
         builder.Services.AddSingleton<IRegisteredDriverCatalog>(sp => sp.GetRequiredService<LocalDriverRuntime>());
         builder.Services.AddSingleton<IDeviceInfoCatalog, DeviceInfoCatalog>();
         // Register is called once, when the validator is first resolved, with the driver catalog that
@@ -146,7 +145,6 @@ internal partial class Program
             sp.GetRequiredService<ICapabilityRegistry>(),
             sp.GetRequiredService<ILocalDriverRuntime>()));
         builder.Services.AddSingleton<ILocalCommandOrchestrator, LocalCommandOrchestrator>();
-        builder.Services.AddSingleton<IIntentPort, IntentPort>();
         builder.Services.AddSingleton<ICommandDispatcher, CommandDispatcher>();
         builder.Services.AddSingleton<TransportRouter>(sp => new TransportRouter(
             new ITransportAdapter[]

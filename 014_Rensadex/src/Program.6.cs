@@ -190,7 +190,6 @@ internal partial class Program
             (id, ex) => SelfHealAction.Restart);
         builder.Services.AddSingleton<IDriverSelectionEngine, DriverSelectionEngine>();
 
-        builder.Services.AddHostedService<DeviceBootstrapService>();
 
         // --- Node.Security: Authentication & Authorization Gates ---
         var dataDirectory = builder.Configuration["Security:DataDirectory"] ?? "/var/lib/rensadex";
