@@ -2,14 +2,26 @@ using Rensadex.DeviceRegistry;
 
 namespace Rensadex.ExternalApiGateway;
 
-/// <summary>Watches the machine's hardware for the node's life: starts and stops the USB event watcher.</summary>
-public sealed class HardwareMonitorService(UsbPlatformEventWatcher watcher) : IHostedService
+/// <summary>
+/// Watches the machine's hardware for the node's life: the USB event watcher triggers a scan as
+/// soon as a device comes or goes (on Windows), and the scan engine's periodic pass, which the
+/// watcher falls back on where it cannot listen, finds the rest.
+/// </summary>
+public sealed class HardwareMonitorService(UsbPlatformEventWatcher watcher, DeviceScanEngine scanEngine) : IHostedService
 {
+    private IAsyncDisposable? _periodicScan;
+
     public Task StartAsync(CancellationToken cancellationToken)
     {
         watcher.Start();
+        _periodicScan = scanEngine.StartPeriodicScan();
         return Task.CompletedTask;
     }
 
-    public Task StopAsync(CancellationToken cancellationToken) => watcher.DisposeAsync().AsTask();
+    public async Task StopAsync(CancellationToken cancellationToken)
+    {
+        if (_periodicScan is not null)
+            await _periodicScan.DisposeAsync();
+        await watcher.DisposeAsync();
+    }
 }
