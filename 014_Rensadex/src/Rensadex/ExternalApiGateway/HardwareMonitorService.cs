@@ -20,8 +20,9 @@ public sealed class HardwareMonitorService(UsbPlatformEventWatcher watcher, Devi
 
     public async Task StopAsync(CancellationToken cancellationToken)
     {
-        if (_periodicScan is not null)
-            await _periodicScan.DisposeAsync();
+        // The host may stop its services more than once; the scan loop is stopped only the first time.
+        if (Interlocked.Exchange(ref _periodicScan, null) is { } periodicScan)
+            await periodicScan.DisposeAsync();
         await watcher.DisposeAsync();
     }
 }
