@@ -89,7 +89,8 @@ public sealed class IntentAndDeviceRouteTests(NodeServer server)
         Assert.False(refused["isValid"]!.GetValue<bool>());
         Assert.Contains("password", refused["failureReason"]!.ToString());
         var fields = new { fields = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = "4455", ["password"] = "secret" } };
-        Assert.True((await SendAsync(HttpMethod.Post, $"/devices/{id}/connection/validate", fields))["isValid"]!.GetValue<bool>());
+        var accepted = await SendAsync(HttpMethod.Post, $"/devices/{id}/connection/validate", fields);
+        Assert.True(accepted["isValid"]!.GetValue<bool>(), accepted.ToJsonString());
 
         await SaveAndActivateAsync(id, fields);
         var detail = await SendAsync(HttpMethod.Get, $"/devices/{id}/detail");
