@@ -1,9 +1,14 @@
+using System.Text.Json.Serialization;
+
 namespace Rensadex.Contracts.Devices;
 
 /// <summary>
 /// A value carried by a <see cref="TelemetryPoint"/>. Kept as a small closed
 /// hierarchy of numeric, flag and text values.
 /// </summary>
+[JsonDerivedType(typeof(Numeric), "numeric")]
+[JsonDerivedType(typeof(Flag), "flag")]
+[JsonDerivedType(typeof(Text), "text")]
 public abstract record TelemetryValue
 {
     /// <summary>
