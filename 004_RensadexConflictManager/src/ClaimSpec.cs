@@ -2,7 +2,10 @@ using Rensadex.ConflictManager.Classification;
 
 namespace Rensadex.ConflictManager;
 
-/// <summary>A producer's claim on a resource: "read" claims share it, any other claim type holds it alone.</summary>
+/// <summary>
+/// A producer's claim on a resource: "read" claims share it, any other claim type holds it alone, and an
+/// "ownership" claim holds it against reads too.
+/// </summary>
 public sealed record ClaimSpec
 {
     public required string ProducerId { get; init; }
@@ -14,4 +17,6 @@ public sealed record ClaimSpec
     public PriorityClass PriorityClass { get; init; } = PriorityClass.Normal;
 
     public bool IsRead => string.Equals(ClaimType, "read", StringComparison.OrdinalIgnoreCase);
+
+    public bool IsOwnership => string.Equals(ClaimType, "ownership", StringComparison.OrdinalIgnoreCase);
 }

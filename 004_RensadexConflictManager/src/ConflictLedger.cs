@@ -8,7 +8,7 @@ namespace Rensadex.ConflictManager;
 /// The claims producers hold on resources. A claim is checked against the other producers' claims
 /// on its resource and, unless rejected, recorded. Read claims share a resource; any other claim
 /// conflicts with every claim of another producer, unless it is critical and they are not (it then
-/// takes the resource over).
+/// takes the resource over); an ownership claim conflicts with reads too.
 /// </summary>
 public sealed class ConflictLedger(EnforcementMode enforcementMode)
 {
@@ -26,7 +26,7 @@ public sealed class ConflictLedger(EnforcementMode enforcementMode)
             {
                 null => DecisionType.Granted,
                 _ when claim.PriorityClass == PriorityClass.Critical && conflicting.PriorityClass != PriorityClass.Critical => DecisionType.Granted,
-                _ when enforcementMode == EnforcementMode.AllowWithDegradation && claim.IsRead => DecisionType.Degraded,
+                _ when enforcementMode == EnforcementMode.AllowWithDegradation && claim.IsRead && !conflicting.IsOwnership => DecisionType.Degraded,
                 _ => DecisionType.Rejected,
             };
             if (decision == DecisionType.Granted && conflicting is not null)

@@ -669,7 +669,7 @@ internal partial class Program
             var profile = Rensadex.Contracts.Devices.ConnectionProfile.FromWizardAnswers(device.Id, device.ResolvedDriverId ?? new Rensadex.Contracts.Primitives.DriverId("unknown"), new Dictionary<string, string>
             {
                 ["targetEndpoint"] = body.TargetEndpoint ?? string.Empty,
-                ["connectionType"] = candidate.ConnectionType.ToString(),
+                ["connectionType"] = body.ConnectionType ?? candidate.ConnectionType.ToString(),
                 ["password"] = body.CredentialRef ?? string.Empty
             });
             var validation = await validationSvc.ValidateAsync(profile, ct).ConfigureAwait(false);

@@ -29,6 +29,17 @@ using Microsoft.AspNetCore.Http;
 
 internal partial class Program
 {
+    /// <summary>The browser origins (the Studio's) that the node's default CORS policy and its token endpoints accept.</summary>
+    static readonly string[] LocalOrigins = ["http://localhost:5189", "http://localhost:5190"];
+
+    /// <summary>
+    /// The local access token goes only to a client on this machine, and to a browser page only
+    /// when it comes from one of <see cref="LocalOrigins"/>: another page could read it across origins.
+    /// </summary>
+    static bool IsLocalTokenClient(HttpContext context) =>
+        context.Connection.RemoteIpAddress is { } address && System.Net.IPAddress.IsLoopback(address)
+        && (!context.Request.Headers.TryGetValue("Origin", out var origin) || LocalOrigins.Contains(origin.ToString()));
+
     /// <summary>Program.4's service registrations and host settings.</summary>
     static void AddVersion4Services(WebApplicationBuilder builder)
     {
@@ -49,7 +60,7 @@ internal partial class Program
         {
             // Browser calls are accepted only from these two local origins, with any header and method.
             options.AddDefaultPolicy(policy =>
-                policy.WithOrigins("http://localhost:5189", "http://localhost:5190")
+                policy.WithOrigins(LocalOrigins)
                       .AllowAnyHeader()
                       .AllowAnyMethod());
         });
@@ -590,8 +601,10 @@ internal partial class Program
         app.MapGet("/diagnostics/events", (DiagnosticsEventRecorder recorder) =>
             Results.Ok(recorder.RecentEvents));
 
-        app.MapGet("/auth/token", async (LocalAccessTokenService tokenService, CancellationToken ct) =>
+        app.MapGet("/auth/token", async (HttpContext context, LocalAccessTokenService tokenService, CancellationToken ct) =>
         {
+            if (!IsLocalTokenClient(context))
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
             var token = await tokenService.GetOrCreateAsync(ct);
             return Results.Ok(new { token });
         });

@@ -762,7 +762,7 @@ internal partial class Program
         });
 
         // EXM-306: ConflictGate rejection — HTTP 409 Conflict
-        app.MapGet("/api/conflicts/{resourceId}", async (string resourceId, HttpContext httpContext) =>
+        app.MapGet("/api/conflicts/{resourceId}", async (string resourceId, HttpContext httpContext, Rensadex.Contracts.Core.IConflictManager conflictManager) =>
         {
             var principal = httpContext.Items["AuthenticatedPrincipal"] as Rensadex.Node.Security.Gate.RensadexPrincipal;
             if (principal is null) return Results.StatusCode(StatusCodes.Status401Unauthorized);
@@ -771,6 +771,9 @@ internal partial class Program
             {
                 var ledger = new Rensadex.ConflictManager.ConflictLedger(
                     Rensadex.ConflictManager.Detection.EnforcementMode.AllowWithDegradation);
+                // The resource's holders: the conflict manager's live locks on it, each owning it whole.
+                foreach (var held in conflictManager.GetStatus().Where(l => l.ResourceTarget == resourceId))
+                    ledger.CheckClaim(new Rensadex.ConflictManager.ClaimSpec { ProducerId = held.OperatorId.Value, ResourceId = resourceId, ClaimType = "ownership" });
 
                 // Check existing claims against this resource
                 var detection = ledger.CheckClaim(

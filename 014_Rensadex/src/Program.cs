@@ -789,9 +789,12 @@ app.MapPost("/runtime/claim", async (
 
 // ── Local access token ──────────────────────────────────────────
 app.MapGet("/runtime/local-token", async (
+    HttpContext context,
     LocalAccessTokenService tokenService,
     CancellationToken ct) =>
 {
+    if (!IsLocalTokenClient(context))
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
     var token = await tokenService.GetOrCreateAsync(ct);
     return Results.Ok(new { token });
 });
@@ -1840,7 +1843,8 @@ app.MapPost("/drivers/config", async (
     var factory = loader.BuildFactory();
     swappable.Swap(factory);
 
-    // Reload enabled drivers
+    // Reload enabled drivers; one that fails to load does not keep the others from loading
+    var failures = new List<string>();
     foreach (var entry in config.Drivers)
     {
         if (entry.Enabled && factory.CanCreate(new DriverId(entry.Id)))
@@ -1854,11 +1858,13 @@ app.MapPost("/drivers/config", async (
             }
             catch (Exception ex)
             {
-                return Results.Problem($"Failed to load driver '{entry.Id}': {ex.Message}");
+                failures.Add($"Failed to load driver '{entry.Id}': {ex.Message}");
             }
         }
     }
 
+    if (failures.Count > 0)
+        return Results.Problem(string.Join(" ", failures));
     return Results.Ok(new { loadedDrivers = runtime.LoadedDriverIds.Count });
 });
 

@@ -69,6 +69,10 @@ public sealed class DeviceAndGatewayTests(NodeServer server)
             new { id = "fake", consumer = "fake-consumer", enabled = true },
             new { id = "x32-osc", consumer = "x32", enabled = true, endpoint = $"127.0.0.1:{mixer.Port}" }
         } };
+        // A driver that fails to load (nothing listens for OBS) keeps none of the others from loading.
+        var failing = new { drivers = config.drivers.Prepend(new { id = "obs-websocket", consumer = "obs", enabled = true, endpoint = $"ws://127.0.0.1:{NodeServer.FreePort()}" }) };
+        Assert.Equal(HttpStatusCode.InternalServerError, (await _client.PostAsJsonAsync("/drivers/config", failing)).StatusCode);
+        Assert.Equal(["fake", "x32-osc"], server.Service<Rensadex.DriverRuntime.LocalDriverRuntime>().LoadedDriverIds.Select(d => d.Value).Order());
         Assert.Equal(2, (await SendAsync(HttpMethod.Post, "/drivers/config", config))["loadedDrivers"]!.GetValue<int>());
         Assert.Equal("Healthy", (await SendAsync(HttpMethod.Post, "/drivers/x32-osc/reload"))["status"]!.ToString());
 

@@ -136,6 +136,10 @@ public sealed class GatewayApiTests(NodeServer server)
     public async Task Conflicts_graphql_and_event_streams_answer()
     {
         Assert.False((await ReadAsync(await _client.GetAsync("/api/conflicts/stage-left")))["isConflicted"]!.GetValue<bool>());
+        // A resource someone holds a lock on is in conflict.
+        await server.Service<Rensadex.Contracts.Core.IConflictManager>().TryAcquireLockAsync(new ConsumerId("fake-consumer"), "stage-right",
+            new OperatorId("desk"), OperatorKind.Human, TimeSpan.FromMinutes(1), CancellationToken.None);
+        Assert.Equal(HttpStatusCode.Conflict, (await _client.GetAsync("/api/conflicts/stage-right")).StatusCode);
         Assert.Contains("type Query", (await ReadAsync(await _client.GetAsync("/graphql")))["query"]!.ToString());
         var streams = await ReadAsync(await _client.GetAsync("/api/events/streams"));
         Assert.Equal(50, streams["limit"]!.GetValue<int>());

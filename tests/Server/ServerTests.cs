@@ -33,6 +33,10 @@ public sealed class ServerTests(NodeServer server)
     {
         using var anonymous = server.Factory.CreateClient();
         Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync("/node/status")).StatusCode);
+        // A browser page gets the token only from the Studio's origin: any other page could read it across origins.
+        foreach (var (path, origin, status) in new[] { ("/runtime/local-token", "http://evil.example", HttpStatusCode.Forbidden),
+            ("/auth/token", "http://evil.example", HttpStatusCode.Forbidden), ("/runtime/local-token", "http://localhost:5189", HttpStatusCode.OK) })
+            Assert.Equal(status, (await anonymous.SendAsync(new HttpRequestMessage(HttpMethod.Get, path) { Headers = { { "Origin", origin } } })).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/diagnostics/metrics")).StatusCode);
         anonymous.DefaultRequestHeaders.Authorization = new("Bearer", server.Token + "x");
         Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.GetAsync("/diagnostics/metrics")).StatusCode);

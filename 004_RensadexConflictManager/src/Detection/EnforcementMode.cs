@@ -6,6 +6,6 @@ public enum EnforcementMode
     /// <summary>Every conflicting claim is rejected.</summary>
     Strict,
 
-    /// <summary>A read claim on a resource someone writes is granted degraded (it may see stale state); other conflicts are rejected.</summary>
+    /// <summary>A read claim on a resource someone writes (short of owning it) is granted degraded (it may see stale state); other conflicts are rejected.</summary>
     AllowWithDegradation,
 }

@@ -91,16 +91,23 @@ internal sealed class AutomationEngine
         {
             var port = _services.GetRequiredService<Rensadex.IntentPort.IntentPort>();
             await port.SubmitAsync(record.Command, new OperatorId(record.OperatorId), ct);
-            record.LastRunAt = DateTimeOffset.UtcNow;
-            record.RunCount++;
-            record.LastError = null;
-            return new AutomationRunResult(true, null, record.LastRunAt);
+            // A timer run and a manual run of one automation may finish at once.
+            lock (record)
+            {
+                record.LastRunAt = DateTimeOffset.UtcNow;
+                record.RunCount++;
+                record.LastError = null;
+                return new AutomationRunResult(true, null, record.LastRunAt);
+            }
         }
         catch (Exception ex)
         {
-            record.LastError = ex.Message;
-            record.LastRunAt = DateTimeOffset.UtcNow;
-            return new AutomationRunResult(false, ex.Message, record.LastRunAt);
+            lock (record)
+            {
+                record.LastError = ex.Message;
+                record.LastRunAt = DateTimeOffset.UtcNow;
+                return new AutomationRunResult(false, ex.Message, record.LastRunAt);
+            }
         }
     }
 

@@ -258,13 +258,27 @@ public sealed class DriverLoader : IDriverLoader
         var transport = new WebSocketTransport(new Uri(endpoint));
         await transport.ConnectAsync(ct);
 
-        var password = await CredentialResolver.ResolveAsync(credentialStore, entry.Password, ct) ?? string.Empty;
-        await ObsHandshake.PerformAsync(transport, password, ct);
+        try
+        {
+            var password = await CredentialResolver.ResolveAsync(credentialStore, entry.Password, ct) ?? string.Empty;
+            await ObsHandshake.PerformAsync(transport, password, ct);
+        }
+        catch
+        {
+            await transport.DisposeAsync();
+            throw;
+        }
 
         var driver  = new ObsWebSocketDriver();
         var context = new SimpleDriverContext(transport);
         return (driver, context);
     }
+
+    /// <summary>An endpoint's host as an IPv4 address: a numeric one as written, a host name looked up.</summary>
+    private static IPAddress ResolveHost(string host) =>
+        host == "localhost" ? IPAddress.Loopback
+        : IPAddress.TryParse(host, out var address) ? address
+        : Dns.GetHostAddresses(host).First(a => a.AddressFamily == AddressFamily.InterNetwork);
 
     private static Task<(IDriver Driver, IDriverContext Context)> CreateReaperDriverAsync(DriverEntry entry, CancellationToken ct)
     {
@@ -272,7 +286,7 @@ public sealed class DriverLoader : IDriverLoader
         var host  = parts.Length > 0 ? parts[0] : "localhost";
         var port  = parts.Length > 1 && int.TryParse(parts[1], out var p) ? p : 8000;
 
-        var transport = new OscUdpTransport(new IPEndPoint(IPAddress.Parse(host == "localhost" ? "127.0.0.1" : host), port), 9000);
+        var transport = new OscUdpTransport(new IPEndPoint(ResolveHost(host), port), 9000);
         transport.ConnectAsync(ct).GetAwaiter().GetResult();
 
         var driver  = new ReaperOscDriver();
@@ -286,7 +300,7 @@ public sealed class DriverLoader : IDriverLoader
         var host  = parts.Length > 0 ? parts[0] : "192.168.0.64";
         var port  = parts.Length > 1 && int.TryParse(parts[1], out var p) ? p : 10023;
 
-        var transport = new OscUdpTransport(new IPEndPoint(IPAddress.Parse(host == "localhost" ? "127.0.0.1" : host), port), 10024);
+        var transport = new OscUdpTransport(new IPEndPoint(ResolveHost(host), port), 10024);
         transport.ConnectAsync(ct).GetAwaiter().GetResult();
 
         var driver  = new X32OscDriver();

@@ -102,7 +102,7 @@ public sealed class DiagnosticsAggregator
 
     private RuntimeInfo BuildRuntimeInfo()
     {
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         var cfg = _configHolder.Config;
         return new RuntimeInfo(
             Version: typeof(global::Program).Assembly.GetName().Version?.ToString() ?? "0.0.0",
@@ -119,7 +119,7 @@ public sealed class DiagnosticsAggregator
 
     private static ResourceUsage BuildResourceUsage()
     {
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         process.Refresh();
 
         var cpu = 0.0; // CPU sampling requires real-time; 0 at snapshot time (non-blocking)
