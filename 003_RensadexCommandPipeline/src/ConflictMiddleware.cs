@@ -24,8 +24,8 @@ namespace Rensadex.CommandPipeline;
 public sealed class ConflictMiddleware : ICommandMiddleware
 {
     /// <summary>
-    /// Each command locks the (ConsumerId, ResourceTarget) pair; the release in finally is keyed on
-    /// the same pair, so both calls must use identical arguments.
+    /// Each command locks the (ConsumerId, ResourceTarget) pair for its producer; the release in finally
+    /// is keyed on the same pair and producer, so both calls must use identical arguments.
     /// </summary>
     private readonly IConflictManager _conflictManager;
     private readonly Func<OperatorId, OperatorKind> _operatorKindResolver;
@@ -78,10 +78,10 @@ public sealed class ConflictMiddleware : ICommandMiddleware
         }
         finally
         {
-            // The release uses the command's token, so a cancelled command can fail to release
-            // here and leave the lock to expire at the end of its lifetime.
+            // The release does not take the command's token: a command cancelled after it ran still
+            // releases its lock and returns its result.
             await _conflictManager
-                .ReleaseLockAsync(command.ConsumerId, command.ResourceTarget, cancellationToken)
+                .ReleaseLockAsync(command.ConsumerId, command.ResourceTarget, command.ProducerId, CancellationToken.None)
                 .ConfigureAwait(false);
         }
     }

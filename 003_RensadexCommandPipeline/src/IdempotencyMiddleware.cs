@@ -36,8 +36,9 @@ public sealed class IdempotencyMiddleware : ICommandMiddleware
         }
 
         var result = await next(command, cancellationToken).ConfigureAwait(false);
-        // Only Succeeded results are stored; any other status lets the same key run again.
-        if (result.Status == DriverResultStatus.Succeeded)
+        // Only Succeeded results of real commands are stored; any other status, or a dry-run, lets the
+        // same key run again.
+        if (result.Status == DriverResultStatus.Succeeded && !command.IsDryRun)
         {
             _processedKeys[command.IdempotencyKey] = result;
         }

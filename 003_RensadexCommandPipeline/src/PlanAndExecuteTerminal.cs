@@ -49,9 +49,8 @@ public sealed class PlanAndExecuteTerminal
         // Planning runs for dry-runs too, so a planner error shows up in both modes.
         var plan = await _planner.CreatePlanAsync(command, cancellationToken).ConfigureAwait(false);
 
-        // A dry-run returns the simulator's result and never reaches the fabric. The outer stages
-        // still treat it as a real result, so a successful dry-run is stored under its idempotency
-        // key, and a later real command with that key gets the simulated result back.
+        // A dry-run returns the simulator's result and never reaches the fabric. The idempotency stage
+        // does not store it, so a later real command with the same key still runs.
         if (command.IsDryRun)
         {
             return await _simulationEngine.SimulateAsync(plan, cancellationToken).ConfigureAwait(false);

@@ -10,11 +10,6 @@ namespace Rensadex.ConflictManager;
 
 public sealed class HumanFirstConflictManager : IConflictManager
 {
-	/// <summary>
-	/// Release events carry this producer id because the releasing operator is not passed in.
-	/// </summary>
-	private static readonly OperatorId _systemOperatorId = new("conflict-manager");
-
 	private readonly IEventBus _eventBus;
 	private readonly ConcurrentDictionary<(ConsumerId ConsumerId, string ResourceTarget), LockEntry> _locks = new();
 
@@ -51,16 +46,27 @@ public sealed class HumanFirstConflictManager : IConflictManager
 				return existing;
 			});
 
-		await PublishAsync(acquired ? "LockAcquired" : "LockConflict", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
+		try
+		{
+			await PublishAsync(acquired ? "LockAcquired" : "LockConflict", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
+		}
+		catch when (acquired)
+		{
+			// The caller never learns of this lock, so it would block others until it expired.
+			_locks.TryRemove(KeyValuePair.Create(key, requested));
+			throw;
+		}
 		return acquired;
 	}
 
-	public async System.Threading.Tasks.Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, System.Threading.CancellationToken cancellationToken)
+	public async System.Threading.Tasks.Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, System.Threading.CancellationToken cancellationToken)
 	{
-		// Removes the lock whoever holds it. The release event is published even when no lock
-		// existed.
-		_locks.TryRemove((consumerId, resourceTarget), out _);
-		await PublishAsync("LockReleased", consumerId, resourceTarget, _systemOperatorId, cancellationToken).ConfigureAwait(false);
+		// Removes the lock only while the releasing operator holds it: one that lapsed and was taken
+		// over stays with its new holder. The release event is published even when no lock existed.
+		var key = (consumerId, resourceTarget);
+		if (_locks.TryGetValue(key, out var held) && held.OperatorId == operatorId)
+			_locks.TryRemove(KeyValuePair.Create(key, held));
+		await PublishAsync("LockReleased", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
 	}
 
 	public IReadOnlyList<ConflictLockStatus> GetStatus()

@@ -19,8 +19,6 @@ public sealed class InMemoryConflictManager(
     IConflictStrategy? strategy = null,
     ILogger<InMemoryConflictManager>? logger = null) : IConflictManager
 {
-    private static readonly OperatorId _systemOperatorId = new("conflict-manager");
-
     private readonly ILogger _logger = logger ?? NullLogger<InMemoryConflictManager>.Instance;
     private readonly ConcurrentDictionary<(ConsumerId ConsumerId, string ResourceTarget), LockEntry> _locks = new();
 
@@ -41,14 +39,25 @@ public sealed class InMemoryConflictManager(
 
         if (!acquired)
             _logger.LogInformation("Lock on {ConsumerId}/{ResourceTarget} refused to {OperatorId}: {HolderId} holds it", consumerId, resourceTarget, operatorId, held.OperatorId);
-        await PublishAsync(acquired ? "LockAcquired" : "LockConflict", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await PublishAsync(acquired ? "LockAcquired" : "LockConflict", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
+        }
+        catch when (acquired)
+        {
+            // The caller never learns of this lock, so it would block others until it expired.
+            _locks.TryRemove(KeyValuePair.Create((consumerId, resourceTarget), requested));
+            throw;
+        }
         return acquired;
     }
 
-    public async Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken)
+    public async Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, CancellationToken cancellationToken)
     {
-        _locks.TryRemove((consumerId, resourceTarget), out _);
-        await PublishAsync("LockReleased", consumerId, resourceTarget, _systemOperatorId, cancellationToken).ConfigureAwait(false);
+        // Only the holder's release removes the lock; one taken over since stays with its new holder.
+        if (_locks.TryGetValue((consumerId, resourceTarget), out var held) && held.OperatorId == operatorId)
+            _locks.TryRemove(KeyValuePair.Create((consumerId, resourceTarget), held));
+        await PublishAsync("LockReleased", consumerId, resourceTarget, operatorId, cancellationToken).ConfigureAwait(false);
     }
 
     public IReadOnlyList<ConflictLockStatus> GetStatus()

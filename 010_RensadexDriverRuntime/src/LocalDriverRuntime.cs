@@ -72,7 +72,7 @@ public sealed class LocalDriverRuntime : ILocalDriverRuntime, IRegisteredDriverC
         (IDriver driver, IDriverContext context) =
             await _driverFactory.CreateAsync(driverId, cancellationToken).ConfigureAwait(false);
         // If initialisation fails the driver is never added to the map, so a later load can retry;
-        // the failed instance is not shut down here.
+        // the failed instance is shut down, so what it acquired is released, and its error is the one thrown.
         try
         {
             await driver.InitializeAsync(context, cancellationToken).ConfigureAwait(false);
@@ -80,6 +80,7 @@ public sealed class LocalDriverRuntime : ILocalDriverRuntime, IRegisteredDriverC
         catch (Exception exception)
         {
             _logger.LogError(exception, "Driver {DriverId} failed to initialize", driverId);
+            await driver.ShutdownAsync(CancellationToken.None).ContinueWith(_ => { }, TaskScheduler.Default).ConfigureAwait(false);
             throw;
         }
 

@@ -68,6 +68,11 @@ public sealed class DriverExecutionFabric : IExecutionFabric
                 $"Execution of plan for command '{plan.CommandId}' timed out after {plan.Strategy.Timeout}.",
                 DateTimeOffset.UtcNow);
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The caller's cancellation ends the plan; it is not a failure to retry.
+            throw;
+        }
         catch (Exception ex)
         {
             // Errors become a Fail result, which the retry loop may run again.

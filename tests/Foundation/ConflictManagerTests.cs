@@ -1,4 +1,7 @@
+using Rensadex.CommandPipeline;
 using Rensadex.ConflictManager;
+using Rensadex.Contracts.Core;
+using Rensadex.Contracts.Drivers;
 using Rensadex.Contracts.Events;
 using Rensadex.Contracts.Messaging;
 using Rensadex.Contracts.Primitives;
@@ -12,6 +15,7 @@ public class ConflictManagerTests
         public List<string> Types { get; } = [];
         public ValueTask PublishAsync(EventEnvelope domainEvent, CancellationToken cancellationToken)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             Types.Add(domainEvent.EventType);
             return ValueTask.CompletedTask;
         }
@@ -45,7 +49,7 @@ public class ConflictManagerTests
         await manager.TryAcquireLockAsync(Consumer, "a", human, OperatorKind.Human, Ttl, default);
         await manager.TryAcquireLockAsync(Consumer, "b", human, OperatorKind.Human, TimeSpan.Zero, default);
         await manager.TryAcquireLockAsync(Consumer, "c", human, OperatorKind.Human, Ttl, default);
-        await manager.ReleaseLockAsync(Consumer, "c", default);
+        await manager.ReleaseLockAsync(Consumer, "c", human, default);
 
         var other = new OperatorId("other");
         Assert.True(await manager.TryAcquireLockAsync(Consumer, "a", human, OperatorKind.Human, Ttl, default));
@@ -74,7 +78,26 @@ public class ConflictManagerTests
 
         Assert.Equal(expected, await manager.TryAcquireLockAsync(Consumer, "fader/1", new OperatorId("second"), challenger, Ttl, default));
         Assert.Equal(expected ? "LockAcquired" : "LockConflict", bus.Types[^1]);
-        await manager.ReleaseLockAsync(Consumer, "fader/1", default);
+        await manager.ReleaseLockAsync(Consumer, "fader/1", new OperatorId(expected ? "second" : "first"), default);
         Assert.True(await manager.TryAcquireLockAsync(Consumer, "fader/1", new OperatorId("third"), OperatorKind.Automation, Ttl, default));
+    }
+
+    [Fact]
+    public async Task A_release_frees_the_lock_only_for_its_holder_and_a_command_cancelled_after_it_ran_keeps_its_result()
+    {
+        foreach (var manager in new IConflictManager[] { new HumanFirstConflictManager(new RecordingBus()), new InMemoryConflictManager(new RecordingBus()) })
+        {
+            // An automation's lock is taken over by a human; the automation's late release leaves it with the human.
+            await manager.TryAcquireLockAsync(Consumer, "fader/2", new OperatorId("automation"), OperatorKind.Automation, Ttl, default);
+            await manager.TryAcquireLockAsync(Consumer, "fader/2", new OperatorId("human"), OperatorKind.Human, Ttl, default);
+            await manager.ReleaseLockAsync(Consumer, "fader/2", new OperatorId("automation"), default);
+            Assert.Equal("human", Assert.Single(manager.GetStatus()).OperatorId.Value);
+
+            using var cancel = new CancellationTokenSource();
+            var executed = new DriverResult(DriverResultStatus.Succeeded, 1.0, null, DateTimeOffset.UtcNow);
+            var command = CommandPipelineTests.Command("fader/3", "key-3", dryRun: false);
+            Assert.Same(executed, await new ConflictMiddleware(manager).InvokeAsync(command, (_, _) => { cancel.Cancel(); return Task.FromResult(executed); }, cancel.Token));
+            Assert.DoesNotContain(manager.GetStatus(), l => l.ResourceTarget == "fader/3");
+        }
     }
 }

@@ -57,7 +57,7 @@ public sealed class CommandLineTests
     {
         public Task<bool> TryAcquireLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, OperatorKind operatorKind, TimeSpan timeToLive, CancellationToken cancellationToken) => Task.FromResult(true);
 
-        public Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, CancellationToken cancellationToken) => Task.CompletedTask;
 
         public IReadOnlyList<ConflictLockStatus> GetStatus() => [];
     }

@@ -7,7 +7,8 @@ public interface IConflictManager
 {
     Task<bool> TryAcquireLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, OperatorKind operatorKind, TimeSpan timeToLive, CancellationToken cancellationToken);
 
-    Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, CancellationToken cancellationToken);
+    /// <summary>Releases the lock while the operator still holds it; a lock another operator has taken since stays.</summary>
+    Task ReleaseLockAsync(ConsumerId consumerId, string resourceTarget, OperatorId operatorId, CancellationToken cancellationToken);
 
     /// <summary>The locks held now, expired ones left out.</summary>
     IReadOnlyList<ConflictLockStatus> GetStatus();

@@ -25,7 +25,7 @@ public sealed class ConflictManagerSpec
         Rule(Acquire("human-a", OperatorKind.Human), "a human takes a lock over from an automation");
         Rule(!Acquire("automation-a", OperatorKind.Automation), "an automation does not take a human's lock");
         Rule(!Acquire("human-b", OperatorKind.Human), "a human does not take another human's lock");
-        locks.ReleaseLockAsync(consumer, "mixer/fader/1", CancellationToken.None).GetAwaiter().GetResult();
+        locks.ReleaseLockAsync(consumer, "mixer/fader/1", new OperatorId("human-a"), CancellationToken.None).GetAwaiter().GetResult();
         Rule(Acquire("automation-b", OperatorKind.Automation), "a released resource is free again");
 
         var ledger = new ConflictLedger(EnforcementMode.AllowWithDegradation);
