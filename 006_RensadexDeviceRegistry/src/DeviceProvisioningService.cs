@@ -201,9 +201,7 @@ public sealed class DeviceProvisioningService
 
         if (profile is not null)
         {
-            // Lifecycle goes back to Configuring during the test even when the flow comes from
-            // reconnect, which set Validating.
-            _registry.SetLifecycle(deviceId, DeviceLifecycle.Configuring);
+            _registry.SetLifecycle(deviceId, DeviceLifecycle.Validating);
             validationResult = await _validationService.ValidateAsync(profile, cancellationToken)
                 .ConfigureAwait(false);
 

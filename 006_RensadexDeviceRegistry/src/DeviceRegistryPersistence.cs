@@ -163,12 +163,13 @@ public sealed class DeviceRegistryPersistence : IDeviceRegistryStore, IDeviceRun
             LastError: dto.LastError,
             IsReachable: false);
 
-        // A profile is rebuilt only when a friendly name, location or role was saved. When all
-        // three are null, the record gets no profile, and any saved tags or description are not
-        // restored.
+        // A profile is rebuilt when any of its fields was saved: a friendly name, location, role,
+        // tags or a description.
         DeviceProfile? profile = dto.FriendlyName is not null
             || dto.Location is not null
             || dto.Role is not null
+            || dto.Tags is { Count: > 0 }
+            || dto.Description is not null
             ? new DeviceProfile(
                 id,
                 dto.FriendlyName,

@@ -68,10 +68,13 @@ public sealed class DeviceScanEngine : IScanProgress
                 .ToDictionary(r => r.Fingerprint.Value, r => r.Id);
         }
 
-        // Build a set of fingerprints known before this scan (for detecting removals)
+        // The fingerprints known before this scan, with the provider that found each (for detecting removals)
         var knownBefore = _registry.GetAll()
-            .Select(r => r.Fingerprint.Value)
-            .ToHashSet();
+            .DistinctBy(r => r.Fingerprint.Value)
+            .ToDictionary(r => r.Fingerprint.Value, r => r.Discovery.ProviderName);
+
+        // Providers that did not finish their scan (threw, or were cut off by cancellation).
+        var unfinished = _providers.Select(p => p.ProviderName).ToHashSet();
 
         // Fingerprints that providers report more than once in a scan collapse here, so the
         // absence check below compares distinct devices.
@@ -92,6 +95,7 @@ public sealed class DeviceScanEngine : IScanProgress
                     _registry.RegisterOrRefresh(device);
                     seenThisScan.Add(device.Fingerprint.Value);
                 }
+                unfinished.Remove(provider.ProviderName);
             }
             catch (OperationCanceledException)
             {
@@ -107,11 +111,11 @@ public sealed class DeviceScanEngine : IScanProgress
         }
 
         // Mark previously-known devices that were not seen as Disconnected
-        foreach (var fingerprint in knownBefore)
+        foreach (var (fingerprint, providerName) in knownBefore)
         {
-            // A device whose provider threw or was skipped by cancellation is not in this set, so
-            // it is marked absent as well.
-            if (!seenThisScan.Contains(fingerprint))
+            // A device whose provider threw or was skipped by cancellation was not looked for, so
+            // it is not marked absent.
+            if (!seenThisScan.Contains(fingerprint) && !unfinished.Contains(providerName))
                 _registry.MarkAbsent(new DeviceFingerprint(fingerprint));
         }
 
@@ -176,9 +180,15 @@ public sealed class DeviceScanEngine : IScanProgress
         {
             while (!cts.Token.IsCancellationRequested)
             {
-                // An exception here ends the loop for good. The task is never observed, so the
-                // failure is not seen by the caller.
-                await ScanAsync(cts.Token).ConfigureAwait(false);
+                // A pass that fails (the node is paused, say) is skipped; the loop goes on.
+                try
+                {
+                    await ScanAsync(cts.Token).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (!cts.Token.IsCancellationRequested)
+                {
+                    Console.Error.WriteLine($"[DeviceScanEngine] Periodic scan failed: {ex.Message}");
+                }
                 await Task.Delay(TimeSpan.FromSeconds(intervalSeconds), cts.Token).ConfigureAwait(false);
             }
         }, cts.Token);

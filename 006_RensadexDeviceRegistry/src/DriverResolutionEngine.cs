@@ -80,13 +80,12 @@ public sealed class DriverResolutionEngine
             .ThenByDescending(c => c.Manifest.Priority)
             .ToList();
 
-        var traceEntries = scored.Select(c => c.ToTraceEntry(_policy.MinimumConfidence)).ToList();
+        // Confidence is the share of the best possible score (every weight matched), so a weak
+        // match stays below the minimum confidence.
+        var maxScore = MaxPossibleScore;
+        var traceEntries = scored.Select(c => c.ToTraceEntry(_policy.MinimumConfidence, maxScore)).ToList();
 
         var winner = scored[0];
-        // Because scored is sorted descending, maxScore equals the winner's score and confidence
-        // is 1.0 whenever it is above zero. It is 0 only when every score is 0, so only that case
-        // reaches the no-match path.
-        var maxScore = scored.Max(c => c.RawScore);
         var confidence = Normalise(winner.RawScore, maxScore);
 
         if (confidence < _policy.MinimumConfidence)
@@ -120,7 +119,7 @@ public sealed class DriverResolutionEngine
     public Task<DriverResolutionPlan> ResolveDeviceAsync(DeviceRecord device)
     {
         var result = Resolve(device.Id, device.Discovery);
-        var maxScore = result.Trace.Count > 0 ? result.Trace.Max(c => c.Score) : 0;
+        var maxScore = MaxPossibleScore;
         var candidates = result.Trace.Select(c => new DriverPlanCandidate(
             c.DriverId, PackageOf(c.DriverId), c.Score, Math.Round(Normalise(c.Score, maxScore), 3),
             c.DriverId == result.DriverId,
@@ -193,6 +192,9 @@ public sealed class DriverResolutionEngine
     public IReadOnlyDictionary<string, IReadOnlyList<string>> GetMatrixSnapshot() =>
         _manifests.Values.OrderBy(m => m.DriverId.Value, StringComparer.Ordinal)
             .ToDictionary(m => m.DriverId.Value, m => (IReadOnlyList<string>)m.ConnectionTypes.Select(type => type.ToString()).ToList());
+
+    private double MaxPossibleScore =>
+        _policy.VendorMatchWeight + _policy.ModelMatchWeight + _policy.ProtocolMatchWeight + _policy.ConnectionTypeMatchWeight;
 
     private string? PackageOf(DriverId driverId) => _manifests.GetValueOrDefault(driverId.Value)?.PackageId;
 
@@ -286,11 +288,8 @@ public sealed class DriverResolutionEngine
         string? MatchedVendorRule,
         string? MatchedModelRule)
     {
-        /// <summary>
-        /// Rejection compares the raw score with the confidence threshold, not the normalised
-        /// value, so its flags can differ from the decision in Resolve.
-        /// </summary>
-        public DriverResolutionCandidate ToTraceEntry(double minConfidence) => new(
+        /// <summary>Rejection compares the candidate's confidence with the threshold, as Resolve does.</summary>
+        public DriverResolutionCandidate ToTraceEntry(double minConfidence, double maxScore) => new(
             DriverId: Manifest.DriverId,
             Score: Math.Round(RawScore, 4),
             VendorMatch: VendorMatch,
@@ -299,8 +298,8 @@ public sealed class DriverResolutionEngine
             ConnectionTypeMatch: ConnectionMatch,
             MatchedVendorRule: MatchedVendorRule,
             MatchedModelRule: MatchedModelRule,
-            Eliminated: RawScore < minConfidence,
-            EliminationReason: RawScore < minConfidence
+            Eliminated: Normalise(RawScore, maxScore) < minConfidence,
+            EliminationReason: Normalise(RawScore, maxScore) < minConfidence
                 ? $"Score {RawScore:F2} below minimum {minConfidence:F2}"
                 : null);
     }

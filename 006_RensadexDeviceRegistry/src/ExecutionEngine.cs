@@ -72,6 +72,11 @@ public sealed class ExecutionEngine : IRuntimeSubsystem
             if (_loop is not null)
                 try { await _loop.WaitAsync(TimeSpan.FromSeconds(5), cancellationToken); } catch (OperationCanceledException) { }
         }
+
+        // Commands the engine will not run now are cancelled, so their callers do not wait for ever.
+        foreach (var executionId in _pendingResults.Keys)
+            if (_pendingResults.TryRemove(executionId, out var pending))
+                pending.TrySetCanceled();
     }
 
     // -------------------------------------------------------------------------
@@ -128,8 +133,17 @@ public sealed class ExecutionEngine : IRuntimeSubsystem
         await foreach (var session in _queue.DequeueAllAsync(token))
         {
             // Each session runs on its own task and is not awaited, so commands run concurrently,
-            // even for the same device, and the loop keeps dequeuing.
-            _ = Task.Run(() => RunSessionAsync(session, token), token);
+            // even for the same device, and the loop keeps dequeuing. A dequeued session always
+            // runs, and one that throws (a subscriber or the event log) hands its error to the caller.
+            _ = Task.Run(async () =>
+            {
+                try { await RunSessionAsync(session, token).ConfigureAwait(false); }
+                catch (Exception ex)
+                {
+                    if (_pendingResults.TryRemove(session.Command.ExecutionId, out var pending))
+                        pending.TrySetException(ex);
+                }
+            });
         }
     }
 

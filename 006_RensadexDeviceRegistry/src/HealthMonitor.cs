@@ -75,11 +75,12 @@ public sealed class HealthMonitor : IRuntimeSubsystem
 
         if (isDegradedStatus || isHighLatency || result.Warnings.Count > 0)
         {
-            // When degradation comes only from warnings, the reason still quotes the latency text
-            // even if latency is under the threshold.
+            // When degradation comes only from warnings, the reason is the warnings.
             var reason = isDegradedStatus
                 ? result.DiagnosticMessage ?? "Driver reported degraded state."
-                : $"Latency {result.LatencyMs:F0} ms exceeds threshold ({DegradedLatencyThresholdMs:F0} ms).";
+                : isHighLatency
+                    ? $"Latency {result.LatencyMs:F0} ms exceeds threshold ({DegradedLatencyThresholdMs:F0} ms)."
+                    : string.Join("; ", result.Warnings);
 
             // Degradation is reported only from Online or Operational; sessions in other states
             // get no event, but the method still returns without treating the probe as healthy.

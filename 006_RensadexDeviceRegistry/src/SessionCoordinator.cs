@@ -103,10 +103,10 @@ public sealed class SessionCoordinator
         LogEvent(deviceId, SessionEventCategory.Recovery, SessionEventSeverity.Error,
             $"Device unreachable — scheduling reconnect. Reason: {reason}");
 
-        // The reconnect is scheduled before the Reconnecting state is set, so a very fast result
-        // can be overwritten by this later SetLifecycle.
-        _reconnectEngine.ScheduleReconnect(deviceId);
+        // Reconnecting is set before the reconnect is scheduled, so a very fast result is not
+        // overwritten by it.
         _registry.SetLifecycle(deviceId, DeviceLifecycle.Reconnecting);
+        _reconnectEngine.ScheduleReconnect(deviceId);
     }
 
     private void HandleSessionTerminated(DeviceId deviceId)

@@ -17,6 +17,12 @@ public class DeviceRegistryTests
         var record = Assert.Single(f.Registry.GetAll());
         Assert.Equal(DeviceLifecycle.Discovered, record.State.Lifecycle);
 
+        // A provider that fails to scan does not show its devices gone.
+        provider.Fails = true;
+        await scan.ScanAsync();
+        Assert.Equal(DeviceLifecycle.Discovered, f.Registry.TryGet(record.Id)!.State.Lifecycle);
+
+        provider.Fails = false;
         provider.Devices.Clear();
         await scan.ScanAsync();
         var lost = f.Registry.TryGet(record.Id)!;
@@ -32,12 +38,17 @@ public class DeviceRegistryTests
         var id = f.Add();
         f.Registry.Manage(id, DeviceProfile.Empty(id) with { FriendlyName = "FOH", Tags = ["main"] });
         f.Registry.SetResolvedDriver(id, DeviceFixture.Driver);
-        await new DeviceScanEngine(f.Registry, [new ListProvider(DeviceFixture.Device("sn1"))], persistence, f.Registry).ScanAsync();
+        var spare = f.Add("sn2");
+        f.Registry.Manage(spare, DeviceProfile.Empty(spare) with { Tags = ["spare"], Description = "backup desk" });
+        await new DeviceScanEngine(f.Registry, [new ListProvider(DeviceFixture.Device("sn1"), DeviceFixture.Device("sn2"))], persistence, f.Registry).ScanAsync();
 
         var restored = new InMemoryDeviceRegistry();
         persistence.Restore(restored);
 
-        var record = Assert.Single(restored.GetAll());
+        // A profile with only tags and a description comes back too.
+        Assert.Equal(["spare"], restored.TryGet(spare)!.Profile.Tags);
+        Assert.Equal("backup desk", restored.TryGet(spare)!.Profile.Description);
+        var record = restored.TryGet(id)!;
         Assert.Equal(id, record.Id);
         Assert.Equal(DeviceLifecycle.Managed, record.State.Lifecycle);
         Assert.Equal("FOH (Acme X1)", record.DisplayName);
@@ -117,5 +128,61 @@ public class DeviceRegistryTests
         Assert.Equal(1, session.Metrics.CommandsDispatched);
         Assert.Contains(log.GetEntries(id), e => e.Category == SessionEventCategory.Execution && e.Message.Contains("'echo' completed"));
         Assert.Equal(ExecutionState.Failed, unsupported.State);
+    }
+
+    [Fact]
+    public async Task The_periodic_scan_goes_on_after_a_pass_the_paused_node_refused()
+    {
+        using var f = new DeviceFixture();
+        var pause = new Rensadex.Node.Core.Coordination.NodePauseGuard();
+        pause.Pause();
+        var scan = new DeviceScanEngine(f.Registry, [new ListProvider(DeviceFixture.Device("sn1"))],
+            new DeviceRegistryPersistence(Path.Combine(f.Dir, "rensadex-devices.json")), f.Registry, pauseGuard: pause);
+
+        await using (scan.StartPeriodicScan(intervalSeconds: 1))
+        {
+            await Task.Delay(300);
+            pause.Resume();
+            for (var wait = 0; wait < 50 && f.Registry.GetAll().Count == 0; wait++)
+                await Task.Delay(100);
+        }
+        Assert.Single(f.Registry.GetAll());
+    }
+
+    [Fact]
+    public void A_driver_matching_only_on_connection_type_is_not_resolved()
+    {
+        var resolution = new DriverResolutionEngine(DriverResolutionPolicy.Default);
+        resolution.RegisterManifest(DriverManifest.Simple(DeviceFixture.Driver, "1.0", DriverCategory.Audio,
+            ["Other"], ["Y"], [], [ConnectionType.Usb], requiresConfiguration: false));
+        var device = DeviceFixture.Device("sn1") with { Metadata = DeviceMetadata.From(new Dictionary<string, string> { ["connectionType"] = "Usb" }) };
+
+        var result = resolution.Resolve(new Rensadex.Contracts.Primitives.DeviceId("d1"), device);
+        Assert.False(result.Resolved);
+        Assert.True(Assert.Single(result.Trace).Eliminated);
+    }
+
+    [Fact]
+    public async Task Execution_engine_never_leaves_a_caller_waiting()
+    {
+        using var f = new DeviceFixture();
+        var id = f.Add();
+        f.Registry.SetResolvedDriver(id, DeviceFixture.Driver);
+        f.Profiles.Save(ConnectionProfile.FromWizardAnswers(id, DeviceFixture.Driver, new Dictionary<string, string> { ["host"] = "127.0.0.1" }));
+        f.Sessions.OpenSession(id, DeviceFixture.Driver);
+        ExecutionEngine Engine() => new(f.Registry, f.Sessions, f.Profiles, new CommandCatalog(), new ExecutionQueue(), new SessionEventLog(), [new EchoHandler()]);
+
+        // A subscriber that throws in the worker: the caller gets the error.
+        var engine = Engine();
+        engine.ExecutionEventPublished += (_, e) => { if (e.Event is ExecutionRunning) throw new InvalidOperationException("subscriber failed"); };
+        await engine.StartAsync(default);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => engine.ExecuteAsync(DeviceCommand.Create(id, "echo")).WaitAsync(TimeSpan.FromSeconds(5)));
+        await engine.StopAsync(default);
+
+        // A command still queued when the engine stops is cancelled.
+        var stopped = Engine();
+        var queued = stopped.ExecuteAsync(DeviceCommand.Create(id, "echo"));
+        await stopped.StopAsync(default);
+        Assert.Equal(ExecutionState.Cancelled, (await queued.WaitAsync(TimeSpan.FromSeconds(5))).State);
     }
 }

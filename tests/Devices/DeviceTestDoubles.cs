@@ -37,11 +37,15 @@ internal sealed class DeviceFixture : IDisposable
 internal sealed class ListProvider(params DiscoveredDevice[] devices) : IDiscoveryProvider
 {
     public List<DiscoveredDevice> Devices { get; } = [.. devices];
-    public string ProviderName => "list";
+    /// <summary>When set, the scan throws before it finds anything.</summary>
+    public bool Fails { get; set; }
+    public string ProviderName => "test";
     public IReadOnlyList<ConnectionType> SupportedConnectionTypes => [ConnectionType.Usb];
 
     public async IAsyncEnumerable<DiscoveredDevice> ScanAsync([EnumeratorCancellation] CancellationToken cancellationToken)
     {
+        if (Fails)
+            throw new IOException("bus error");
         foreach (var device in Devices.ToList())
         {
             await Task.Yield();

@@ -12,7 +12,7 @@ public sealed record HealthProbeResult(
 {
     /// <summary>Creates a healthy probe result.</summary>
     public static HealthProbeResult Healthy(ProbeType probeType, double latencyMs, string? message = null) =>
-        new(true, HealthStatus.Healthy, probeType, latencyMs, message, [], DateTimeOffset.UtcNow);
+        new(true, HealthStatus.Healthy, probeType, latencyMs, message ?? string.Empty, [], DateTimeOffset.UtcNow);
 
     /// <summary>Creates a degraded probe result.</summary>
     public static HealthProbeResult Degraded(ProbeType probeType, double latencyMs, string reason, IReadOnlyList<string>? warnings = null) =>

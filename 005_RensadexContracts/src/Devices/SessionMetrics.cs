@@ -63,7 +63,7 @@ public sealed record SessionMetrics
 	public double CommandSuccessPercent =>
 		CommandsDispatched == 0
 			? 0.0
-			: (double) (CommandsDispatched - CommandsFailed) * 100.0 / CommandsDispatched;
+			: (double) (CommandsDispatched - CommandsFailed - CommandsTimedOut - CommandsCancelled) * 100.0 / CommandsDispatched;
 
 	/// <summary>Zero-value telemetry, including every per-session counter at zero and no timestamps.</summary>
 	public static SessionMetrics Empty => new();
