@@ -41,8 +41,10 @@ namespace Rensadex.DiscoveryProviders
                 var query = "SELECT * FROM Win32_PnPEntity WHERE " +
                             "(PNPClass = 'AudioEndpoint' OR PNPClass = 'Media' OR PNPClass = 'USB') AND Status = 'OK'";
                 using var searcher = new ManagementObjectSearcher(query);
-                foreach (ManagementObject mo in searcher.Get())
+                using var found = searcher.Get();
+                foreach (ManagementObject mo in found)
                 {
+                    using var owned = mo;
                     var name = mo["Name"]?.ToString();
                     var deviceId = mo["DeviceID"]?.ToString();
                     var pnpClass = mo["PNPClass"]?.ToString();

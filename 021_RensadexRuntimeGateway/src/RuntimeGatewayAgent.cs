@@ -71,6 +71,12 @@ public sealed class RuntimeGatewayAgent : IAsyncDisposable
                     JsonSerializer.Serialize(new { Token = _runtimeToken }, _jsonOptions)),
                 cancellationToken).ConfigureAwait(false);
 
+            if (State == GatewayConnectionState.Revoked)
+            {
+                // Revoked while connecting: the link this connect opened is closed again.
+                await DisconnectInternalAsync(CancellationToken.None).ConfigureAwait(false);
+                throw new InvalidOperationException("This Runtime's Gateway Token has been revoked; it cannot reconnect.");
+            }
             SetState(GatewayConnectionState.Online);
         }
         catch
@@ -114,8 +120,8 @@ public sealed class RuntimeGatewayAgent : IAsyncDisposable
     }
 
     /// <summary>
-    /// Only ExecuteCommand frames are acted on; all other kinds are dropped. Invalid JSON throws
-    /// out of the transport's receive loop.
+    /// Only ExecuteCommand frames are acted on; all other kinds are dropped. Invalid JSON throws;
+    /// the transport drops that frame and goes on receiving.
     /// </summary>
     private async Task OnFrameReceivedAsync(GatewayMessage message, CancellationToken cancellationToken)
     {
@@ -197,7 +203,9 @@ public sealed class RuntimeGatewayAgent : IAsyncDisposable
     {
         lock (_stateLock)
         {
-            _state = state;
+            // Revoked is final: a connect under way when the token was revoked does not undo it.
+            if (_state != GatewayConnectionState.Revoked)
+                _state = state;
         }
     }
 

@@ -29,8 +29,20 @@ public sealed class WebSocketGatewayTransport : IRuntimeGatewayTransport, IAsync
 
     public async Task ConnectAsync(CancellationToken cancellationToken)
     {
+        // A connection still open from before (a reconnect after a drop) is closed first.
+        if (_socket is not null)
+            await DisconnectAsync(cancellationToken).ConfigureAwait(false);
+
         var socket = _webSocketFactory();
-        await socket.ConnectAsync(_endpoint, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await socket.ConnectAsync(_endpoint, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
 
         _socket = socket;
         _receiveLoopCts = new CancellationTokenSource();
@@ -53,11 +65,11 @@ public sealed class WebSocketGatewayTransport : IRuntimeGatewayTransport, IAsync
         {
             try
             {
-                // Awaited so the old loop has stopped before the socket is disposed; only
-                // cancellation is caught here.
+                // Awaited so the old loop has stopped before the socket is disposed; a loop that
+                // ended on a network error ends here too, and the socket is still disposed.
                 await _receiveLoop.ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
             }
         }
@@ -127,11 +139,17 @@ public sealed class WebSocketGatewayTransport : IRuntimeGatewayTransport, IAsync
                 continue;
             }
 
-            // Handlers are awaited one after another, so a slow handler delays every later frame,
-            // and one that throws ends the loop.
+            // Handlers are awaited one after another, so a slow handler delays every later frame;
+            // one that throws (on a malformed payload, say) loses that frame only.
             foreach (var subscriber in _subscribers.Values)
             {
-                await subscriber(message, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await subscriber(message, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception) when (!cancellationToken.IsCancellationRequested)
+                {
+                }
             }
         }
     }

@@ -43,11 +43,11 @@ public sealed class OscUdpTransport : ManagedTransport
         {
             try
             {
-                // Waits for the loop to finish before disposing. Faults other than cancellation
-                // propagate from here.
+                // Waits for the loop to finish before disposing; a loop that ended on a socket error
+                // ends here too, and the transport still closes.
                 await _receiveLoop.ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
             }
         }
@@ -91,8 +91,14 @@ public sealed class OscUdpTransport : ManagedTransport
                 TransportPriority.Normal,
                 result.RemoteEndPoint.ToString());
             // Awaiting each dispatch before the next receive means datagrams reach handlers one at
-            // a time, in arrival order.
-            await base.DispatchReceivedAsync(message, cancellationToken).ConfigureAwait(false);
+            // a time, in arrival order; a handler that throws loses that datagram only.
+            try
+            {
+                await base.DispatchReceivedAsync(message, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+            }
         }
     }
 }

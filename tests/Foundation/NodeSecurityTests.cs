@@ -1,3 +1,4 @@
+using Rensadex.Node.Core.Coordination;
 using Rensadex.Node.Core.Lifecycle;
 using Rensadex.Node.Security.Authentication;
 using Rensadex.Node.Security.Credentials;
@@ -20,6 +21,48 @@ public class NodeSecurityTests
 
         Assert.Equal(NodeState.Connected, machine.State);
         Assert.Equal([NodeState.Connecting, NodeState.Connected], seen);
+    }
+
+    [Fact]
+    public async Task The_gateway_link_brings_the_node_to_operational_and_leaves_a_paused_one_paused()
+    {
+        var machine = new NodeStateMachine();
+        var coordinator = new NodeCoordinator(machine, new NodePauseGuard(), null!);
+        // The first heartbeat before the link was marked connected: the node still becomes operational.
+        coordinator.MarkOperational();
+        Assert.Equal(NodeState.Operational, machine.State);
+
+        await coordinator.PauseAsync("break");
+        // A reconnect of the link while paused changes nothing.
+        coordinator.MarkConnecting();
+        coordinator.MarkConnecting();
+        coordinator.MarkConnected();
+        Assert.Equal(NodeState.Paused, machine.State);
+    }
+
+    [Fact]
+    public async Task A_second_migration_keeps_the_secrets_the_first_one_stored()
+    {
+        var store = new FileFallbackCredentialStore(Path.Combine(Path.GetTempPath(), $"vault-{Guid.NewGuid():N}"));
+        var file = Path.Combine(Path.GetTempPath(), $"drivers-{Guid.NewGuid():N}.json");
+        var migration = new Rensadex.Node.Security.Migration.SecretMigrationService(store);
+        await File.WriteAllTextAsync(file, """{ "drivers": [ { "id": "obs", "password": "first" } ] }""");
+        await migration.MigrateFileAsync(file, "drivers");
+
+        // A password added to the file later is migrated under a key of its own.
+        var drivers = System.Text.Json.Nodes.JsonNode.Parse(await File.ReadAllTextAsync(file))!;
+        drivers["drivers"]!.AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["id"] = "x32", ["password"] = "second" });
+        await File.WriteAllTextAsync(file, drivers.ToJsonString());
+        await migration.MigrateFileAsync(file, "drivers");
+
+        var migrated = System.Text.Json.Nodes.JsonNode.Parse(await File.ReadAllTextAsync(file))!["drivers"]!.AsArray();
+        var secrets = new List<string?>();
+        foreach (var driver in migrated)
+        {
+            Assert.True(CredentialRef.TryParse(driver!["password"]!.ToString(), out var reference));
+            secrets.Add(await store.GetAsync(reference.Key));
+        }
+        Assert.Equal(["first", "second"], secrets);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Rensadex.Contracts.Transports;
 using Rensadex.Transport.OSC;
 using Rensadex.TransportFramework;
@@ -39,5 +41,33 @@ public class TransportTests
             order.Add(next.Destination);
 
         Assert.Equal(["realtime", "high", "normal-1", "normal-2", "low"], order);
+    }
+
+    [Fact]
+    public async Task Osc_transport_goes_on_receiving_after_a_handler_fails_on_a_datagram()
+    {
+        int port;
+        using (var probe = new UdpClient(0)) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var transport = new OscUdpTransport(new IPEndPoint(IPAddress.Loopback, 9), port);
+        var received = new List<string>();
+        transport.Subscribe((message, _) =>
+        {
+            var address = OscCodec.Decode(message.Payload.Span).Address;
+            received.Add(address);
+            if (address == "/bad") throw new FormatException("handler failed");
+            return Task.CompletedTask;
+        });
+        await transport.ConnectAsync(default);
+
+        using var sender = new UdpClient();
+        foreach (var address in new[] { "/bad", "/good" })
+        {
+            var packet = OscCodec.Encode(new OscMessage(address, []));
+            await sender.SendAsync(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, port));
+        }
+        for (var wait = 0; wait < 50 && received.Count < 2; wait++)
+            await Task.Delay(100);
+        await transport.DisconnectAsync(default);
+        Assert.Equal(["/bad", "/good"], received);
     }
 }

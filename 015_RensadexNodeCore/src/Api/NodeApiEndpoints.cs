@@ -56,19 +56,34 @@ public static class NodeApiEndpoints
             }
         });
 
-        group.MapPost("/restart", (NodeCoordinator coordinator) =>
+        group.MapPost("/restart", (NodeCoordinator coordinator, Lifecycle.NodeStateMachine stateMachine) =>
         {
+            if (RefusedStop(stateMachine) is { } refused)
+                return refused;
             _ = Task.Run(() => coordinator.RestartAsync(CancellationToken.None));
             return Results.Accepted("/node/status", new { restarting = true });
         });
 
-        group.MapPost("/shutdown", (NodeCoordinator coordinator) =>
+        group.MapPost("/shutdown", (NodeCoordinator coordinator, Lifecycle.NodeStateMachine stateMachine) =>
         {
+            if (RefusedStop(stateMachine) is { } refused)
+                return refused;
             _ = Task.Run(() => coordinator.ShutdownAsync(CancellationToken.None));
             return Results.Accepted("/node/status", new { shuttingDown = true });
         });
 
         return app;
+    }
+
+    /// <summary>
+    /// A restart or shutdown first goes to Stopping, which some states (Connecting, say) do not
+    /// allow: the client hears so, as for pause and resume, rather than an Accepted that does nothing.
+    /// </summary>
+    private static IResult? RefusedStop(Lifecycle.NodeStateMachine stateMachine)
+    {
+        try { Lifecycle.NodeTransitionGuard.Validate(stateMachine.State, Lifecycle.NodeState.Stopping); }
+        catch (Lifecycle.NodeInvalidTransitionException ex) { return Results.Conflict(new { error = ex.Message }); }
+        return null;
     }
 }
 

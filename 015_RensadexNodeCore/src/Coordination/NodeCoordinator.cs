@@ -28,11 +28,10 @@ public sealed class NodeCoordinator
     /// </summary>
     public void MarkOperational()
     {
-        var state = _stateMachine.State;
-        if (state is NodeState.Starting or NodeState.Connecting or NodeState.Connected)
-        {
-            _stateMachine.TryTransition(state, NodeState.Operational);
-        }
+        // From Starting or Connecting the node passes through the states the transition guard
+        // wants on the way; from any other state nothing changes.
+        foreach (var (from, to) in new[] { (NodeState.Starting, NodeState.Connecting), (NodeState.Connecting, NodeState.Connected), (NodeState.Connected, NodeState.Operational) })
+            _stateMachine.TryTransition(from, to);
     }
 
     /// <summary>
@@ -40,7 +39,10 @@ public sealed class NodeCoordinator
     /// </summary>
     public void MarkConnecting()
     {
-        _stateMachine.TryTransition(_stateMachine.State, NodeState.Connecting);
+        // Best-effort: from a state the guard does not leave for Connecting (already Connecting,
+        // Paused, Error) nothing changes.
+        try { _stateMachine.TryTransition(_stateMachine.State, NodeState.Connecting); }
+        catch (NodeInvalidTransitionException) { }
     }
 
     /// <summary>
@@ -48,7 +50,9 @@ public sealed class NodeCoordinator
     /// </summary>
     public void MarkConnected()
     {
-        _stateMachine.TryTransition(_stateMachine.State, NodeState.Connected);
+        // Best-effort, as MarkConnecting: a paused node stays paused.
+        try { _stateMachine.TryTransition(_stateMachine.State, NodeState.Connected); }
+        catch (NodeInvalidTransitionException) { }
     }
 
     /// <summary>

@@ -25,6 +25,8 @@ public sealed class LocalAccessTokenService
     /// until restart.
     /// </summary>
     private string? _cachedToken;
+    /// <summary>Serialises the first creation, so concurrent first requests share one token.</summary>
+    private readonly SemaphoreSlim _createLock = new(1, 1);
 
     private readonly NodeIdentity? _identity;
 
@@ -60,19 +62,30 @@ public sealed class LocalAccessTokenService
         if (_cachedToken is not null)
             return _cachedToken;
 
-        // An empty stored value is treated as absent and replaced with a new token.
-        var existing = await _credentialStore.GetAsync(CredentialKey, cancellationToken);
-        if (!string.IsNullOrEmpty(existing))
+        await _createLock.WaitAsync(cancellationToken);
+        try
         {
-            _cachedToken = existing;
-            return existing;
-        }
+            if (_cachedToken is not null)
+                return _cachedToken;
 
-        // 32 random bytes encode to a 44-character base64 string.
-        var token = Convert.ToBase64String(_crypto.GenerateRandomBytes(32));
-        await _credentialStore.SetAsync(CredentialKey, token, cancellationToken);
-        _cachedToken = token;
-        return token;
+            // An empty stored value is treated as absent and replaced with a new token.
+            var existing = await _credentialStore.GetAsync(CredentialKey, cancellationToken);
+            if (!string.IsNullOrEmpty(existing))
+            {
+                _cachedToken = existing;
+                return existing;
+            }
+
+            // 32 random bytes encode to a 44-character base64 string.
+            var token = Convert.ToBase64String(_crypto.GenerateRandomBytes(32));
+            await _credentialStore.SetAsync(CredentialKey, token, cancellationToken);
+            _cachedToken = token;
+            return token;
+        }
+        finally
+        {
+            _createLock.Release();
+        }
     }
 
     public async Task<bool> ValidateAsync(string? presentedToken, CancellationToken cancellationToken = default)

@@ -110,10 +110,11 @@ public sealed class FileFallbackCredentialStore : ICredentialStore
             return await JsonSerializer.DeserializeAsync<Dictionary<string, string>>(stream, cancellationToken: ct)
                 ?? new Dictionary<string, string>();
         }
-        catch
+        catch (JsonException)
         {
             // A corrupt vault is treated as empty rather than crashing the
-            // node — the caller just won't find the expected key.
+            // node — the caller just won't find the expected key. A vault that cannot be read
+            // now (locked, an I/O error) fails the call, so no save replaces it with an empty one.
             return new Dictionary<string, string>();
         }
     }

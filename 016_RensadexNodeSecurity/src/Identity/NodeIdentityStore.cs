@@ -45,10 +45,11 @@ public sealed class NodeIdentityStore
                     return Save(existing.WithNewKeys());
             }
         }
-        catch
+        catch (JsonException)
         {
             // A corrupt identity file is treated as missing — identity is
-            // reissued rather than the node failing to start.
+            // reissued rather than the node failing to start. A file that cannot be read now
+            // fails the start instead of being replaced by a new identity.
         }
 
         return Save(NodeIdentity.Create(currentVersion));

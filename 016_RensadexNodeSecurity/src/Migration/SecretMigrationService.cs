@@ -81,7 +81,11 @@ public sealed class SecretMigrationService
                     && !string.IsNullOrEmpty(raw)
                     && !CredentialRef.TryParse(raw, out _))
                 {
-                    var reference = CredentialRef.For(scope, $"{propertyName}-{nextIndex()}");
+                    // An index already holding a secret (from an earlier run) is passed over, so no
+                    // stored secret that a reference points at is overwritten.
+                    CredentialRef reference;
+                    do reference = CredentialRef.For(scope, $"{propertyName}-{nextIndex()}");
+                    while (await _credentialStore.GetAsync(reference.Key, ct) is not null);
                     // The secret is stored before the field is replaced, so the reference written
                     // to the file always has a stored value.
                     await _credentialStore.SetAsync(reference.Key, raw, ct);

@@ -87,14 +87,14 @@ public sealed class DpapiCredentialStore : ICredentialStore
     private Dictionary<string, string> LoadIndex()
     {
         if (!File.Exists(_indexPath)) return new Dictionary<string, string>();
-        // An unreadable or invalid file, or JSON null, yields an empty index, so the next save
-        // replaces the file's contents.
+        // An invalid file, or JSON null, yields an empty index, so the next save replaces the
+        // file's contents; a file that cannot be read now fails the call instead.
         try
         {
             return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_indexPath), Json)
                    ?? new Dictionary<string, string>();
         }
-        catch { return new Dictionary<string, string>(); }
+        catch (JsonException) { return new Dictionary<string, string>(); }
     }
 
     private void SaveIndex(Dictionary<string, string> index)

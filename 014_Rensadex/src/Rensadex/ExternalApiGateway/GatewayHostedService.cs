@@ -4,7 +4,6 @@ using Rensadex.Contracts.Messaging;
 using Rensadex.Contracts.Primitives;
 using Rensadex.DriverRuntime;
 using Rensadex.Node.Core.Coordination;
-using Rensadex.Node.Core.Lifecycle;
 using Rensadex.ExternalApiGateway.Diagnostics;
 using Rensadex.Node.Security.Registration;
 using Rensadex.RuntimeGateway;
@@ -58,16 +57,6 @@ public sealed class GatewayHostedService(
             await driverRuntime.LoadDriverAsync(driverId, cancellationToken);
         await DriverRegistrar.RegisterCapabilitiesAsync(driverRuntime, capabilityRegistry, driverId, entry.Consumer, cancellationToken);
         logger.LogInformation("Test driver {DriverId} registered for consumer {Consumer}", _testDriverId, entry.Consumer);
-    }
-
-    /// <summary>
-    /// Node state follows the gateway link as far as the node's transition rules allow; a
-    /// transition they refuse (for example while paused) leaves the state as it is.
-    /// </summary>
-    private static void MarkNode(Action transition)
-    {
-        try { transition(); }
-        catch (NodeInvalidTransitionException) { }
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -133,9 +122,9 @@ public sealed class GatewayHostedService(
             {
                 try
                 {
-                    MarkNode(nodeCoordinator.MarkConnecting);
+                    nodeCoordinator.MarkConnecting();
                     await agent.ConnectAsync(stoppingToken);
-                    MarkNode(nodeCoordinator.MarkConnected);
+                    nodeCoordinator.MarkConnected();
                     logger.LogInformation(
                         "Gateway connected — state: {State}",
                         agent.State);
@@ -157,7 +146,7 @@ public sealed class GatewayHostedService(
                         await Task.Delay(_heartbeatInterval, stoppingToken);
                         await agent.SendHeartbeatAsync(stoppingToken);
                         agentHolder.State = agent.State;
-                        MarkNode(nodeCoordinator.MarkOperational);
+                        nodeCoordinator.MarkOperational();
                     }
                 }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
