@@ -140,7 +140,14 @@ public sealed class WebSocketTransport : ManagedTransport, ITransport
             while (!result.EndOfMessage);
 
             var message = new TransportMessage(messageBuffer.ToArray(), TransportPriority.Normal, _endpoint.ToString());
-            await DispatchReceivedAsync(message, cancellationToken).ConfigureAwait(false);
+            // A handler that throws loses that message only, as on the OSC transport.
+            try
+            {
+                await DispatchReceivedAsync(message, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+            }
         }
     }
 }
