@@ -37,6 +37,6 @@ internal sealed class EmptyDriverFactory : IDriverFactory
     /// </summary>
     public bool CanCreate(DriverId driverId) => false;
 
-    public Task<(IDriver, IDriverContext)> CreateAsync(DriverId driverId, CancellationToken cancellationToken)
+    public Task<(IDriver Driver, IDriverContext Context)> CreateAsync(DriverId driverId, CancellationToken cancellationToken)
         => throw new KeyNotFoundException("No drivers configured.");
 }
