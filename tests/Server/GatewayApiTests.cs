@@ -125,8 +125,7 @@ public sealed class GatewayApiTests(NodeServer server)
         Assert.Contains((await ReadAsync(await anonymous.GetAsync("/api/migration/analyze")))["files"]!.AsArray(), f => f!["file"]!.ToString() == "rensadex-runtime.json");
 
         var coordinator = server.Service<NodeCoordinator>();
-        foreach (var mark in new Action[] { coordinator.MarkConnecting, coordinator.MarkConnected, coordinator.MarkOperational })
-            try { mark(); } catch (Rensadex.Node.Core.Lifecycle.NodeInvalidTransitionException) { }
+        coordinator.MarkOperational();
         await ReadAsync(await anonymous.PostAsync("/api/system/pause", null));
         Assert.Equal(HttpStatusCode.Conflict, (await anonymous.PostAsync("/api/system/pause", null)).StatusCode);
         await ReadAsync(await anonymous.PostAsync("/api/system/resume", null));

@@ -48,9 +48,8 @@ public sealed class ServerTests(NodeServer server)
     {
         var coordinator = server.Service<NodeCoordinator>();
         Assert.Equal(HttpStatusCode.Conflict, (await _client.PostAsJsonAsync("/node/resume", new { })).StatusCode);
-        // The gateway link's first heartbeat would do this; a link already up skips the first step.
-        foreach (var mark in new Action[] { coordinator.MarkConnecting, coordinator.MarkConnected, coordinator.MarkOperational })
-            try { mark(); } catch (Rensadex.Node.Core.Lifecycle.NodeInvalidTransitionException) { }
+        // The gateway link's first heartbeat would do this.
+        coordinator.MarkOperational();
 
         await PostAsync("/node/pause", new { reason = "show break" });
         var paused = await GetAsync("/node/status");
