@@ -13,7 +13,7 @@ public sealed class CommandLineTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = Path.GetTempPath() };
-        foreach (var argument in (string[])[Path.Combine(root.FullName, "014_Rensadex/bin/Debug/net10.0/Rensadex.dll"), .. arguments])
+        foreach (var argument in (string[])[Path.Combine(root.FullName, "Rensadex/bin/Debug/net10.0/Rensadex.dll"), .. arguments])
             start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd();
