@@ -23,7 +23,7 @@ public sealed class WallClockService : IClockService
         // Every pair other than WallClock to WallClock throws synchronously from this call rather
         // than returning a faulted task, so callers see the exception before any await.
         throw new NotSupportedException(
-            $"Conversion from {from} to {to} is not supported yet. Only WallClock is implemented in Sprint 2.");
+            $"Conversion from {from} to {to} is not supported yet. Only WallClock is implemented.");
     }
 
     public Task<TimeSpan> GetMeasuredLatencyAsync(
