@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace Rensadex.ProjectionEngine;
 
 /// <summary>
-/// Sprint 5 projection engine — replays the entire event history for a session through a chosen
+/// Projection engine — replays the entire event history for a session through a chosen
 /// projection.
 ///
 /// OWNERSHIP:        Rensadex.ProjectionEngine. Reads the event log via <see cref="IEventStore.ReadBySessionAsync"/>;
@@ -20,7 +20,7 @@ namespace Rensadex.ProjectionEngine;
 ///                   <see cref="CommandExecutedEvent.TryParse"/>.
 /// OUTPUTS:          Mutates <see cref="IDigitalTwinWriter"/> for the supplied consumer.
 /// ALLOWED:          Reading from <see cref="IEventStore"/>; calling <see cref="IDigitalTwinWriter.ApplyUpdate"/>.
-/// FORBIDDEN:        Replaying through projections other than the digital-twin (Sprint 5 only); bypassing
+/// FORBIDDEN:        Replaying through projections other than the digital-twin; bypassing
 ///                   the event envelope shape; mutating Kernel state.
 /// DETERMINISM:      Deterministic — given the same session log, the rebuild yields the same twin state.
 ///                   Sequence numbers are not used to skip events.
@@ -33,12 +33,12 @@ namespace Rensadex.ProjectionEngine;
 /// FAILURE:          Unknown projection name → <see cref="System.NotSupportedException"/>. An event that
 ///                   does not parse as command.executed is skipped (filter-not-throw).
 /// REPLAY_SOURCE:    Per <c>PROJECTION_MODEL.md</c>: the event log is the single source of truth.
-/// PROJECTION_SCOPE: One event type at Sprint 5 (command.executed). Other event types in the log
+/// PROJECTION_SCOPE: One event type (command.executed). Other event types in the log
 ///                   are passed over silently.
 /// </summary>
 public sealed class EventReplayProjectionEngine : IProjectionEngine
 {
-    /// <summary>The only Sprint-5 projection name.</summary>
+    /// <summary>The only supported projection name.</summary>
     public const string DigitalTwinProjectionName = "digital-twin";
 
     private readonly IEventStore _eventStore;
@@ -70,7 +70,7 @@ public sealed class EventReplayProjectionEngine : IProjectionEngine
         if (projectionName != DigitalTwinProjectionName)
         {
             throw new NotSupportedException(
-                $"Projection '{projectionName}' is not supported. Only '{DigitalTwinProjectionName}' is implemented in Sprint 5.");
+                $"Projection '{projectionName}' is not supported. Only '{DigitalTwinProjectionName}' is implemented.");
         }
 
         // Events are applied in the order the store yields them, so the final model depends on
