@@ -82,11 +82,9 @@ public sealed class DefaultQueryPipeline : IQueryPipeline
                 .ConfigureAwait(false);
         }
 
-        Object state = await _digitalTwin
+        return await _digitalTwin
             .GetResourceStateAsync(query.ConsumerId.Value, query.ResourceTarget, cancellationToken)
             .ConfigureAwait(false);
-
-        return state;
     }
 
     /// <summary>
