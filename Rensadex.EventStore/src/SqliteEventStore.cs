@@ -16,7 +16,7 @@ namespace Rensadex.EventStore;
 public sealed class SqliteEventStore : IEventStore, IAsyncDisposable
 {
     private readonly SqliteConnection _connection;
-    private readonly SemaphoreSlim _writeLock = new(1, 1);
+    private readonly SemaphoreSlim _connectionLock = new(1, 1);
 
     public SqliteEventStore(string connectionString)
     {
@@ -27,7 +27,7 @@ public sealed class SqliteEventStore : IEventStore, IAsyncDisposable
 
     public async Task AppendAsync(EventEnvelope domainEvent, CancellationToken cancellationToken)
     {
-        await _writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _connectionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             using var command = _connection.CreateCommand();
@@ -57,7 +57,7 @@ public sealed class SqliteEventStore : IEventStore, IAsyncDisposable
         }
         finally
         {
-            _writeLock.Release();
+            _connectionLock.Release();
         }
     }
 
@@ -65,7 +65,7 @@ public sealed class SqliteEventStore : IEventStore, IAsyncDisposable
     {
         // Rows are buffered into a list while the lock is held and yielded only after release, so
         // a slow consumer cannot keep the lock and block appends.
-        await _writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _connectionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         List<EventEnvelope> loaded;
         try
         {
@@ -88,7 +88,7 @@ public sealed class SqliteEventStore : IEventStore, IAsyncDisposable
         }
         finally
         {
-            _writeLock.Release();
+            _connectionLock.Release();
         }
 
         foreach (var record in loaded)
@@ -104,7 +104,7 @@ public sealed class SqliteEventStore : IEventStore, IAsyncDisposable
     {
         // Disposing while an append or read is still waiting on the semaphore makes that call
         // throw.
-        _writeLock.Dispose();
+        _connectionLock.Dispose();
         await _connection.DisposeAsync().ConfigureAwait(false);
     }
 
