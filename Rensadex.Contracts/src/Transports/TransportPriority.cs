@@ -1,5 +1,3 @@
-using Rensadex.Contracts.Transports;
-
 namespace Rensadex.Contracts.Transports;
 
 /// <summary>
