@@ -1,6 +1,6 @@
 #region RATIONALE
 
-// DeviceCommand is the general-purpose command record agreed on in the device contract agreement session.
+// DeviceCommand is the general-purpose command record.
 // It carries an open Parameters dictionary for flexibility.
 
 #endregion RATIONALE

@@ -11,7 +11,7 @@ public sealed record SessionHealth(
     DateTimeOffset EvaluatedAt)
 {
     /// <summary>
-    /// Canonical "unknown" sentinel for when no successor health event has ever been persisted
+    /// Canonical "unknown" sentinel for when no health event has ever been persisted
     /// for a session.  Must remain distinct from <see cref="Healthy"/> because "no data yet" and
     /// "confirmed healthy" are materially different operator states.
     /// </summary>

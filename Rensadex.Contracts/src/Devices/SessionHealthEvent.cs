@@ -4,7 +4,7 @@ using Rensadex.Contracts.Primitives;
 namespace Rensadex.Contracts.Devices;
 
 /// <summary>
-/// Base type for successor-managed health transition events.
+/// Base type for session health transition events.
 /// </summary>
 public abstract record SessionHealthEvent()
 {
