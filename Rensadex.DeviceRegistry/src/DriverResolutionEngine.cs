@@ -95,19 +95,19 @@ public sealed class DriverResolutionEngine
         }
 
         // Tiebreaker: among candidates within threshold, prefer higher manifest priority
-        var candidates = scored
+        var chosen = scored
             .Where(c => (winner.RawScore - c.RawScore) <= (_policy.TiebreakerThreshold * maxScore))
             .MaxBy(c => c.Manifest.Priority)!;
 
-        var matchReason = BuildMatchReason(candidates, confidence);
+        var matchReason = BuildMatchReason(chosen, confidence);
 
         return new DriverResolutionResult(
             DeviceId: deviceId,
             Resolved: true,
-            DriverId: candidates.Manifest.DriverId,
+            DriverId: chosen.Manifest.DriverId,
             Confidence: Math.Round(confidence, 3),
             ResolutionReason: matchReason,
-            RequiresConfiguration: candidates.Manifest.RequiresConfiguration,
+            RequiresConfiguration: chosen.Manifest.RequiresConfiguration,
             Trace: traceEntries,
             ResolvedAt: DateTimeOffset.UtcNow);
     }
