@@ -5,7 +5,7 @@ using System.Collections.Concurrent;
 namespace Rensadex.DeviceRegistry;
 
 /// <summary>
-/// In-memory session manager for the current slice.
+/// In-memory session manager.
 /// 
 /// A user-mode runtime will host sessions inside the Rensadex
 /// process, calling Driver lifecycle methods on a dedicated thread and feeding
