@@ -28,9 +28,7 @@ public sealed class AlertEngine : IRuntimeSubsystem
 
     public AlertEngine(IEnumerable<AlertPolicy> policies, TimeSpan? retainClearedFor = null)
     {
-        var list = new List<AlertPolicy>();
-        list.AddRange(policies);
-        _policies = list;
+        _policies = policies.ToList();
         // Cleared alerts stay visible through GetAllAlerts for this long, five minutes by default.
         _retainClearedFor = retainClearedFor ?? TimeSpan.FromMinutes(5);
     }
@@ -98,9 +96,7 @@ public sealed class AlertEngine : IRuntimeSubsystem
         {
             query = query.Where(a => a.DeviceId == deviceId.Value);
         }
-        var list = new List<ActiveAlert>();
-        list.AddRange(query);
-        return list;
+        return query.ToList();
     }
 
     public IReadOnlyList<ActiveAlert> GetAllAlerts(DeviceId? deviceId = null)
@@ -110,9 +106,7 @@ public sealed class AlertEngine : IRuntimeSubsystem
         {
             query = query.Where(a => a.DeviceId == deviceId.Value);
         }
-        var list = new List<ActiveAlert>();
-        list.AddRange(query.OrderByDescending(a => a.FiredAt));
-        return list;
+        return query.OrderByDescending(a => a.FiredAt).ToList();
     }
 
     public Task StartAsync(CancellationToken cancellationToken)

@@ -33,8 +33,7 @@ public sealed class RuntimeEventStreamHub : IRuntimeSubsystem
             {
                 // With DropOldest a full channel still accepts the write, so TryWrite fails only
                 // once the channel is completed; such channels are pruned here.
-                var written = channel.Writer.TryWrite(snapshot);
-                if (!written)
+                if (!channel.Writer.TryWrite(snapshot))
                     deadChannels.Add(channel);
             }
 
