@@ -66,7 +66,6 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
         _ = Task.Run(() => RunAsync(deviceId, cts));
     }
 
-    /// <summary>Stops a pending retry loop; nothing is reported for it.</summary>
     /// <summary>
     /// Drops the session's link and probes its device once, now (a session is named by its
     /// device's id). A device that answers is reconnected; one that does not is left to the
@@ -93,6 +92,7 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
     public Task<IReadOnlyList<ReconnectAttempt>> GetHistoryAsync(DeviceId deviceId) =>
         Task.FromResult<IReadOnlyList<ReconnectAttempt>>(_history.TryGetValue(deviceId.Value, out var attempts) ? [.. attempts] : []);
 
+    /// <summary>Stops a pending retry loop; nothing is reported for it.</summary>
     public void CancelReconnect(DeviceId deviceId)
     {
         // The loop may be disposing its source at the same moment; it is ending anyway then.
@@ -137,9 +137,6 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
         }
     }
 
-    /// <summary>
-    /// Removes this loop's entry; false when it was already removed by a cancel or stop.
-    /// </summary>
     /// <summary>Keeps the last 50 attempts per device.</summary>
     private ReconnectAttempt Record(DeviceId deviceId, int attempt, HealthProbeResult result)
     {
@@ -151,6 +148,9 @@ public sealed class ReconnectEngine : IRuntimeSubsystem
         return entry;
     }
 
+    /// <summary>
+    /// Removes this loop's entry; false when it was already removed by a cancel or stop.
+    /// </summary>
     private bool Finish(DeviceId deviceId, CancellationTokenSource cts) =>
         _pending.TryRemove(new KeyValuePair<string, CancellationTokenSource>(deviceId.Value, cts));
 }
