@@ -19,9 +19,6 @@ public sealed class DriverExecutionFabric : IExecutionFabric
         _driverRuntime = driverRuntime;
     }
 
-    /// <summary>
-    /// Execute async.
-    /// </summary>
     public async Task<DriverResult> ExecuteAsync(ExecutionPlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);
