@@ -336,10 +336,10 @@ builder.Services.AddCors(options =>
     });
 });
 
-Program.AddVersion2Services(builder);
-Program.AddVersion3Services(builder);
-Program.AddVersion4Services(builder);
-Program.AddVersion6Services(builder);
+Program.AddHealthAndAlertServices(builder);
+Program.AddExecutionFoundationServices(builder);
+Program.AddNodeGatewayServices(builder);
+Program.AddExternalApiServices(builder);
 var app = builder.Build();
 
 // --- Private Network Access (CORS preflight) ---
@@ -377,17 +377,17 @@ var publicPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     "/runtime/claim",
     "/runtime/local-token"
 };
-// Program.4's check (LocalApiAuthMiddleware) has public paths of its own; each check lets the
+// The node gateway's check (LocalApiAuthMiddleware) has public paths of its own; each check lets the
 // other's public paths through.
 var securityPolicy = app.Services.GetRequiredService<NodeSecurityPolicy>();
 publicPaths.UnionWith(securityPolicy.PublicPaths);
 securityPolicy.PublicPaths.UnionWith(publicPaths);
-securityPolicy.AlsoPublic = IsVersion6PublicPath;
+securityPolicy.AlsoPublic = IsExternalApiPublicPath;
 
 app.Use(async (context, next) =>
 {
     var path = context.Request.Path.Value ?? "";
-    if (publicPaths.Contains(path) || IsVersion6PublicPath(path))
+    if (publicPaths.Contains(path) || IsExternalApiPublicPath(path))
     {
         await next();
         return;
@@ -1916,11 +1916,11 @@ _ = Task.Run(async () =>
     catch { }
 });
 
-Program.MapVersion2(app);
-Program.MapVersion3(app);
-Program.MapVersion4(app);
-Program.MapVersion5(app);
-Program.MapVersion6(app);
+Program.MapDriverAndDeviceApi(app);
+Program.MapCqrsEndpoints(app);
+Program.MapNodeGateway(app);
+Program.MapDeviceOnboarding(app);
+Program.MapExternalApi(app);
 app.Run();
 
 // ── Local helpers ──────────────────────────────────────────────

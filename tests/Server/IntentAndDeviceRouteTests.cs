@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace Rensadex.Tests.Server;
 
-/// <summary>The intent, twin, query, journal, onboarding and session routes of Program.3 and Program.5.</summary>
+/// <summary>The intent, twin, query, journal, onboarding and session routes of Program.Cqrs.cs and Program.DeviceOnboarding.cs.</summary>
 [Collection(nameof(NodeServer))]
 public sealed class IntentAndDeviceRouteTests(NodeServer server)
 {

@@ -6,7 +6,7 @@ using Rensadex.ExternalApiGateway;
 
 namespace Rensadex.Tests.Server;
 
-/// <summary>The node gateway's jobs (Program.4's routes), called over HTTP with the local token.</summary>
+/// <summary>The node gateway's jobs (the routes in Program.NodeGateway.cs), called over HTTP with the local token.</summary>
 [Collection(nameof(NodeServer))]
 public sealed class NodeGatewayTests(NodeServer server)
 {

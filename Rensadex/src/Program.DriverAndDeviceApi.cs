@@ -38,7 +38,7 @@ using Microsoft.Extensions.Configuration;
 
 internal partial class Program
 {
-    static void AddVersion2Services(WebApplicationBuilder builder)
+    static void AddHealthAndAlertServices(WebApplicationBuilder builder)
     {
         builder.Services.AddSingleton(sp => new Rensadex.DeviceRegistry.AlertEngine(
             (Microsoft.Extensions.Hosting.HostEnvironmentEnvExtensions.IsDevelopment(sp.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>())
@@ -51,7 +51,7 @@ internal partial class Program
         builder.Services.AddSingleton<Rensadex.WindowsProvisioning.NodeReadinessChecker>();
     }
 
-    static void MapVersion2(WebApplication app)
+    static void MapDriverAndDeviceApi(WebApplication app)
     {
         app.UseCors("AllowAll");
         var rensadexSid = Rensadex.Node.Security.Identity.NodeIdentityStore.GetSidForCurrentProcess();

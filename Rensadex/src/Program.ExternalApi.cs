@@ -36,8 +36,8 @@ internal partial class Program
 {
     const string OpenCorsPolicy = "AllowAll";
 
-    /// <summary>Paths Program.6 lets through without authentication (and everything under /api/discovery/).</summary>
-    static readonly HashSet<string> Version6PublicPaths = new()
+    /// <summary>Paths the external API lets through without authentication (and everything under /api/discovery/).</summary>
+    static readonly HashSet<string> ExternalApiPublicPaths = new()
     {
         "/api/status",
         "/api/v2/status",
@@ -56,8 +56,8 @@ internal partial class Program
         "/health",
     };
 
-    internal static bool IsVersion6PublicPath(string path) =>
-        Version6PublicPaths.Contains(path) || path.StartsWith("/api/discovery/", StringComparison.OrdinalIgnoreCase);
+    internal static bool IsExternalApiPublicPath(string path) =>
+        ExternalApiPublicPaths.Contains(path) || path.StartsWith("/api/discovery/", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// The command-line modes (--selftest, --help, --net.install-service, --net.uninstall-service),
@@ -110,7 +110,7 @@ internal partial class Program
         return false;
     }
 
-    static void AddVersion6Services(WebApplicationBuilder builder)
+    static void AddExternalApiServices(WebApplicationBuilder builder)
     {
         var completeKeyB64 = builder.Configuration["UpdateKey"];
         Func<string, byte[]?> keyResolver = kid =>
@@ -270,7 +270,7 @@ internal partial class Program
 
     }
 
-    static void MapVersion6(WebApplication app)
+    static void MapExternalApi(WebApplication app)
     {
         var nodeIdentity = app.Services.GetRequiredService<FileNodeIdentity>();
 
@@ -329,7 +329,7 @@ internal partial class Program
         {
             var path = context.Request.Path.Value ?? "";
             // Skip security for public endpoints
-            if (IsVersion6PublicPath(path))
+            if (IsExternalApiPublicPath(path))
             {
                 await next();
                 return;

@@ -6,7 +6,7 @@ using IRGraph.API.Filters;
 
 internal partial class Program
 {
-    static void MapVersion5(WebApplication app)
+    static void MapDeviceOnboarding(WebApplication app)
     {
         // ── Device onboarding and connection profile ─────────────────────────────────
 

@@ -46,7 +46,7 @@ using Microsoft.AspNetCore.Http;
 
 internal partial class Program
 {
-    static void AddVersion3Services(WebApplicationBuilder builder)
+    static void AddExecutionFoundationServices(WebApplicationBuilder builder)
     {
         var jsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
@@ -98,7 +98,7 @@ internal partial class Program
         builder.Services.AddSingleton(new DeviceSloService(System.TimeSpan.FromMinutes(5)));
     }
 
-    static void MapVersion3(WebApplication app)
+    static void MapCqrsEndpoints(WebApplication app)
     {
         // Core CQRS endpoints
         app.MapPost("/intents", async (

@@ -40,8 +40,8 @@ internal partial class Program
         context.Connection.RemoteIpAddress is { } address && System.Net.IPAddress.IsLoopback(address)
         && (!context.Request.Headers.TryGetValue("Origin", out var origin) || LocalOrigins.Contains(origin.ToString()));
 
-    /// <summary>Program.4's service registrations and host settings.</summary>
-    static void AddVersion4Services(WebApplicationBuilder builder)
+    /// <summary>The node gateway's service registrations and host settings.</summary>
+    static void AddNodeGatewayServices(WebApplicationBuilder builder)
     {
         // The API also binds to loopback on port 5200, which is not reachable from other hosts; the
         // addresses the node already listens on (by default http://localhost:5000) stay.
@@ -174,8 +174,8 @@ internal partial class Program
         builder.Services.AddSingleton<IntentPortOscMessageFactory>();
     }
 
-    /// <summary>Program.4's start-up work, middleware and routes.</summary>
-    static void MapVersion4(WebApplication app)
+    /// <summary>The node gateway's start-up work, middleware and routes.</summary>
+    static void MapNodeGateway(WebApplication app)
     {
         // Bootstrap rensadex-drivers.json from devices.json on first run (creates an empty one if
         // devices.json is not side by side)
