@@ -5,6 +5,6 @@ public static class CapabilityIdNormalization
     /// Lower case, with spaces, underscores, slashes and hyphens as dots and no empty parts:
     /// "Mixer Channel/Fader" becomes "mixer.channel.fader".
     /// </summary>
-    public static string ToAudioMockup(string action) =>
+    public static string ToCapabilityId(string action) =>
         string.Join('.', action.Trim().ToLowerInvariant().Split([' ', '_', '/', '-', '.'], StringSplitOptions.RemoveEmptyEntries));
 }

@@ -495,7 +495,7 @@ internal partial class Program
                 });
             }
 
-            var capId = new Rensadex.Contracts.Primitives.CapabilityId(global::CapabilityIdNormalization.ToAudioMockup(request.Action));
+            var capId = new Rensadex.Contracts.Primitives.CapabilityId(global::CapabilityIdNormalization.ToCapabilityId(request.Action));
             var payload = new global::System.Collections.Generic.Dictionary<Rensadex.Contracts.Primitives.PayloadKey, Rensadex.Contracts.Primitives.PayloadValue>();
             if (request.Payload is not null)
             {
