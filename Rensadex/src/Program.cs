@@ -243,7 +243,7 @@ builder.Services.AddSingleton(sp => new ExecutionEngine(
     sp.GetServices<IDeviceCommandHandler>()));
 builder.Services.AddHostedService<ExecutionEngineHostedService>();
 
-// --- Session Coordination (Phase 7) ---
+// --- Session Coordination ---
 builder.Services.AddSingleton(sp => new SessionCoordinator(
     sp.GetRequiredService<IDeviceRegistry>(),
     sp.GetRequiredService<ReconnectEngine>(),
@@ -1561,7 +1561,7 @@ app.MapGet("/devices/{id}/alerts", (
     return Results.Ok(new { deviceId = id, count = alerts.Count, alerts });
 });
 
-// ── Mission Control (Phase 7) ─────────────────────────────────
+// ── Mission Control ───────────────────────────────────────────
 // Single-call operational snapshot: health, sessions, alerts, telemetry.
 app.MapGet("/mission-control/summary", (ObservabilityEngine observabilityEngine) =>
 {
@@ -1607,7 +1607,7 @@ app.MapGet("/runtime/stream", async (
     finally { streamHub.Unsubscribe(reader); }
 });
 
-// ── Device Control Plane (Phase 7) ────────────────────────────
+// ── Device Control Plane ──────────────────────────────────────
 
 app.MapGet("/devices/{id}/commands", (
     string id,
@@ -1935,8 +1935,7 @@ static ICommandPipeline BuildPipeline(
 
 static IEventStore BuildInMemoryEventStore()
 {
-    var store = new SimpleInMemoryEventStore();
-    return store;
+    return new SimpleInMemoryEventStore();
 }
 
 static NodeManifest BuildNodeManifest(IServiceProvider services)
