@@ -64,14 +64,14 @@ internal partial class Program
         builder.Services.AddSingleton<IDriverLoader>(sp => new SdkDriverLoader(sp.GetRequiredService<LocalDriverRuntime>()));
         builder.Services.AddSingleton<ILocalDriverRuntime>(sp => sp.GetRequiredService<LocalDriverRuntime>());
 
-        // Execution Foundation — Command Bus (ADR pending)
+        // Execution Foundation — Command Bus
         // LocalDispatchAdapter wraps InProcessCommandBus to conform to IDispatchAdapter for LocalNodeDispatcher.
         builder.Services.AddSingleton<Rensadex.CommandBus.LocalDispatchAdapter>();
         builder.Services.AddSingleton<Rensadex.Contracts.Services.IDispatchAdapter>(
             sp => sp.GetRequiredService<Rensadex.CommandBus.LocalDispatchAdapter>());
         builder.Services.AddSingleton<Rensadex.CommandBus.LocalNodeDispatcher>();
 
-        // Execution Foundation — Security / Cryptography abstractions (ADR pending)
+        // Execution Foundation — Security / Cryptography abstractions
         // LocalExecutionSessionCrypto and DeterministicExecutionSigner are internal to Node.Security;
         // the RensadexHmacSigner public wrapper is used by the DI registrations.
         builder.Services.AddSingleton<IExecutionSessionCrypto>(_ => new RensadexHmacSessionCrypto());
