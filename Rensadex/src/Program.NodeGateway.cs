@@ -46,7 +46,7 @@ internal partial class Program
         // The API also binds to loopback on port 5200, which is not reachable from other hosts; the
         // addresses the node already listens on (by default http://localhost:5000) stay.
         var urls = builder.WebHost.GetSetting(WebHostDefaults.ServerUrlsKey);
-        builder.WebHost.UseUrls([.. (string.IsNullOrEmpty(urls) ? "http://localhost:5000" : urls).Split(';'), "http://127.0.0.1:5200"]);
+        builder.WebHost.UseUrls([.. (string.IsNullOrEmpty(urls) ? RuntimeEndpointDefaults.DefaultBaseUrl : urls).Split(';'), "http://127.0.0.1:5200"]);
         builder.Logging.SetMinimumLevel(builder.Environment.IsDevelopment() ? LogLevel.Debug : LogLevel.Information);
         // The interface is forwarded to the concrete singleton so both resolve to one shared instance. The
         // same pattern is used for the other forwarded registrations below.
@@ -212,7 +212,7 @@ internal partial class Program
         };
         // This must come before LoadAsync so the first load finds a rensadex-drivers.json file.
         driverLoader.EnsureBootstrapAsync().GetAwaiter().GetResult();
-        ((IDriverLoader)driverLoader).LoadAsync().GetAwaiter().GetResult();
+        driverLoader.LoadAsync().GetAwaiter().GetResult();
 
         // Resolving these here constructs the singletons, and through them the validator composite, during
         // startup rather than on the first request that needs them.
@@ -676,7 +676,7 @@ internal partial class Program
                         label = p.Label,
                         parameterType = p.ParameterType.ToString(),
                         required = p.Required,
-                        defaultValue = (object?)p.DefaultValue
+                        defaultValue = p.DefaultValue
                     })
                 }),
                 capabilities = d.Capabilities.Select(c => c.Value),
