@@ -133,7 +133,7 @@ internal partial class Program
         });
 
         // Added to the node's other addresses, with the WebSocket transport's own (WebSocket:Listen).
-        var urls = $"{builder.WebHost.GetSetting(WebHostDefaults.ServerUrlsKey) ?? "http://localhost:5000"};http://{builder.Configuration["WebSocket:Listen"] ?? "0.0.0.0:3000"}";
+        var urls = $"{builder.WebHost.GetSetting(WebHostDefaults.ServerUrlsKey) ?? RuntimeEndpointDefaults.DefaultBaseUrl};http://{builder.Configuration["WebSocket:Listen"] ?? "0.0.0.0:3000"}";
         if (builder.Environment.IsProduction())
             builder.WebHost.UseUrls($"{urls};http://0.0.0.0:53738");
         else
@@ -761,7 +761,7 @@ internal partial class Program
             return Results.Ok(new { state });
         });
 
-        // EXM-306: ConflictGate rejection — HTTP 409 Conflict
+        // ConflictGate rejection — HTTP 409 Conflict
         app.MapGet("/api/conflicts/{resourceId}", async (string resourceId, HttpContext httpContext, Rensadex.Contracts.Core.IConflictManager conflictManager) =>
         {
             var principal = httpContext.Items["AuthenticatedPrincipal"] as Rensadex.Node.Security.Gate.RensadexPrincipal;
@@ -806,7 +806,7 @@ internal partial class Program
             return Results.Ok(new { resourceId, isConflicted = false });
         }).WithName("CheckConflict").WithTags("Conflicts");
 
-        // EXM-51: EventStore API surface via GraphQL subscriptions
+        // EventStore API surface via GraphQL subscriptions
         // GraphQL schema — event extensions via EventStore
         app.MapGet("/graphql", (HttpContext httpContext) =>
         {
