@@ -44,7 +44,7 @@ internal partial class Program
             (Microsoft.Extensions.Hosting.HostEnvironmentEnvExtensions.IsDevelopment(sp.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>())
                 ? Rensadex.DeviceRegistry.AlertThresholdSet.LooseThresholds
                 : Rensadex.DeviceRegistry.AlertThresholdSet.Default).Policies));
-        builder.Services.AddCors(options => options.AddPolicy("AllowAll", policy => policy.AllowAnyHeader().AllowAnyOrigin().AllowAnyMethod()));
+        builder.Services.AddCors(options => options.AddPolicy(OpenCorsPolicy, policy => policy.AllowAnyHeader().AllowAnyOrigin().AllowAnyMethod()));
         builder.Services.AddSingleton<Rensadex.Node.Core.Observability.IMetricsProvider>(sp => sp.GetRequiredService<RuntimeMetricsCollector>());
         builder.Services.AddSingleton<Rensadex.Node.Core.Health.NodeHealthReporter>();
         builder.Services.AddSingleton<Rensadex.Node.Core.Health.IReadinessProbe>(sp => sp.GetRequiredService<Rensadex.Node.Core.Health.NodeHealthReporter>());
@@ -53,7 +53,7 @@ internal partial class Program
 
     static void MapDriverAndDeviceApi(WebApplication app)
     {
-        app.UseCors("AllowAll");
+        app.UseCors(OpenCorsPolicy);
         var rensadexSid = Rensadex.Node.Security.Identity.NodeIdentityStore.GetSidForCurrentProcess();
         var authStore = new Rensadex.Node.Core.Auth.LocalAuthStateStore();
         var cachedAuthState = authStore.TryLoad()?.ToSnapshot();
@@ -771,15 +771,15 @@ internal partial class Program
             }
 
             var result = await executionEngine.ExecuteAsync(Rensadex.Contracts.Devices.DeviceCommand.Create(deviceSearch.Device.Id, body.CommandId ?? string.Empty, parameters!, body.CorrelationId), ct).ConfigureAwait(false);
-            var id = ExecutionResultDetailsObject.From(result, body.SessionId);
+            var details = ExecutionResultDetailsObject.From(result, body.SessionId);
             return global::Microsoft.AspNetCore.Http.Results.Ok(new
             {
                 success = result.Success,
                 failureKind = result.Success ? null : result.State.ToString(),
                 failureDetail = result.FailureReason,
                 result = result.Output,
-                sessionId = id?.SessionId,
-                auditSummary = id?.AuditSummary,
+                sessionId = details?.SessionId,
+                auditSummary = details?.AuditSummary,
                 auditCorrelationId = result.CorrelationId
             });
         });
@@ -986,7 +986,7 @@ internal partial class Program
     /// <summary>
     /// Configures the driver to connect to the endpoint for the consumer (replacing its entry),
     /// rebuilds the driver factory and loads the driver, registering its capabilities and device
-    /// descriptor. Serves /discovery/connect and this version's discovery connects.
+    /// descriptor. Serves /discovery/connect, /driver/discovery/connect and /api/driver/discovery/connect.
     /// </summary>
     static async Task<IResult> DiscoveryConnectAsync(
         DiscoveryConnectRequest request,
