@@ -1,9 +1,8 @@
 namespace Rensadex.ExternalApiGateway.Diagnostics;
 
 /// <summary>
-/// Aggregates health-rule results into a HealthReport: the worst component status determines the report status
-/// (scoping 3.4, section 3.8, requirement 3.4.5).
-/// DegradedSince is set on the first transition out of Healthy and cleared when the report is Healthy (requirement 3.4.8).
+/// Aggregates health-rule results into a HealthReport: the worst component status determines the report status.
+/// DegradedSince is set on the first transition out of Healthy and cleared when the report is Healthy.
 /// </summary>
 public sealed class HealthEvaluator
 {

@@ -26,7 +26,7 @@ public interface IHealthRule
     HealthRuleResult Evaluate(DiagnosticSignals signals);
 }
 
-/// <summary>Healthy if no driver failed to initialize (scoping 3.8).</summary>
+/// <summary>Healthy if no driver failed to initialize.</summary>
 public sealed class DriverHealthRule : IHealthRule
 {
     public HealthRuleResult Evaluate(DiagnosticSignals signals)
@@ -48,7 +48,7 @@ public sealed class DriverHealthRule : IHealthRule
     }
 }
 
-/// <summary>Healthy if equipment diagnostics report no recent communication failures (scoping 3.8).</summary>
+/// <summary>Healthy if equipment diagnostics report no recent communication failures.</summary>
 public sealed class EquipmentHealthRule : IHealthRule
 {
     public HealthRuleResult Evaluate(DiagnosticSignals signals)
@@ -71,7 +71,7 @@ public sealed class EquipmentHealthRule : IHealthRule
     }
 }
 
-/// <summary>Healthy if the gateway is online and connection quality is neither degraded nor poor (scoping 3.8).</summary>
+/// <summary>Healthy if the gateway is online and connection quality is neither degraded nor poor.</summary>
 public sealed class ConnectivityHealthRule : IHealthRule
 {
     public HealthRuleResult Evaluate(DiagnosticSignals signals)
