@@ -40,7 +40,6 @@ public sealed class HealthEvaluator
             }
         }
 
-        var overall = worst;
         var live = true;
         // Warning still counts as ready. Degraded or Unhealthy does not.
         var ready = worst <= HealthStatus.Warning;
@@ -48,6 +47,6 @@ public sealed class HealthEvaluator
         // is used only when none was passed.
         var newDegradedSince = worst == HealthStatus.Healthy ? (DateTimeOffset?)null : (degradedSince ?? DateTimeOffset.UtcNow);
 
-        return new HealthReport(overall, ready, live, newDegradedSince, components, reasons);
+        return new HealthReport(worst, ready, live, newDegradedSince, components, reasons);
     }
 }
