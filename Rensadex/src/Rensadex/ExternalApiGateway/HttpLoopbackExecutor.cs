@@ -40,7 +40,7 @@ public sealed class HttpLoopbackExecutor(
         // assumed.
         var raw = _server.Features.Get<IServerAddressesFeature>()
                       ?.Addresses.FirstOrDefault()
-                  ?? "http://localhost:5000";
+                  ?? RuntimeEndpointDefaults.DefaultBaseUrl;
 
         _cachedBaseUrl = raw
             .Replace("://+", "://localhost", StringComparison.Ordinal)
