@@ -35,11 +35,11 @@ public sealed class DescriptorCatalogLoader : IDeviceDescriptorCatalog
     public IReadOnlyList<DeviceDescriptor> GetAll() =>
         [.. _fromFiles, .. (_fromDrivers?.GetAll() ?? []).Where(d => !_fromFiles.Any(f => f.MatchesModel(d.Model)))];
 
-    /// <summary>The descriptors of the directory's files in name order; none when it does not exist.</summary>
     /// <summary>Only drivers name the descriptor they serve, so this asks the drivers' catalog.</summary>
     public Task<LocalDriverDescriptor?> ResolveLocalDriverDescriptorAsync(DeviceRecord device, CancellationToken cancellationToken = default) =>
         _fromDrivers?.ResolveLocalDriverDescriptorAsync(device, cancellationToken) ?? Task.FromResult<LocalDriverDescriptor?>(null);
 
+    /// <summary>The descriptors of the directory's files in name order; none when it does not exist.</summary>
     internal static IReadOnlyList<DeviceDescriptor> LoadDirectory(string directory) =>
         Directory.Exists(directory)
             ? [.. Directory.GetFiles(directory, "*.json").Order(StringComparer.Ordinal)
