@@ -18,8 +18,7 @@ public sealed class DriverConfig
 
         try
         {
-            var loadedFileJson = File.ReadAllText(_fileName);
-            return JsonSerializer.Deserialize<DriverConfig>(loadedFileJson, _json) ?? new DriverConfig();
+            return JsonSerializer.Deserialize<DriverConfig>(File.ReadAllText(_fileName), _json) ?? new DriverConfig();
         }
         catch
         {
