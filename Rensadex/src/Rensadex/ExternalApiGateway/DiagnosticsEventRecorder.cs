@@ -32,8 +32,7 @@ public sealed class DiagnosticsEventRecorder : IDisposable
     {
         get
         {
-            var snapshot = _recent.ToArray();
-            return [.. snapshot];
+            return _recent.ToArray();
         }
     }
 
@@ -43,9 +42,7 @@ public sealed class DiagnosticsEventRecorder : IDisposable
     /// </summary>
     public IReadOnlyList<EventEnvelope> RecentEventsOfType(string eventType)
     {
-        var matching = new List<EventEnvelope>();
-        matching.AddRange(_recent.Where(e => e.EventType == eventType));
-        return [.. matching];
+        return [.. _recent.Where(e => e.EventType == eventType)];
     }
 
     /// <summary>The most recent <paramref name="count"/> events, oldest first.</summary>
