@@ -291,7 +291,7 @@ public sealed class DriverLoader : IDriverLoader
 
         var driver  = new ReaperOscDriver();
         var context = new SimpleDriverContext(transport);
-        return Task.FromResult((IDriver: (IDriver)driver, IDriverContext: (IDriverContext)context));
+        return Task.FromResult((Driver: (IDriver)driver, Context: (IDriverContext)context));
     }
 
     private static Task<(IDriver Driver, IDriverContext Context)> CreateX32DriverAsync(DriverEntry entry, CancellationToken ct)
@@ -305,7 +305,7 @@ public sealed class DriverLoader : IDriverLoader
 
         var driver  = new X32OscDriver();
         var context = new SimpleDriverContext(transport);
-        return Task.FromResult((IDriver: (IDriver)driver, IDriverContext: (IDriverContext)context));
+        return Task.FromResult((Driver: (IDriver)driver, Context: (IDriverContext)context));
     }
 
     private static Task<(IDriver Driver, IDriverContext Context)> CreateFakeDriverAsync(DriverEntry entry, CancellationToken cancellationToken)
@@ -315,7 +315,7 @@ public sealed class DriverLoader : IDriverLoader
         // FakeDriver doesn't use the transport — a null context is fine since it
         // never touches ctx.Transport.
         var context   = new NullDriverContext();
-        return Task.FromResult((IDriver: (IDriver)driver, IDriverContext: (IDriverContext)context));
+        return Task.FromResult((Driver: (IDriver)driver, Context: (IDriverContext)context));
     }
 }
 
