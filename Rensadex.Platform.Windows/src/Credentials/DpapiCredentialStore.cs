@@ -38,13 +38,13 @@ public sealed class DpapiCredentialStore : ICredentialStore
         try
         {
             var index = LoadIndex();
-            var entropy = ProtectedData.Protect(
+            var ciphertext = ProtectedData.Protect(
                 Encoding.UTF8.GetBytes(secret),
                 null,
                 DataProtectionScope.CurrentUser);
 
             // Setting an existing key overwrites its secret.
-            index[key] = Convert.ToBase64String(entropy);
+            index[key] = Convert.ToBase64String(ciphertext);
             SaveIndex(index);
         }
         finally
@@ -59,8 +59,8 @@ public sealed class DpapiCredentialStore : ICredentialStore
         // A missing key returns null rather than throwing.
         if (!index.TryGetValue(key, out var b64)) return Task.FromResult<string?>(null);
 
-        var entropy = Convert.FromBase64String(b64);
-        var secretBytes = ProtectedData.Unprotect(entropy, null, DataProtectionScope.CurrentUser);
+        var ciphertext = Convert.FromBase64String(b64);
+        var secretBytes = ProtectedData.Unprotect(ciphertext, null, DataProtectionScope.CurrentUser);
         return Task.FromResult<string?>(Encoding.UTF8.GetString(secretBytes));
     }
 
