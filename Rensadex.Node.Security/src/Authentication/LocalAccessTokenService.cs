@@ -97,11 +97,11 @@ public sealed class LocalAccessTokenService
         // The first validation may create and persist the token.
         var expected = await GetOrCreateAsync(cancellationToken);
 
-        var a = Encoding.UTF8.GetBytes(expected);
-        var b = Encoding.UTF8.GetBytes(presentedToken);
+        var expectedBytes = Encoding.UTF8.GetBytes(expected);
+        var presentedBytes = Encoding.UTF8.GetBytes(presentedToken);
 
         // Length must be checked before FixedTimeEquals, which requires
         // equal-length inputs.
-        return a.Length == b.Length && _crypto.FixedTimeEquals(a, b);
+        return expectedBytes.Length == presentedBytes.Length && _crypto.FixedTimeEquals(expectedBytes, presentedBytes);
     }
 }
