@@ -24,8 +24,6 @@ internal class Program
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
-        var appContext = new TrayApplicationContext();
-
-        Application.Run(appContext);
+        Application.Run(new TrayApplicationContext());
     }
 }
