@@ -172,7 +172,7 @@ internal partial class Program
         {
             var snapshot = await aggregator.BuildSnapshotAsync(cancellationToken);
             var bundle = new DiagnosticBundle(
-                1,
+                DiagnosticBundle.CurrentSchemaVersion,
                 // The loaded config's RuntimeId, not the no-arg property default (Guid.Empty).
                 configHolder.Config?.RuntimeId ?? Guid.Empty,
                 DateTimeOffset.UtcNow,

@@ -570,7 +570,7 @@ diag.MapGet("/bundle/export", async (
 {
     var snapshot    = await aggregator.BuildSnapshotAsync(cancellationToken);
     var bundle      = new DiagnosticBundle(
-        SchemaVersion : 1,
+        SchemaVersion : DiagnosticBundle.CurrentSchemaVersion,
         NodeId        : configHolder.Config?.RuntimeId ?? Guid.Empty,
         GeneratedAt   : DateTimeOffset.UtcNow,
         Snapshot      : snapshot,
