@@ -12,7 +12,7 @@ namespace Rensadex.Contracts.Devices;
 /// <summary>
 /// Immutable command sent to a driver actor's mailbox.
 /// </summary>
-/// <param name="CommandType">Inner modality command, e.g. "ReadSpectrum".</param>
+/// <param name="CommandType">The command's name, e.g. "reboot".</param>
 /// <param name="Parameters">Open-ended parameters; drivers check keys they understand.</param>
 public sealed record DeviceCommand(
     string ExecutionId,

@@ -4,7 +4,7 @@ using System;
 namespace Rensadex.Contracts.Devices;
 
 /// <summary>
-/// Represents a stable view of a registered device in the microfluidic ecosystem.
+/// Represents a stable view of a registered device on this node.
 /// </summary>
 public sealed record DeviceRecord(
     DeviceId Id,

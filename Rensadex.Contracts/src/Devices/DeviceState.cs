@@ -4,10 +4,10 @@ using System.Linq;
 namespace Rensadex.Contracts.Devices;
 
 /// <summary>
-/// High-level state of a registered device within the microfluidic ecosystem.
+/// High-level state of a registered device on this node.
 /// </summary>
 /// <param name="Lifecycle">Current lifecycle state of the device, tracking its journey from discovery to operational status.</param>
-/// <param name="FirstSeenAt">Timestamp of when the device was first discovered/registered in the microfluidic ecosystem.</param>
+/// <param name="FirstSeenAt">Timestamp of when the device was first discovered/registered on this node.</param>
 /// <param name="LastSeenAt">Timestamp of the most recent discovery/observation of the device, which can be updated by periodic scans or notifications.</param>
 /// <param name="LastConnectedAt">Timestamp of the most recent successful connection to the device, which may be null if the device has never been connected or if connection attempts have failed without success.</param>
 /// <param name="LatencyMs">Current measured latency to the device in milliseconds, which can be used as a proxy for connection quality and reachability. May be null if latency is not applicable or has not been measured yet.</param>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Rensadex.Contracts.Devices;
 
 /// <summary>
-/// Represents a device as discovered by the microfluidic ecosystem's device discovery services.
+/// Represents a device as discovered by the node's device discovery services.
 /// </summary>
 /// <param name="ProviderName">Name of the device provider/service that discovered this device (e.g., USB, Zeroconf).</param>
 /// <param name="Fingerprint">Unique identifier representing this device's identity across discovery and provisioning processes.</param>

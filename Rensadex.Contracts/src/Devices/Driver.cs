@@ -8,7 +8,7 @@ namespace Rensadex.Contracts.Devices;
 // manifest, match rules, and resolution policy.
 
 /// <summary>
-/// Describes a driver: identity, version, and the rules that map a discovered SDM token
+/// Describes a driver: identity, version, and the rules that map a discovered device
 /// to this driver.
 /// </summary>
 public sealed record DriverManifest(

@@ -10,7 +10,7 @@ public sealed record EventEnvelope : BaseMessage
     /// <summary>Unique identifier for this event instance.</summary>
     public required EventId EventId { get; init; }
 
-    /// <summary>The type of event (e.g. "microscope.error.hardware").</summary>
+    /// <summary>The type of event (e.g. "CommandExecuted").</summary>
     public required string EventType { get; init; }
 
     /// <summary>Data payload associated with the event.</summary>
